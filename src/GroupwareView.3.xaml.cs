@@ -1,0 +1,7 @@
+using System.Windows.Controls;
+
+namespace DesktopMail;
+
+public partial class GroupwareView : UserControl
+{
+}
