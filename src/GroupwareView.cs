@@ -8,7 +8,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using DesktopMail.Core;
-using DesktopMail.UI.Controls;
 using MimeKit;
 
 namespace DesktopMail;

@@ -19,7 +19,6 @@ using MailKit.Net.Imap;
 using System.IO;
 using System.Text.Encodings.Web;
 using DesktopMail.Core;
-using DesktopMail.Compat;
 
 namespace DesktopMail;
 

@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using GroupwareStore.Ews;
 using Microsoft.Data.Sqlite;
 
 namespace DesktopMail.Core;

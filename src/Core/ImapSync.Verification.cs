@@ -5,7 +5,6 @@ using MailKit.Net.Imap;
 using MailKit.Search;
 using MailKit.Security;
 using Microsoft.Data.Sqlite;
-using static DesktopMail.Core.ImapSyncSupport;
 
 namespace DesktopMail.Core;
 

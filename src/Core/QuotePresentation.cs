@@ -2,7 +2,6 @@ using HtmlAgilityPack;
 using MimeKit;
 using System.IO;
 using System.Net;
-using DesktopMail.Ui;
 
 namespace DesktopMail.Core;
 

@@ -9,7 +9,6 @@ using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Security.Cryptography;
 using System.Windows.Threading;
-using XstReader.Api;
 using HtmlAgilityPack;
 using System.Net.Security;
 using Google.Apis.Auth.OAuth2;

@@ -1,4 +1,3 @@
-using GroupwareStore.Ews;
 using Microsoft.Data.Sqlite;
 
 namespace DesktopMail.Core;
