@@ -30,7 +30,7 @@ using MimeKit.Utils;
 
 namespace DesktopMail;
 
-public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IStyleConnector
+public partial class MainWindow : System.Windows.Window
 {
     internal async Task<bool> SaveAnnotationsAsync(
         IReadOnlyList<MailRow> rows,

@@ -73,7 +73,7 @@ public partial class MainWindow
             _pushPaused = false;
             _autoSync.Resume(DateTimeOffset.Now);
             status($"Synchronizing {account.EmailAddress}. Close this view to keep working.");
-            await RunSyncAsync();
+            await RunSyncAsync(null);
             status(_initialSyncPaused ? "Mail sync paused. Mail already downloaded is kept." : "Sync finished. The results are listed below.");
         }
         catch (Exception ex) { status("Could not start sync: " + ex.Message); }

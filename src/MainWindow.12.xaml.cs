@@ -105,11 +105,8 @@ public partial class MainWindow : Window
             // stored account, not the caller's copy, and fails if the account was removed
             // meanwhile.
             var saved = _settings.Accounts().FirstOrDefault(a => AccountIdentity.SameMailbox(a, selected)) ?? throw new InvalidOperationException("Account was removed.");
-            await Task.Run(async () =>
-            {
-                await foreach (var result in (verifier ?? new SyncVerification(_settings)).VerifyAsync(saved, cancel.Token, text))
-                    ((IProgress<VerificationResult>)updates).Report(result);
-            }, cancel.Token);
+            await Task.Run(() => (verifier ?? new SyncVerification()).RunAsync(saved, new MessageStorage(saved),
+                ((IProgress<VerificationResult>)updates).Report, ((IProgress<string>)text).Report, cancel.Token), cancel.Token);
             // Progress posts are queued asynchronously. Yielding at Background priority lets the
             // queued row adds run before the rows are counted below.
             await Dispatcher.Yield(DispatcherPriority.Background);

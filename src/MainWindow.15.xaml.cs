@@ -146,13 +146,4 @@ public partial class MainWindow : Window
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
             => Binding.DoNothing;
     }
-
-    private sealed class SyncFeedbackScope(Action release) : IDisposable
-    {
-        /// <summary>
-        /// Runs the release action on every Dispose call, so a using block frees the feedback when
-        /// it ends.
-        /// </summary>
-        public void Dispose() => release();
-    }
 }

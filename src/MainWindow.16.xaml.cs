@@ -15,6 +15,9 @@ public partial class MainWindow
 {
     private sealed partial class DraftListScope
     {
+        public Selector list = null!;
+        public MainWindow drp = null!;
+
         internal async void OpenSelectedDraft()
         {
             if (list.SelectedItem is not DraftListItem item || drp._account == null || drp._storage == null) return;

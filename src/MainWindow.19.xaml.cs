@@ -36,7 +36,7 @@ public partial class MainWindow : Window
 
     internal enum UpdateChoice
     {
-        Install = 0,
+        InstallNow = 0,
         Later = 1,
         DontRemind = 2,
     }
@@ -46,7 +46,7 @@ public partial class MainWindow : Window
     /// whose revision is no longer the latest drops its result, so only the most recent request
     /// fills the grid.
     /// </summary>
-    private async Task ReloadMessages(bool preserveSelection = false, bool resetPage = true)
+    private async Task ReloadMessagesAsync(bool resetPage = true, bool preserveSelection = false)
     {
         // A refresh that keeps the selection is skipped during a mail drag, so the rows under the
         // drag are not replaced.

@@ -17,6 +17,11 @@ namespace DesktopMail
     {
         private sealed partial class OutboxSendScope
         {
+            public OutboxStore store = null!;
+            public OutboxScope ecq = null!;
+            public AccountSettings account = null!;
+            public MessageStorage storage = null!;
+
             internal HashSet<Guid> ActiveIds()
             {
                 // Only queued or sending items count as active; sent and failed items are left
@@ -42,6 +47,12 @@ namespace DesktopMail
             }
 
             internal IReadOnlyList<OutboxItem> List() => store.List();
+        }
+
+        /// <summary>The window whose outbox the send scopes work for.</summary>
+        private sealed class OutboxScope
+        {
+            public MainWindow eco = null!;
         }
 
         private sealed class PaymentReminderScope

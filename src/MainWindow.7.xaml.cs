@@ -81,7 +81,7 @@ public partial class MainWindow
         // new-mail alerts at line 125.
         if (settings is null) DisplayScale.Register();
         InitializeComponent();
-        ConfigureOutlookMain168();
+        ConfigureOutlook();
         StateChanged += (_, _) => ApplyMaximizedInset();
         SourceInitialized += (_, _) => ApplyMaximizedInset();
         ApplyMaximizedInset();
@@ -304,7 +304,7 @@ public partial class MainWindow
         // entirely, so no mail action can start against the data being copied.
         _archiveOperation = true;
         _workingCts = new();
-        ToggleWorking(true, contentBusy: true);
+        ToggleWorking(true, true);
         CalendarView.IsEnabled = PeopleView.IsEnabled = ServerTasksView.IsEnabled = TasksView.IsEnabled = NotesView.IsEnabled = NewMailButton.IsEnabled = false;
         try
         {
@@ -329,7 +329,7 @@ public partial class MainWindow
             // "idle" (see canAct in BuildMailContextMenu and the guards in Backup_Click and
             // Restore_Click).
             _workingCts.Dispose(); _workingCts = null;
-            ToggleWorking(false, contentBusy: true);
+            ToggleWorking(false, true);
             CalendarView.IsEnabled = PeopleView.IsEnabled = ServerTasksView.IsEnabled = TasksView.IsEnabled = NotesView.IsEnabled = NewMailButton.IsEnabled = true;
         }
     }

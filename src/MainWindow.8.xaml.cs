@@ -181,7 +181,7 @@ public partial class MainWindow
             if (current is not null) SyncUpdates.Remove(current);
             SyncUpdates.Add(new SyncProgress("Mail rules", 0, -1, message, false, "Applying"));
         });
-        var result = await Task.Run(() => MailRulesRunner.Run(account, storage, index, _mailService, existing, progress, ct), ct);
+        (int Applied, int Review) result = await Task.Run(() => MailRulesRunner.Run(account, storage, index, _mailService, existing, progress, ct), ct);
         var old = SyncUpdates.FirstOrDefault(p => p.Folder == "Mail rules");
         if (old is not null) SyncUpdates.Remove(old);
         // The total is applied plus review, so for example 3 applied and 2 needing review shows 3

@@ -1,3 +1,5 @@
+using System.Windows;
+using System.Windows.Controls;
 using DesktopMail.Core;
 
 namespace DesktopMail;

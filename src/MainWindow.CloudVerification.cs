@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Windows;
 using System.Windows.Controls;
 using DesktopMail.Core;
 
@@ -8,9 +9,10 @@ public partial class MainWindow
 {
     /// <summary>
     /// Opens a modal that runs the verifier for the selected account, streams per-direction rows
-    /// and status text, and lets the user cancel.
+    /// and status text, and lets the user cancel. A verifier given by the caller replaces the
+    /// default one.
     /// </summary>
-    private void VerifyCloudSync_Click(object sender, RoutedEventArgs events)
+    private void VerifyCloudSync_Click(object sender, RoutedEventArgs events, SyncVerification? verifier = null)
     {
         if (GetAccount() is not { } selected)
         {

@@ -1,3 +1,4 @@
+using System.Windows;
 using DesktopMail.Core;
 
 namespace DesktopMail;

@@ -134,7 +134,7 @@ public partial class MainWindow
     {
         if (sender is not FrameworkElement { DataContext: AttachmentDisplay attachment } source)
             return;
-        var menu = AttachmentMenu(attachment, source);
+        var menu = AttachmentMenu(attachment, source, false);
         menu.IsOpen = true;
         e.Handled = true;
     }

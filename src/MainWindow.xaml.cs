@@ -147,7 +147,7 @@ public partial class MainWindow : Window
     private DateTimeOffset _mailInteractionUntil;
     internal static Func<int, MessageBoxResult>? ConfirmPermanentDeleteOverride;
     private bool _queueingDeleteBatch;
-    private (int, int) _deleteProgress;
+    private (int Done, int Total) _deleteProgress;
     private UndoSendToast? _undoToast;
     private Window? _activityWindow;
     private SyncFeedbackWindow? _syncFeedbackWindow;
