@@ -1,8 +1,11 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Windows;
+using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using DesktopMail.Core;
 
 namespace DesktopMail;
 
@@ -184,6 +187,47 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// Gives a menu item its caption, and the Tag that a handler shared by several items reads.
+    /// </summary>
+    private static MenuItem Header(MenuItem item, string header, object? tag = null)
+    {
+        item.Header = header;
+        item.Tag = tag;
+        return item;
+    }
+
+    /// <summary>
+    /// Gives a button, radio or list item its caption, the Tag that its handler reads, and a
+    /// tooltip where the caption is a symbol.
+    /// </summary>
+    private static T Caption<T>(T control, object content, object? tag = null, string? toolTip = null) where T : ContentControl
+    {
+        control.Content = content;
+        control.Tag = tag;
+        control.ToolTip = toolTip;
+        return control;
+    }
+
+    /// <summary>A menu whose items its Opened handler fills; one placeholder makes it open.</summary>
+    private static MenuItem Submenu(MenuItem menu, string header)
+    {
+        menu.Header = header;
+        menu.Items.Add(new MenuItem { Header = "…", IsEnabled = false });
+        return menu;
+    }
+
+    /// <summary>A caption with the count that the code writes beside it.</summary>
+    private static DockPanel Counted(string caption, TextBlock count)
+    {
+        var row = new DockPanel();
+        count.Margin = new Thickness(8, 0, 0, 0);
+        DockPanel.SetDock(count, Dock.Right);
+        row.Children.Add(count);
+        row.Children.Add(new TextBlock { Text = caption });
+        return row;
+    }
+
+    /// <summary>
     /// Several radios can share one handler, such as the five folder shortcuts or the Focused and
     /// Other tabs, so the handler has to tell them apart by sender.
     /// </summary>
@@ -207,16 +251,32 @@ public partial class MainWindow : Window
     public void InitializeComponent()
     {
         Loaded += Window_Loaded;
+        Title = AppIdentity.DisplayName;
+        Width = 1280;
+        Height = 820;
+        MinWidth = 980;
+        MinHeight = 640;
+        WindowStartupLocation = WindowStartupLocation.CenterScreen;
 
         var root = new DockPanel();
         Content = root;
 
         // Title bar with caption buttons
         MainTitleBar = new Grid();
+        // Title, an empty column, the search box that ConfigureOutlook moves into column 2, and
+        // the caption buttons.
+        MainTitleBar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        MainTitleBar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        MainTitleBar.ColumnDefinitions.Add(new ColumnDefinition());
+        MainTitleBar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        var title = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 0, 0) };
+        title.SetBinding(TextBlock.TextProperty, new Binding(nameof(Title)) { Source = this });
+        MainTitleBar.Children.Add(title);
         var captionButtons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-        captionButtons.Children.Add(NewButton(CaptionMinimize_Click));
-        captionButtons.Children.Add(NewButton(CaptionMaximize_Click));
-        captionButtons.Children.Add(NewButton(CaptionClose_Click));
+        captionButtons.Children.Add(Caption(NewButton(CaptionMinimize_Click), "—", toolTip: "Minimize"));
+        captionButtons.Children.Add(Caption(NewButton(CaptionMaximize_Click), "☐", toolTip: "Maximize"));
+        captionButtons.Children.Add(Caption(NewButton(CaptionClose_Click), "✕", toolTip: "Close"));
+        Grid.SetColumn(captionButtons, 3);
         MainTitleBar.Children.Add(captionButtons);
         DockPanel.SetDock(MainTitleBar, Dock.Top);
         root.Children.Add(MainTitleBar);
@@ -227,114 +287,120 @@ public partial class MainWindow : Window
         ToolbarSearchColumn = new ColumnDefinition();
         BrandHeader.ColumnDefinitions.Add(ToolbarNavigationColumn);
         BrandHeader.ColumnDefinitions.Add(ToolbarSearchColumn);
+        // The menus take the first row; the folder shortcuts and the connection label the second.
+        BrandHeader.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        BrandHeader.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
         FolderShortcuts = new StackPanel { Orientation = Orientation.Horizontal };
-        for (int i = 0; i < 5; i++)
-            FolderShortcuts.Children.Add(NewRadio(FolderShortcut_Click));
+        foreach (var (tag, caption) in new[] { ("Inbox", "Inbox"), ("Drafts", "Drafts"), ("Sent", "Sent"), ("Trash", "Deleted"), ("Archive", "Archive") })
+            FolderShortcuts.Children.Add(Caption(NewRadio(FolderShortcut_Click), caption, tag));
+        Grid.SetRow(FolderShortcuts, 1);
         BrandHeader.Children.Add(FolderShortcuts);
 
         HeaderLeftMenu = new Menu();
-        RefreshViewButton = NewItem(new MenuItem(), RefreshView_Click);
+        RefreshViewButton = Header(NewItem(new MenuItem(), RefreshView_Click), "Refresh");
         HeaderLeftMenu.Items.Add(RefreshViewButton);
-        SendReceiveMenu = new MenuItem();
+        SendReceiveMenu = Submenu(new MenuItem(), "Send / Receive");
         SendReceiveMenu.SubmenuOpened += SendReceiveMenu_Opened;
         HeaderLeftMenu.Items.Add(SendReceiveMenu);
-        HeaderLeftMenu.Items.Add(NewItem(ConditionalFormatting_Click));
-        ConversationToggle = NewItem(new MenuItem(), ConversationToggle_Click);
+        HeaderLeftMenu.Items.Add(Header(NewItem(ConditionalFormatting_Click), "Conditional Formatting…"));
+        ConversationToggle = Header(NewItem(new MenuItem { IsCheckable = true }, ConversationToggle_Click), "Show as Conversations");
         HeaderLeftMenu.Items.Add(ConversationToggle);
-        FocusedInboxToggle = NewItem(new MenuItem(), FocusedInboxToggle_Click);
+        FocusedInboxToggle = Header(NewItem(new MenuItem { IsCheckable = true }, FocusedInboxToggle_Click), "Focused Inbox");
         HeaderLeftMenu.Items.Add(FocusedInboxToggle);
-        FromAddressToggle = NewItem(new MenuItem(), AddressGrouping_Click);
+        FromAddressToggle = Header(NewItem(new MenuItem { IsCheckable = true }, AddressGrouping_Click), "Group by Sender");
         HeaderLeftMenu.Items.Add(FromAddressToggle);
-        ToAddressToggle = NewItem(new MenuItem(), AddressGrouping_Click);
+        ToAddressToggle = Header(NewItem(new MenuItem { IsCheckable = true }, AddressGrouping_Click), "Group by Recipient");
         HeaderLeftMenu.Items.Add(ToAddressToggle);
-        FromDomainToggle = NewItem(new MenuItem(), AddressGrouping_Click);
+        FromDomainToggle = Header(NewItem(new MenuItem { IsCheckable = true }, AddressGrouping_Click), "Group by Sender Domain");
         HeaderLeftMenu.Items.Add(FromDomainToggle);
-        ToDomainToggle = NewItem(new MenuItem(), AddressGrouping_Click);
+        ToDomainToggle = Header(NewItem(new MenuItem { IsCheckable = true }, AddressGrouping_Click), "Group by Recipient Domain");
         HeaderLeftMenu.Items.Add(ToDomainToggle);
-        GroupAscending = NewItem(new MenuItem(), GroupOrder_Click);
+        GroupAscending = Header(NewItem(new MenuItem(), GroupOrder_Click), "Groups Ascending", "Ascending");
         HeaderLeftMenu.Items.Add(GroupAscending);
-        GroupDescending = NewItem(new MenuItem(), GroupOrder_Click);
+        GroupDescending = Header(NewItem(new MenuItem(), GroupOrder_Click), "Groups Descending", "Descending");
         HeaderLeftMenu.Items.Add(GroupDescending);
-        HeaderLeftMenu.Items.Add(NewItem(CollapseConversations_Click));
-        HeaderLeftMenu.Items.Add(NewItem(ExpandConversations_Click));
-        HeaderLeftMenu.Items.Add(NewItem(ReadingPane_Click));
-        HeaderLeftMenu.Items.Add(NewItem(FullSearch_Click));
-        HeaderLeftMenu.Items.Add(NewItem(Rules_Click));
-        HeaderLeftMenu.Items.Add(NewItem(BlockSender_Click));
-        HeaderLeftMenu.Items.Add(NewItem(SenderCleanup_Click));
-        HeaderLeftMenu.Items.Add(NewItem(SuggestedContacts_Click));
-        UndoSendMenu = new MenuItem();
+        HeaderLeftMenu.Items.Add(Header(NewItem(CollapseConversations_Click), "Collapse All Groups"));
+        HeaderLeftMenu.Items.Add(Header(NewItem(ExpandConversations_Click), "Expand All Groups"));
+        HeaderLeftMenu.Items.Add(Header(NewItem(ReadingPane_Click), "Reading Pane"));
+        HeaderLeftMenu.Items.Add(Header(NewItem(FullSearch_Click), "Search All Mail…"));
+        HeaderLeftMenu.Items.Add(Header(NewItem(Rules_Click), "Rules & Filters…"));
+        HeaderLeftMenu.Items.Add(Header(NewItem(BlockSender_Click), "Block Sender…", "Sender"));
+        HeaderLeftMenu.Items.Add(Header(NewItem(SenderCleanup_Click), "Sender Clean-up…"));
+        HeaderLeftMenu.Items.Add(Header(NewItem(SuggestedContacts_Click), "Suggested Contacts…"));
+        UndoSendMenu = Submenu(new MenuItem(), "Undo Send");
         UndoSendMenu.SubmenuOpened += UndoSendMenu_Opened;
         HeaderLeftMenu.Items.Add(UndoSendMenu);
-        ReadReceiptMenu = new MenuItem();
+        ReadReceiptMenu = Submenu(new MenuItem(), "Read Receipts");
         ReadReceiptMenu.SubmenuOpened += ReadReceiptMenu_Opened;
         HeaderLeftMenu.Items.Add(ReadReceiptMenu);
-        HeaderLeftMenu.Items.Add(NewItem(AiSettings_Click));
-        AutomaticRepliesMenu = NewItem(new MenuItem(), AutomaticReplies_Click);
+        HeaderLeftMenu.Items.Add(Header(NewItem(AiSettings_Click), "AI Assistant Settings…"));
+        AutomaticRepliesMenu = Header(NewItem(new MenuItem(), AutomaticReplies_Click), "Automatic Replies…");
         HeaderLeftMenu.Items.Add(AutomaticRepliesMenu);
-        TextSizeMenu = new MenuItem();
+        TextSizeMenu = new MenuItem { Header = "Text Size" };
         TextSizeMenu.SubmenuOpened += TextSize_SubmenuOpened;
-        for (int i = 0; i < 4; i++)
-            TextSizeMenu.Items.Add(NewItem(TextSize_Click));
+        foreach (var choice in DisplayScale.Choices)
+            TextSizeMenu.Items.Add(Header(NewItem(TextSize_Click), choice.Label, choice.Scale.ToString(CultureInfo.InvariantCulture)));
         HeaderLeftMenu.Items.Add(TextSizeMenu);
-        NewMailAlertsMenu = new MenuItem();
+        NewMailAlertsMenu = new MenuItem { Header = "New Mail Alerts" };
         NewMailAlertsMenu.SubmenuOpened += NewMailAlerts_SubmenuOpened;
-        for (int i = 0; i < 4; i++)
-            NewMailAlertsMenu.Items.Add(NewItem(NewMailAlertOption_Click));
-        NewMailAlertsMenu.Items.Add(NewItem(TestNewMailAlert_Click));
+        foreach (var (tag, caption) in new[] { ("sound", "Alert with Sound"), ("silent", "Alert without Sound"), ("off", "No Alert"), ("flash", "Flash the Taskbar Button") })
+            NewMailAlertsMenu.Items.Add(Header(NewItem(NewMailAlertOption_Click), caption, tag));
+        NewMailAlertsMenu.Items.Add(Header(NewItem(TestNewMailAlert_Click), "Test Alert"));
         HeaderLeftMenu.Items.Add(NewMailAlertsMenu);
-        UpdateRemindersMenu = NewItem(new MenuItem(), UpdateReminders_Click);
+        UpdateRemindersMenu = Header(NewItem(new MenuItem { IsCheckable = true }, UpdateReminders_Click), "Update Reminders");
         HeaderLeftMenu.Items.Add(UpdateRemindersMenu);
-        HeaderLeftMenu.Items.Add(NewItem(ShowPstActivity_Click));
-        HeaderLeftMenu.Items.Add(NewItem(ImportEml_Click));
-        AttachPstAction = NewItem(new MenuItem(), OpenPst_Click);
+        HeaderLeftMenu.Items.Add(Header(NewItem(ShowPstActivity_Click), "Import Activity"));
+        HeaderLeftMenu.Items.Add(Header(NewItem(ImportEml_Click), "Import .eml Files…"));
+        AttachPstAction = Header(NewItem(new MenuItem(), OpenPst_Click), "Open Outlook Data File (.pst)…");
         HeaderLeftMenu.Items.Add(AttachPstAction);
-        AttachPstAsEmlAction = NewItem(new MenuItem(), ImportPstLocal_Click);
+        AttachPstAsEmlAction = Header(NewItem(new MenuItem(), ImportPstLocal_Click), "Import .pst into Local Mail…");
         HeaderLeftMenu.Items.Add(AttachPstAsEmlAction);
-        HeaderLeftMenu.Items.Add(NewItem(ExportEml_Click));
-        HeaderLeftMenu.Items.Add(NewItem(Backup_Click));
-        HeaderLeftMenu.Items.Add(NewItem(Restore_Click));
-        HeaderLeftMenu.Items.Add(NewItem(OpenArchive_Click));
-        RepairButton = NewItem(new MenuItem(), Repair_Click);
+        HeaderLeftMenu.Items.Add(Header(NewItem(ExportEml_Click), "Save Original Email (.eml)…"));
+        HeaderLeftMenu.Items.Add(Header(NewItem(Backup_Click), "Back Up Data…"));
+        HeaderLeftMenu.Items.Add(Header(NewItem(Restore_Click), "Restore Backup…"));
+        HeaderLeftMenu.Items.Add(Header(NewItem(OpenArchive_Click), "Open Mail Archive Folder"));
+        RepairButton = Header(NewItem(new MenuItem(), Repair_Click), "Repair Index");
         HeaderLeftMenu.Items.Add(RepairButton);
-        HeaderLeftMenu.Items.Add(NewItem(ReindexLocalMail_Click));
+        HeaderLeftMenu.Items.Add(Header(NewItem(ReindexLocalMail_Click), "Re-index Local Mail"));
         BrandHeader.Children.Add(HeaderLeftMenu);
 
         HeaderRightMenu = new Menu { HorizontalAlignment = HorizontalAlignment.Right };
-        HeaderRightMenu.Items.Add(NewItem(Accounts_Click));
-        KerioMenu = NewItem(new MenuItem(), KerioConnect_Click);
+        HeaderRightMenu.Items.Add(Header(NewItem(Accounts_Click), "Accounts"));
+        KerioMenu = Header(NewItem(new MenuItem(), KerioConnect_Click), "Kerio Connect");
         HeaderRightMenu.Items.Add(KerioMenu);
-        HeaderRightMenu.Items.Add(NewItem(UserGuide_Click));
-        HeaderRightMenu.Items.Add(NewItem(Microsoft365SetupGuide_Click));
-        HeaderRightMenu.Items.Add(NewItem(WelcomeTour_Click));
-        HeaderRightMenu.Items.Add(NewItem(Registration_Click));
-        HeaderRightMenu.Items.Add(NewItem(VersionUpdates_Click));
-        HeaderRightMenu.Items.Add(NewItem(KeyboardHelp_Click));
-        HeaderRightMenu.Items.Add(NewItem(ReportBug_Click));
-        HeaderRightMenu.Items.Add(NewItem(OpenSyncLog_Click));
-        HeaderRightMenu.Items.Add(NewItem(About_Click));
-        HeaderRightMenu.Items.Add(NewItem(AccountInformation_Click));
-        HeaderRightMenu.Items.Add(NewItem(Accounts_Click));
-        HeaderRightMenu.Items.Add(NewItem(AddSharedMailbox_Click));
-        SettingsButton = NewItem(new MenuItem(), Settings_Click);
+        HeaderRightMenu.Items.Add(Header(NewItem(UserGuide_Click), "User Guide"));
+        HeaderRightMenu.Items.Add(Header(NewItem(Microsoft365SetupGuide_Click), "Microsoft 365 Setup Guide"));
+        HeaderRightMenu.Items.Add(Header(NewItem(WelcomeTour_Click), "Welcome Tour"));
+        HeaderRightMenu.Items.Add(Header(NewItem(Registration_Click), "Registration…"));
+        HeaderRightMenu.Items.Add(Header(NewItem(VersionUpdates_Click), "Version and Updates…"));
+        HeaderRightMenu.Items.Add(Header(NewItem(KeyboardHelp_Click), "Keyboard Shortcuts"));
+        HeaderRightMenu.Items.Add(Header(NewItem(ReportBug_Click), "Report a Problem…"));
+        HeaderRightMenu.Items.Add(Header(NewItem(OpenSyncLog_Click), "Settings and Sync Logs"));
+        HeaderRightMenu.Items.Add(Header(NewItem(About_Click), "About"));
+        HeaderRightMenu.Items.Add(Header(NewItem(AccountInformation_Click), "Account Information"));
+        // Signatures are edited in the account manager.
+        HeaderRightMenu.Items.Add(Header(NewItem(Accounts_Click), "Signatures"));
+        HeaderRightMenu.Items.Add(Header(NewItem(AddSharedMailbox_Click), "Work for Other People…"));
+        SettingsButton = Header(NewItem(new MenuItem(), Settings_Click), "Account Settings…");
         HeaderRightMenu.Items.Add(SettingsButton);
-        SyncSelectedButton = NewItem(new MenuItem(), SyncSelected_Click);
+        SyncSelectedButton = Header(NewItem(new MenuItem(), SyncSelected_Click), "Update Folder");
         HeaderRightMenu.Items.Add(SyncSelectedButton);
-        HeaderRightMenu.Items.Add(NewItem(SyncModules_Click));
-        HeaderRightMenu.Items.Add(NewItem(ChooseSyncFolders_Click));
-        AutoSyncToggle = NewItem(new MenuItem(), AutoSyncToggle_Click);
+        HeaderRightMenu.Items.Add(Header(NewItem(SyncModules_Click), "Sync Mail, Calendar and People"));
+        HeaderRightMenu.Items.Add(Header(NewItem(ChooseSyncFolders_Click), "Choose Folders to Download…"));
+        AutoSyncToggle = Header(NewItem(new MenuItem(), AutoSyncToggle_Click), "Automatic Sync");
         HeaderRightMenu.Items.Add(AutoSyncToggle);
-        StopButton = NewItem(new MenuItem(), Stop_Click);
+        StopButton = Header(NewItem(new MenuItem(), Stop_Click), "Stop");
         HeaderRightMenu.Items.Add(StopButton);
-        HeaderRightMenu.Items.Add(NewItem(ShowSyncActivity_Click));
-        FolderRefreshButton = NewItem(new MenuItem(), RefreshFolderList_Click);
+        HeaderRightMenu.Items.Add(Header(NewItem(ShowSyncActivity_Click), "Sync Activity"));
+        FolderRefreshButton = Header(NewItem(new MenuItem(), RefreshFolderList_Click), "Refresh Folder List");
         HeaderRightMenu.Items.Add(FolderRefreshButton);
         Grid.SetColumn(HeaderRightMenu, 1);
         BrandHeader.Children.Add(HeaderRightMenu);
 
-        ConnectionLabel = new TextBlock();
+        ConnectionLabel = new TextBlock { HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 0, 10, 0) };
         Grid.SetColumn(ConnectionLabel, 1);
+        Grid.SetRow(ConnectionLabel, 1);
         BrandHeader.Children.Add(ConnectionLabel);
         DockPanel.SetDock(BrandHeader, Dock.Top);
         root.Children.Add(BrandHeader);
@@ -347,23 +413,26 @@ public partial class MainWindow : Window
 
         ComposeToolbar = new ToolBar();
         ComposeToolbar.Loaded += HeaderToolbar_Loaded;
-        NewMailButton = NewButton(Compose_Click);
+        NewMailButton = Caption(NewButton(Compose_Click), "New Email");
         ComposeToolbar.Items.Add(NewMailButton);
-        ComposeToolbar.Items.Add(NewButton(NewMeeting_Click));
+        ComposeToolbar.Items.Add(Caption(NewButton(NewMeeting_Click), "New Meeting"));
         MailCommandRow.Children.Add(ComposeToolbar);
 
         HeaderSearch = new Border();
         var searchPanel = new DockPanel();
-        SearchField = new ComboBox();
+        SearchField = new ComboBox { ToolTip = "Search in" };
+        foreach (var (tag, caption) in new[] { ("All", "All fields"), ("Subject", "Subject"), ("From", "From"), ("To", "To"), ("Body", "Body") })
+            SearchField.Items.Add(Caption(new ComboBoxItem(), caption, tag));
+        SearchField.SelectedIndex = 0;
         DockPanel.SetDock(SearchField, Dock.Left);
         searchPanel.Children.Add(SearchField);
-        var searchButton = NewButton(Search_Click);
+        var searchButton = Caption(NewButton(Search_Click), "Search");
         DockPanel.SetDock(searchButton, Dock.Right);
         searchPanel.Children.Add(searchButton);
-        var clearSearchButton = NewButton(ClearSearch_Click);
+        var clearSearchButton = Caption(NewButton(ClearSearch_Click), "✕", toolTip: "Clear search");
         DockPanel.SetDock(clearSearchButton, Dock.Right);
         searchPanel.Children.Add(clearSearchButton);
-        SearchScope = new ComboBox();
+        SearchScope = new ComboBox { Items = { "This folder", "All folders" }, SelectedIndex = 0 };
         SearchScope.SelectionChanged += SearchScope_Changed;
         DockPanel.SetDock(SearchScope, Dock.Right);
         searchPanel.Children.Add(SearchScope);
@@ -376,17 +445,17 @@ public partial class MainWindow : Window
 
         AccountToolbar = new ToolBar();
         AccountToolbar.Loaded += HeaderToolbar_Loaded;
-        SyncButton = NewButton(Sync_Click);
+        SyncButton = Caption(NewButton(Sync_Click), "Send / Receive");
         AccountToolbar.Items.Add(SyncButton);
-        AccountToolbar.Items.Add(NewButton(MailAction_Click));
-        ToolbarReply = NewButton(Response_Click);
+        AccountToolbar.Items.Add(Caption(NewButton(MailAction_Click), "Delete", "Delete"));
+        ToolbarReply = Caption(NewButton(Response_Click), "Reply", "Reply");
         AccountToolbar.Items.Add(ToolbarReply);
-        ToolbarReplyAll = NewButton(Response_Click);
+        ToolbarReplyAll = Caption(NewButton(Response_Click), "Reply All", "ReplyAll");
         AccountToolbar.Items.Add(ToolbarReplyAll);
-        ToolbarForward = NewButton(Response_Click);
+        ToolbarForward = Caption(NewButton(Response_Click), "Forward", "Forward");
         AccountToolbar.Items.Add(ToolbarForward);
-        AccountToolbar.Items.Add(NewButton(Transfer_Click));
-        AccountToolbar.Items.Add(NewButton(ShowSyncActivity_Click));
+        AccountToolbar.Items.Add(Caption(NewButton(Transfer_Click), "Move…", "Move"));
+        AccountToolbar.Items.Add(Caption(NewButton(ShowSyncActivity_Click), "Sync Activity"));
         Grid.SetColumn(AccountToolbar, 2);
         MailCommandRow.Children.Add(AccountToolbar);
         DockPanel.SetDock(MailCommandRow, Dock.Top);
@@ -398,7 +467,7 @@ public partial class MainWindow : Window
         statusBar.Children.Add(ReminderStatus);
         AutoSyncStatus = new TextBlock();
         statusBar.Children.Add(AutoSyncStatus);
-        BusyBar = new ProgressBar();
+        BusyBar = new ProgressBar { IsIndeterminate = true, Width = 120, Visibility = Visibility.Collapsed };
         statusBar.Children.Add(BusyBar);
         FolderStatusText = new TextBlock();
         statusBar.Children.Add(FolderStatusText);
@@ -409,16 +478,16 @@ public partial class MainWindow : Window
 
         // Import and sync activity panels
         ImportActivityContainer = new DockPanel();
-        var closeImportActivity = NewButton(ClosePstActivity_Click);
+        var closeImportActivity = Caption(NewButton(ClosePstActivity_Click), "✕", toolTip: "Close import activity");
         DockPanel.SetDock(closeImportActivity, Dock.Right);
         ImportActivityContainer.Children.Add(closeImportActivity);
-        ImportActivityPanel = new Expander();
+        ImportActivityPanel = new Expander { Header = "Import activity" };
         ImportActivityPanel.Expanded += ImportActivity_Expanded;
         ImportActivityContainer.Children.Add(ImportActivityPanel);
         DockPanel.SetDock(ImportActivityContainer, Dock.Bottom);
         root.Children.Add(ImportActivityContainer);
 
-        SyncPanel = new Expander();
+        SyncPanel = new Expander { Header = "Sync activity" };
         SyncActivity = new DataGrid();
         SyncPanel.Content = SyncActivity;
         DockPanel.SetDock(SyncPanel, Dock.Bottom);
@@ -442,32 +511,33 @@ public partial class MainWindow : Window
         NavigationCollapse = NewButton(NavigationCollapse_Click);
         NavigationCollapseGlyph = new TextBlock();
         NavigationCollapse.Content = NavigationCollapseGlyph;
+        NavigationCollapse.ToolTip = "Collapse or expand the folder pane";
         DockPanel.SetDock(NavigationCollapse, Dock.Top);
         navigationDock.Children.Add(NavigationCollapse);
 
         NavigationContents = new DockPanel();
-        FavoritesExpander = new Expander();
+        FavoritesExpander = new Expander { Header = "Favorites", IsExpanded = true };
         var favoritesPanel = new StackPanel();
         DailyViews = new ListBox();
         DailyViews.SelectionChanged += DailyViews_Changed;
         DailyViews.PreviewMouseLeftButtonUp += DailyViews_Click;
         TodayCount = new TextBlock();
-        DailyViews.Items.Add(new ListBoxItem { Content = TodayCount });
+        DailyViews.Items.Add(new ListBoxItem { Content = Counted("Today", TodayCount), Tag = "Today" });
         AllInboxesCount = new TextBlock();
-        DailyViews.Items.Add(new ListBoxItem { Content = AllInboxesCount });
+        DailyViews.Items.Add(new ListBoxItem { Content = Counted("All Inboxes", AllInboxesCount), Tag = "AllInboxes" });
         favoritesPanel.Children.Add(DailyViews);
         MailFilter = new ListBox();
         MailFilter.SelectionChanged += MailFilter_Changed;
         FavoriteAllCount = new TextBlock();
-        MailFilter.Items.Add(new ListBoxItem { Content = FavoriteAllCount });
+        MailFilter.Items.Add(new ListBoxItem { Content = Counted("All mail", FavoriteAllCount), Tag = "All" });
         FavoriteUnreadCount = new TextBlock();
-        MailFilter.Items.Add(new ListBoxItem { Content = FavoriteUnreadCount });
+        MailFilter.Items.Add(new ListBoxItem { Content = Counted("Unread", FavoriteUnreadCount), Tag = "Unread" });
         FavoriteFollowUpCount = new TextBlock();
-        MailFilter.Items.Add(new ListBoxItem { Content = FavoriteFollowUpCount });
+        MailFilter.Items.Add(new ListBoxItem { Content = Counted("Follow up", FavoriteFollowUpCount), Tag = "FollowUp" });
         FavoriteLargeCount = new TextBlock();
-        MailFilter.Items.Add(new ListBoxItem { Content = FavoriteLargeCount });
+        MailFilter.Items.Add(new ListBoxItem { Content = Counted("Large mail", FavoriteLargeCount), Tag = "Large" });
         FavoriteSnoozedCount = new TextBlock();
-        MailFilter.Items.Add(new ListBoxItem { Content = FavoriteSnoozedCount });
+        MailFilter.Items.Add(new ListBoxItem { Content = Counted("Snoozed", FavoriteSnoozedCount), Tag = "Snoozed" });
         favoritesPanel.Children.Add(MailFilter);
         FavoriteFolders = new StackPanel();
         favoritesPanel.Children.Add(FavoriteFolders);
@@ -523,7 +593,7 @@ public partial class MainWindow : Window
 
         OofBanner = new Border();
         var oofPanel = new DockPanel();
-        OofTurnOff = NewButton(OofTurnOff_Click);
+        OofTurnOff = Caption(NewButton(OofTurnOff_Click), "Turn off");
         DockPanel.SetDock(OofTurnOff, Dock.Right);
         oofPanel.Children.Add(OofTurnOff);
         OofBannerText = new TextBlock();
@@ -540,13 +610,16 @@ public partial class MainWindow : Window
         folderHeaderPanel.Children.Add(FolderTitle);
         CountText = new TextBlock();
         folderHeaderPanel.Children.Add(CountText);
-        PrevPage = NewButton(Prev_Click);
+        PrevPage = Caption(NewButton(Prev_Click), "‹", toolTip: "Previous page");
         folderHeaderPanel.Children.Add(PrevPage);
         PageText = new TextBlock();
         folderHeaderPanel.Children.Add(PageText);
-        NextPage = NewButton(Next_Click);
+        NextPage = Caption(NewButton(Next_Click), "›", toolTip: "Next page");
         folderHeaderPanel.Children.Add(NextPage);
-        PageSizePicker = new ComboBox();
+        PageSizePicker = new ComboBox { ToolTip = "Messages per page" };
+        foreach (var size in new[] { "25", "50", "100", "250" })
+            PageSizePicker.Items.Add(Caption(new ComboBoxItem(), size, size));
+        PageSizePicker.SelectedIndex = 1;
         PageSizePicker.SelectionChanged += PageSize_Changed;
         folderHeaderPanel.Children.Add(PageSizePicker);
         FolderHeader.Children.Add(folderHeaderPanel);
@@ -555,7 +628,7 @@ public partial class MainWindow : Window
 
         ScheduledBar = new Border();
         var scheduledPanel = new DockPanel();
-        var scheduledOpenOutbox = NewButton(ScheduledOpenOutbox_Click);
+        var scheduledOpenOutbox = Caption(NewButton(ScheduledOpenOutbox_Click), "Open Outbox");
         DockPanel.SetDock(scheduledOpenOutbox, Dock.Right);
         scheduledPanel.Children.Add(scheduledOpenOutbox);
         ScheduledBarText = new TextBlock();
@@ -566,17 +639,20 @@ public partial class MainWindow : Window
 
         var listHeader = new StackPanel { Orientation = Orientation.Horizontal };
         FocusTabs = new StackPanel { Orientation = Orientation.Horizontal };
-        FocusedTab = NewRadio(FocusTab_Click);
+        FocusedTab = Caption(NewRadio(FocusTab_Click), "Focused", "Focused");
         FocusTabs.Children.Add(FocusedTab);
-        OtherTab = NewRadio(FocusTab_Click);
+        OtherTab = Caption(NewRadio(FocusTab_Click), "Other", "Other");
         FocusTabs.Children.Add(OtherTab);
         listHeader.Children.Add(FocusTabs);
-        listHeader.Children.Add(NewButton(HeaderFilter_Click));
-        listHeader.Children.Add(NewButton(HeaderFilter_Click));
-        MailSort = new ComboBox();
+        listHeader.Children.Add(Caption(NewButton(HeaderFilter_Click), "All", "0"));
+        listHeader.Children.Add(Caption(NewButton(HeaderFilter_Click), "Unread", "1"));
+        MailSort = new ComboBox { ToolTip = "Sort by" };
+        foreach (var (tag, caption) in new[] { ("Date", "Date"), ("Received", "Received"), ("From", "From"), ("To", "To"), ("Subject", "Subject"), ("Size", "Size") })
+            MailSort.Items.Add(Caption(new ComboBoxItem(), caption, tag));
+        MailSort.SelectedIndex = 0;
         MailSort.SelectionChanged += MailSort_Changed;
         listHeader.Children.Add(MailSort);
-        MailSortDirection = NewButton(SortDirection_Click);
+        MailSortDirection = Caption(NewButton(SortDirection_Click), "↓", toolTip: "Descending (newest / largest first, Z–A). Click for ascending.");
         listHeader.Children.Add(MailSortDirection);
         DockPanel.SetDock(listHeader, Dock.Top);
         mailListDock.Children.Add(listHeader);
@@ -593,7 +669,7 @@ public partial class MainWindow : Window
         // Reading pane
         ReadingPane = new Border();
         var readingGrid = new Grid();
-        ReadingEmptyState = new TextBlock();
+        ReadingEmptyState = new TextBlock { Text = "Select a message to read it." };
         readingGrid.Children.Add(ReadingEmptyState);
         ReadingContents = new Grid();
         var readingDock = new DockPanel();
@@ -609,24 +685,24 @@ public partial class MainWindow : Window
         DockPanel.SetDock(SenderAvatar, Dock.Left);
         senderRow.Children.Add(SenderAvatar);
         var responseButtons = new StackPanel { Orientation = Orientation.Horizontal };
-        responseButtons.Children.Add(NewButton(Response_Click));
-        responseButtons.Children.Add(NewButton(Response_Click));
-        responseButtons.Children.Add(NewButton(Response_Click));
-        ReadingMore = NewButton(ReadingMore_Click);
+        responseButtons.Children.Add(Caption(NewButton(Response_Click), "Reply", "Reply"));
+        responseButtons.Children.Add(Caption(NewButton(Response_Click), "Reply All", "ReplyAll"));
+        responseButtons.Children.Add(Caption(NewButton(Response_Click), "Forward", "Forward"));
+        ReadingMore = Caption(NewButton(ReadingMore_Click), "•••", toolTip: "More actions");
         ReadingMoreMenu = new ContextMenu();
-        ReadingMoreMenu.Items.Add(NewItem(Response_Click));
-        ReadingMoreMenu.Items.Add(NewItem(Response_Click));
-        ReadingMoreMenu.Items.Add(NewItem(Response_Click));
-        AllowImages = NewItem(new MenuItem(), PreviewOptions_Click);
+        ReadingMoreMenu.Items.Add(Header(NewItem(Response_Click), "Reply", "Reply"));
+        ReadingMoreMenu.Items.Add(Header(NewItem(Response_Click), "Reply All", "ReplyAll"));
+        ReadingMoreMenu.Items.Add(Header(NewItem(Response_Click), "Forward", "Forward"));
+        AllowImages = Header(NewItem(new MenuItem { IsCheckable = true }, PreviewOptions_Click), "Show Pictures");
         ReadingMoreMenu.Items.Add(AllowImages);
-        AllowLinks = NewItem(new MenuItem(), PreviewOptions_Click);
+        AllowLinks = Header(NewItem(new MenuItem { IsCheckable = true }, PreviewOptions_Click), "Allow Links");
         ReadingMoreMenu.Items.Add(AllowLinks);
-        ReadingMoreMenu.Items.Add(NewItem(Print_Click));
-        ReadingMoreMenu.Items.Add(NewItem(SaveMessageAs_Click));
-        ReadingMoreMenu.Items.Add(NewItem(OpenInWindow_Click));
-        ReadingMoreMenu.Items.Add(NewItem(SummariseAi_Click));
-        ReadingMoreMenu.Items.Add(NewItem(ViewHeaders_Click));
-        SaveAllAttachmentsItem = NewItem(new MenuItem(), SaveAllAttachments_Click);
+        ReadingMoreMenu.Items.Add(Header(NewItem(Print_Click), "Print / PDF…"));
+        ReadingMoreMenu.Items.Add(Header(NewItem(SaveMessageAs_Click), "Save As…"));
+        ReadingMoreMenu.Items.Add(Header(NewItem(OpenInWindow_Click), "Open in New Window"));
+        ReadingMoreMenu.Items.Add(Header(NewItem(SummariseAi_Click), "Summarise with AI…"));
+        ReadingMoreMenu.Items.Add(Header(NewItem(ViewHeaders_Click), "View Message Headers…"));
+        SaveAllAttachmentsItem = Header(NewItem(new MenuItem(), SaveAllAttachments_Click), "Save All Attachments…");
         ReadingMoreMenu.Items.Add(SaveAllAttachmentsItem);
         ReadingMore.ContextMenu = ReadingMoreMenu;
         responseButtons.Children.Add(ReadingMore);
@@ -647,16 +723,16 @@ public partial class MainWindow : Window
         DockPanel.SetDock(SenderWarning, Dock.Top);
         readingDock.Children.Add(SenderWarning);
 
-        PicturesBar = NewButton(ShowPictures_Click);
+        PicturesBar = Caption(NewButton(ShowPictures_Click), "Pictures in this message are blocked. Show pictures.");
         DockPanel.SetDock(PicturesBar, Dock.Top);
         readingDock.Children.Add(PicturesBar);
 
         ReceiptBar = new Border();
         var receiptPanel = new DockPanel();
         ReceiptActions = new StackPanel { Orientation = Orientation.Horizontal };
-        ReceiptSendButton = NewButton(ReceiptSend_Click);
+        ReceiptSendButton = Caption(NewButton(ReceiptSend_Click), "Send Receipt");
         ReceiptActions.Children.Add(ReceiptSendButton);
-        ReceiptDeclineButton = NewButton(ReceiptDecline_Click);
+        ReceiptDeclineButton = Caption(NewButton(ReceiptDecline_Click), "Don't Send");
         ReceiptActions.Children.Add(ReceiptDeclineButton);
         DockPanel.SetDock(ReceiptActions, Dock.Right);
         receiptPanel.Children.Add(ReceiptActions);
@@ -700,19 +776,24 @@ public partial class MainWindow : Window
         Grid.SetColumn(InlineComposeHost, 3);
         MailLayout.Children.Add(InlineComposeHost);
 
+        // The module tabs stand in the order of the Ctrl+digit keys, the navigation labels and
+        // PaymentsTab/TodayTab: Mail, Calendar, Tasks, Notes, People, Payments, Today. The server
+        // tasks view has no tab of its own: the Tasks module hosts it. Today has no content of its
+        // own: selecting it shows the Today view over the mail list.
         ModuleTabs.Items.Add(new TabItem { Content = MailLayout });
         CalendarView = new GroupwareView();
         ModuleTabs.Items.Add(new TabItem { Content = CalendarView });
         TasksView = new OrganizerView();
         ModuleTabs.Items.Add(new TabItem { Content = TasksView });
         ServerTasksView = new GroupwareView();
-        ModuleTabs.Items.Add(new TabItem { Content = ServerTasksView });
+        TasksView.HostServerTasks(ServerTasksView);
         NotesView = new OrganizerView();
         ModuleTabs.Items.Add(new TabItem { Content = NotesView });
         PeopleView = new GroupwareView();
         ModuleTabs.Items.Add(new TabItem { Content = PeopleView });
         PaymentsModule = new PaymentsView();
         ModuleTabs.Items.Add(new TabItem { Content = PaymentsModule });
+        ModuleTabs.Items.Add(new TabItem());
 
         NavigationLabels = new ToggleButton();
         NavigationLabels.Click += NavigationLabels_Click;

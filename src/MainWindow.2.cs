@@ -237,10 +237,12 @@ public partial class MainWindow
         var del = account.OfType<Button>().Single(b => b.Tag?.ToString() == "Delete"); CommandIcon(del, "Delete", "M 4,6 L 18,6 M 7,6 L 7,20 16,20 16,6 M 9,3 L 14,3", "#444444");
         var archive = new Button { Tag = "Archive", Style = (Style)FindResource("CommandDeleteAction") }; archive.Click += MailAction_Click; CommandIcon(archive, "Archive", "M 2,4 L 21,4 21,8 2,8 Z M 4,8 L 4,20 19,20 19,8 M 8,12 L 15,12", "#444444");
         var move = account.OfType<Button>().Single(b => b.Tag?.ToString() == "Move"); CommandIcon(move, "Move ▾", "M 2,6 L 9,6 11,9 22,9 22,21 2,21 Z M 14,1 L 14,12 M 10,8 L 14,12 18,8", "#168DCC");
+        ribbon.Items.Add(del); ribbon.Items.Add(archive); ribbon.Items.Add(move);
         ribbon.Items.Add(new Separator());
         CommandIcon(ToolbarReply, "Reply", "M 8,3 L 2,9 8,15 M 2,9 L 14,9 C 22,9 22,20 14,20", "#B044C6");
         CommandIcon(ToolbarReplyAll, "Reply All", "M 7,3 L 1,9 7,15 M 13,3 L 7,9 13,15 M 7,9 L 17,9 C 24,9 24,20 17,20", "#B044C6");
         CommandIcon(ToolbarForward, "Forward", "M 1,11 L 22,11 M 15,4 L 22,11 15,18", "#168DCC");
+        ribbon.Items.Add(ToolbarReply); ribbon.Items.Add(ToolbarReplyAll); ribbon.Items.Add(ToolbarForward);
         // Buttons that start collapsed move into the ribbon as well, so toggling them later still
         // works.
         foreach (var b in account.OfType<Button>().Where(b => b.Visibility == Visibility.Collapsed)) ribbon.Items.Add(b);
