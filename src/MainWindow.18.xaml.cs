@@ -194,7 +194,7 @@ public partial class MainWindow
                     await Task.Run(() => GoogleOutbox.DrainAsync(account, true,
                         (item, ct) => GoogleClient.SendRawAsync(
                             GoogleClient.CreateSendMime(
-                                account.ProviderAddress, account.UserName,
+                                account.EmailAddress, account.UserName,
                                 [.. item.Recipients], item.DsnNotify), ct),
                         _outboxStop.Token,
                         (s, _) => ReportOutboxProgress(s, sendingIds),

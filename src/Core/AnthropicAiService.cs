@@ -32,7 +32,7 @@ public sealed class AnthropicAiService : IAiService
         {
             parameters = parameters with
             {
-                Betas = [AnthropicBeta.FallbackIfUnavailable20261217],
+                Betas = [AnthropicBeta.ServerSideFallback2026_07_01],
                 Fallbacks = new Default(),
             };
         }

@@ -132,7 +132,7 @@ public static class EasNativeMail
     }
 
     public static uint LocalId(MailIndex index, string folder, string serverId)
-        => index.PopIdentity("EAS:" + folder + "\n" + serverId).LocalUid;
+        => index.PopIdentity("EAS:" + folder + "\n" + serverId).Uid;
 
     public static void UpdateFolders(MailIndex index, IReadOnlyList<EasFolder> folders)
     {

@@ -66,7 +66,7 @@ public sealed class EwsDirectory : IDisposable
             // The cache key ignores case, so "Ann" and "ann" share one server call. The key is the
             // query as typed, with no trimming.
             if (cache.TryGetValue(query, out var cached)) return cached;
-            var response = await session.Call(Request(query), ct).ConfigureAwait(false);
+            var response = await session.CallAsync(Request(query), ct).ConfigureAwait(false);
             var entries = Parse(response);
             // An empty result is cached too, so repeating a query with no matches does not call
             // the server again.
@@ -74,8 +74,8 @@ public sealed class EwsDirectory : IDisposable
             return entries;
         }
         catch (EwsException ex) when (ex.Status == System.Net.HttpStatusCode.Forbidden)
-        { unavailable = true; cache[query] = []; System.Diagnostics.Debug.WriteLine($"Directory: 403 delineated for {account.Email} (GAL unavailable, user has no write permissions on store)"); return []; }
-        catch (EwsException ex) { System.Diagnostics.Debug.WriteLine($"Directory: gave up {account.Email}: " + (ex.Message.Length > 320 ? ex.Message[..320] : ex.Message)); return []; }
+        { unavailable = true; cache[query] = []; System.Diagnostics.Debug.WriteLine($"Directory: 403 delineated for {account.EmailAddress} (GAL unavailable, user has no write permissions on store)"); return []; }
+        catch (EwsException ex) { System.Diagnostics.Debug.WriteLine($"Directory: gave up {account.EmailAddress}: " + (ex.Message.Length > 320 ? ex.Message[..320] : ex.Message)); return []; }
         finally { gate.Release(); }
     }
     public void Dispose() { session?.Dispose(); gate.Dispose(); }
@@ -89,7 +89,7 @@ public static class EwsFolders
 {
     public static async Task<EwsFolder[]> DiscoverAsync(EwsSession session, CancellationToken ct)
     {
-        var response = await session.Call(new XElement(EwsSession.T + "GetFolder",
+        var response = await session.CallAsync(new XElement(EwsSession.T + "GetFolder",
             new XElement(EwsSession.M + "FolderShape", new XElement(EwsSession.T + "BaseShape", "IdOnly"),
                 new XElement(EwsSession.T + "AdditionalProperties", new[] { "folder:DisplayName", "folder:TotalCount", "folder:UnreadCount" }.Select(p => new XElement(EwsSession.T + "FieldURI", new XAttribute("FieldURI", p))))),
             new XElement(EwsSession.M + "FolderIds", new XElement(EwsSession.T + "DistinguishedFolderId", new XAttribute("Id", "msgfolderroot")))), ct).ConfigureAwait(false);

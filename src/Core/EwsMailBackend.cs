@@ -245,7 +245,7 @@ public sealed partial class EwsMailBackend : IMailBackend, IPermanentEmptyBacken
                 var emptyId = index.EwsServerId(source.Id, row.Uid);
                 try { await session.CallAsync(new XElement(EwsSession.M + "DeleteItem",
                     new XAttribute("DeleteType", "HardDelete"), new XAttribute("SendMeetingCancellations", "SendToNone"),
-                    new XElement(EwsSession.M + "ItemIds", EwsSession.ItemId(emptyId))), ct, allowBusyRetry: false).ConfigureAwait(false); }
+                    new XElement(EwsSession.M + "ItemIds", EwsSession.ItemId(emptyId))), ct, allowMissingItems: false).ConfigureAwait(false); }
                 catch (EwsException ex) when (ex.Code == "ErrorItemNotFound") { }
                 index.HideMovedMessage(row);
                 return target.Name;
@@ -260,7 +260,7 @@ public sealed partial class EwsMailBackend : IMailBackend, IPermanentEmptyBacken
             new XElement(EwsSession.M + "ItemIds", EwsSession.ItemId(serverId)));
         // This one is deliberately NOT retried in place (nor is SendAsync below):
         // a retry after a maybe-processed failure could duplicate the move.
-        var response = await session.CallAsync(op, ct, allowBusyRetry: false).ConfigureAwait(false);
+        var response = await session.CallAsync(op, ct, allowMissingItems: false).ConfigureAwait(false);
         // Without a returned item, no local copy is made. The source row is still hidden when
         // moving.
         var item = response.Descendants(EwsSession.M + "Items").Elements().SingleOrDefault();
@@ -316,7 +316,7 @@ public sealed partial class EwsMailBackend : IMailBackend, IPermanentEmptyBacken
                     Recipients("BccRecipients", message.Bcc)))) ;
         // Every failure, including cancellation, is rethrown as an IOException, because the server
         // may have sent the message anyway.
-        try { await session.CallAsync(request, ct, allowBusyRetry: false).ConfigureAwait(false); }
+        try { await session.CallAsync(request, ct, allowMissingItems: false).ConfigureAwait(false); }
         catch (Exception ex) { throw new IOException("EWS send was not confirmed. Check server Sent Items before retrying to avoid duplicate delivery. " + ex.Message, ex); }
         try { storage.MoveToOutgoingArchive(pendingPath); }
         catch { return new(true, true, "Sent via EWS. Local outgoing EML remains in Pending; do not resend."); }
@@ -348,7 +348,7 @@ public sealed partial class EwsMailBackend : IMailBackend, IPermanentEmptyBacken
             new XElement(EwsSession.M + "Folders", new XElement(EwsSession.T + "Folder", new XElement(EwsSession.T + "FolderClass", "IPF.Note"), new XElement(EwsSession.T + "DisplayName", name))));
         // The folder cache is not rewritten here, so the new path is unknown to this backend until
         // a refresh.
-        await session.CallAsync(request, ct, allowBusyRetry: false).ConfigureAwait(false);
+        await session.CallAsync(request, ct, allowMissingItems: false).ConfigureAwait(false);
         return path;
     }
 
@@ -373,7 +373,7 @@ public sealed partial class EwsMailBackend : IMailBackend, IPermanentEmptyBacken
             : new XElement(EwsSession.M + (action + "Folder"), new XElement(EwsSession.M + "ToFolderId", parentName is null
                 ? EwsSession.Distinguished("msgfolderroot") : EwsSession.FolderId(folders.Single(f => f.Name == parentName).Id)),
                 new XElement(EwsSession.M + "FolderIds", EwsSession.FolderId(folder.Id)));
-        await session.CallAsync(request, ct, allowBusyRetry: false).ConfigureAwait(false);
+        await session.CallAsync(request, ct, allowMissingItems: false).ConfigureAwait(false);
         // For Move and Delete, returns the folder and all its descendants, whose local paths no
         // longer match the server. Copy leaves existing paths valid and returns none.
         return action == "Copy" ? [] : folders
@@ -469,6 +469,52 @@ public sealed partial class EwsMailBackend : IMailBackend, IPermanentEmptyBacken
         }
     }
 
+    /// <summary>
+    /// One GetItem with MIME for a whole batch. Null items mean the server declined the batch (an
+    /// item refused, or replies that do not match the ids one for one), so the caller fetches
+    /// each item on its own.
+    /// </summary>
+    private static async Task<(XElement[]? Items, TimeSpan Fetch)> FetchMimeBatchAsync(EwsSession session, string[] ids, CancellationToken ct)
+    {
+        var clock = Stopwatch.StartNew();
+        var replies = await session.CallItemsAsync(new XElement(EwsSession.M + "GetItem",
+            new XElement(EwsSession.M + "ItemShape", new XElement(EwsSession.T + "BaseShape", "IdOnly"), new XElement(EwsSession.T + "IncludeMimeContent", true),
+                new XElement(EwsSession.T + "AdditionalProperties", new XElement(EwsSession.T + "FieldURI", new XAttribute("FieldURI", "message:IsRead")))),
+            new XElement(EwsSession.M + "ItemIds", ids.Select(id => EwsSession.ItemId(id)))), ct).ConfigureAwait(false);
+        clock.Stop();
+        if (replies.Any(r => (string?)r.Attribute("ResponseClass") != "Success" || (string?)r.Element(EwsSession.M + "ResponseCode") != "NoError"))
+            return (null, clock.Elapsed);
+        var items = replies.SelectMany(r => r.Element(EwsSession.M + "Items")?.Elements() ?? []).ToArray();
+        if (items.Length != ids.Length || !items.Select(IdOnly).ToHashSet(StringComparer.Ordinal).SetEquals(ids)) return (null, clock.Elapsed);
+        return (items, clock.Elapsed);
+    }
+
+    /// <summary>
+    /// The quick new-mail check: Inbox items received since the given time that are not archived
+    /// yet are downloaded, without waiting for the full reconciliation.
+    /// </summary>
+    private async Task CheckNewInboxMailAsync(AccountSettings account, EwsFolder[] folders, MailIndex index, MessageStorage storage,
+        IProgress<SyncProgress>? progress, DateTimeOffset since, CancellationToken ct)
+    {
+        if (folders.FirstOrDefault(f => f.Kind == "inbox") is not { } inbox) return;
+        using var session = Open(account);
+        var response = await session.CallAsync(new XElement(EwsSession.M + "FindItem", new XAttribute("Traversal", "Shallow"),
+            new XElement(EwsSession.M + "ItemShape", new XElement(EwsSession.T + "BaseShape", "IdOnly")),
+            new XElement(EwsSession.M + "IndexedPageItemView", new XAttribute("MaxEntriesReturned", 100), new XAttribute("Offset", 0), new XAttribute("BasePoint", "Beginning")),
+            new XElement(EwsSession.M + "Restriction", new XElement(EwsSession.T + "IsGreaterThanOrEqualTo",
+                new XElement(EwsSession.T + "FieldURI", new XAttribute("FieldURI", "item:DateTimeReceived")),
+                new XElement(EwsSession.T + "FieldURIOrConstant", new XElement(EwsSession.T + "Constant",
+                    new XAttribute("Value", since.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture)))))),
+            new XElement(EwsSession.M + "ParentFolderIds", EwsSession.FolderId(inbox.Id))), ct).ConfigureAwait(false);
+        var items = response.Descendants(EwsSession.T + "Items").Elements().Select(IdAndKey).ToArray();
+        var saved = 0;
+        await FetchManyAsync(session, inbox, items, index, storage, "", ct, account.DownloadHeadersOnly, () =>
+        {
+            saved++; progress?.Report(new(inbox.Name, saved, items.Length, "Downloading new Inbox mail", true, "New mail", saved));
+            return Task.CompletedTask;
+        }).ConfigureAwait(false);
+    }
+
     public async Task DiscoverFoldersAsync(AccountSettings account, MailIndex index, CancellationToken ct)
     { using var gate = await LockAsync(new MessageStorage(account), ct).ConfigureAwait(false); using var session = Open(account); EwsFolders.UpdateIndex(index, await FoldersAsync(session, new MessageStorage(account), true, ct).ConfigureAwait(false)); }
 
@@ -559,7 +605,7 @@ public sealed partial class EwsMailBackend : IMailBackend, IPermanentEmptyBacken
         var response = await session.CallAsync(new XElement(EwsSession.M + "GetItem",
             new XElement(EwsSession.M + "ItemShape", new XElement(EwsSession.T + "BaseShape", "IdOnly"),
                 new XElement(EwsSession.T + "AdditionalProperties", new XElement(EwsSession.T + "FieldURI", new XAttribute("FieldURI", "item:ParentFolderId")))),
-            new XElement(EwsSession.M + "ItemIds", candidates.Select(x => EwsSession.ItemId(x.ServerId)))), ct, allowBusyRetry: true)
+            new XElement(EwsSession.M + "ItemIds", candidates.Select(x => EwsSession.ItemId(x.ServerId)))), ct, allowMissingItems: true)
             .ConfigureAwait(false);
         var reply = response.Element(EwsSession.M + "ResponseMessages")?.Elements().ToArray() ?? throw new InvalidDataException("Missing EWS deletion verification.");
         // Replies are matched to candidates by position. A different count retires nothing.
@@ -610,7 +656,7 @@ public sealed partial class EwsMailBackend : IMailBackend, IPermanentEmptyBacken
                     new XElement(EwsSession.M + "ItemShape", new XElement(EwsSession.T + "BaseShape", "IdOnly")),
                     new XElement(EwsSession.M + "SyncFolderId", EwsSession.FolderId(folder.Id)),
                     checkpoint.SyncState.Length == 0 ? null : new XElement(EwsSession.M + "SyncState", checkpoint.SyncState),
-                    new XElement(EwsSession.M + "MaxChangesReturned", 100), new XElement(EwsSession.M + "SyncScope", "NormalItems")), ct, allowBusyRetry: false).ConfigureAwait(false);
+                    new XElement(EwsSession.M + "MaxChangesReturned", 100), new XElement(EwsSession.M + "SyncScope", "NormalItems")), ct, allowMissingItems: false).ConfigureAwait(false);
             }
             catch (EwsException ex) when (ex.Code == "ErrorInvalidSyncStateData" && !reset)
             {
@@ -685,7 +731,7 @@ public sealed partial class EwsMailBackend : IMailBackend, IPermanentEmptyBacken
                 new XElement(EwsSession.M + "ItemShape", new XElement(EwsSession.T + "BaseShape", "IdOnly"), new XElement(EwsSession.T + "IncludeMimeContent", false),
                     new XElement(EwsSession.T + "AdditionalProperties", new[] { "item:Subject", "item:DateTimeReceived", "message:From", "message:ToRecipients", "item:HasAttachments", "message:IsRead" }
                         .Select(f => new XElement(EwsSession.T + "FieldURI", new XAttribute("FieldURI", f))))),
-                new XElement(EwsSession.M + "ItemIds", EwsSession.ItemId(id))), ct, allowBusyRetry: false);
+                new XElement(EwsSession.M + "ItemIds", EwsSession.ItemId(id))), ct, allowMissingItems: false);
         }
         catch (EwsException ex) when (ex.Code == "ErrorItemNotFound")
         {
@@ -699,7 +745,7 @@ public sealed partial class EwsMailBackend : IMailBackend, IPermanentEmptyBacken
         var existing = index.EwsItem(folder.Id, id);
         // An unchanged change key keeps the existing uid. A new key gets a uid derived from the
         // folder, item and key.
-        var uid2 = existing is not null && existing.Value.ChangeKey == key ? existing.Value.Uid : index.PopIdentity("EWS-HEADER:" + JsonSerializer.Serialize(new[] { folder.Id, id, key })).Uid;
+        var uid2 = existing is not null && existing.Value.Key == key ? existing.Value.Uid : index.PopIdentity("EWS-HEADER:" + JsonSerializer.Serialize(new[] { folder.Id, id, key })).Uid;
         var received = (string?)item.Element(EwsSession.T + "DateTimeReceived") ?? "";
         // A parseable date is stored as UTC ISO 8601 ("o"). An unparseable one is stored as
         // received.
@@ -727,7 +773,7 @@ public sealed partial class EwsMailBackend : IMailBackend, IPermanentEmptyBacken
             response = await session.CallAsync(new XElement(EwsSession.M + "GetItem",
                 new XElement(EwsSession.M + "ItemShape", new XElement(EwsSession.T + "BaseShape", "IdOnly"), new XElement(EwsSession.T + "IncludeMimeContent", true),
                     new XElement(EwsSession.T + "AdditionalProperties", new XElement(EwsSession.T + "FieldURI", new XAttribute("FieldURI", "message:IsRead")))),
-                new XElement(EwsSession.M + "ItemIds", EwsSession.ItemId(id))), ct, allowBusyRetry: false).ConfigureAwait(false);
+                new XElement(EwsSession.M + "ItemIds", EwsSession.ItemId(id))), ct, allowMissingItems: false).ConfigureAwait(false);
         }
         catch (EwsException ex) when (ex.Code == "ErrorItemNotFound")
         {
@@ -853,7 +899,7 @@ public sealed partial class EwsMailBackend : IMailBackend, IPermanentEmptyBacken
     {
         var id = index.EwsServerId(folder.Id, uid);
         // The current change key is read first, because UpdateItem needs it.
-        var current = (await session.CallAsync(new XElement(EwsSession.M + "GetItem", new XElement(EwsSession.M + "ItemShape", new XElement(EwsSession.T + "BaseShape", "IdOnly")), new XElement(EwsSession.M + "ItemIds", EwsSession.ItemId(id))), ct, allowBusyRetry: false).ConfigureAwait(false))
+        var current = (await session.CallAsync(new XElement(EwsSession.M + "GetItem", new XElement(EwsSession.M + "ItemShape", new XElement(EwsSession.T + "BaseShape", "IdOnly")), new XElement(EwsSession.M + "ItemIds", EwsSession.ItemId(id))), ct, allowMissingItems: false).ConfigureAwait(false))
             .Descendants(EwsSession.M + "Items").Elements().Single();
         if (EwsSession.Id(current) != id) throw new InvalidDataException("EWS read-state identity mismatch.");
         var key = (string?)current.Element(EwsSession.T + "ItemId")?.Attribute("ChangeKey") ?? throw new InvalidDataException("Missing EWS change key.");
@@ -863,9 +909,9 @@ public sealed partial class EwsMailBackend : IMailBackend, IPermanentEmptyBacken
                 new XElement(EwsSession.T + "Updates", new XElement(EwsSession.T + "SetItemField",
                     new XElement(EwsSession.T + "FieldURI", new XAttribute("FieldURI", "message:IsRead")),
                     new XElement(EwsSession.T + "Message", new XElement(EwsSession.T + "IsRead", read)))))));
-        await session.CallAsync(request, ct, allowBusyRetry: false).ConfigureAwait(false);
+        await session.CallAsync(request, ct, allowMissingItems: false).ConfigureAwait(false);
         // The local snapshot is updated too, so the next sync does not treat the change as new.
-        index.SetRead(folder.Name, "1", uid, read, updateSnapshot: true);
+        index.SetRead(folder.Name, "1", uid, read, true);
     }
 
     /// <summary>One lock span and one EWS connection for a whole permanent
@@ -894,7 +940,7 @@ public sealed partial class EwsMailBackend : IMailBackend, IPermanentEmptyBacken
                 {
                     await active.CallAsync(new XElement(EwsSession.M + "DeleteItem",
                         new XAttribute("DeleteType", "HardDelete"), new XAttribute("SendMeetingCancellations", "SendToNone"),
-                        new XElement(EwsSession.M + "ItemIds", EwsSession.ItemId(item.Id))), token, allowBusyRetry: false).ConfigureAwait(false);
+                        new XElement(EwsSession.M + "ItemIds", EwsSession.ItemId(item.Id))), token, allowMissingItems: false).ConfigureAwait(false);
                 }
                 catch (EwsException ex) when (ex.Code == "ErrorItemNotFound") { }
             };
@@ -915,7 +961,7 @@ public sealed partial class EwsMailBackend : IMailBackend, IPermanentEmptyBacken
                     var popped = await active.CallAsync(new XElement(EwsSession.M + "FindItem",
                         new XAttribute("Traversal", "Shallow"), new XElement(EwsSession.M + "ItemShape", new XElement(EwsSession.T + "BaseShape", "IdOnly")),
                         new XElement(EwsSession.M + "IndexedPageItemView", new XAttribute("MaxEntriesReturned", 250), new XAttribute("Offset", offset), new XAttribute("BasePoint", "Beginning")),
-                        new XElement(EwsSession.M + "ParentFolderIds", EwsSession.FolderId(folder.Id))), token, allowBusyRetry: false).ConfigureAwait(false);
+                        new XElement(EwsSession.M + "ParentFolderIds", EwsSession.FolderId(folder.Id))), token, allowMissingItems: false).ConfigureAwait(false);
                     var page = popped.Descendants(EwsSession.M + "RootFolder").Single();
                     items.AddRange(page.Element(EwsSession.T + "Items")?.Elements().Select(i => new PermanentEmptyItem(folder.Id, "1", EwsSession.Id(i))) ?? []);
                     if ((string?)page.Attribute("IncludesLastItemInRange") == "true") break;
@@ -938,7 +984,7 @@ public sealed partial class EwsMailBackend : IMailBackend, IPermanentEmptyBacken
                     {
                         var replies = await active.CallAsync(new XElement(EwsSession.M + "DeleteItem",
                             new XAttribute("DeleteType", "HardDelete"), new XAttribute("SendMeetingCancellations", "SendToNone"),
-                            new XElement(EwsSession.M + "ItemIds", items.Select(item => EwsSession.ItemId(item.Id)))), token, allowBusyRetry: true).ConfigureAwait(false);
+                            new XElement(EwsSession.M + "ItemIds", items.Select(item => EwsSession.ItemId(item.Id)))), token, allowMissingItems: true).ConfigureAwait(false);
                         // Only a reply count equal to the batch size counts as complete.
                         if (replies.Descendants(EwsSession.M + "DeleteItemResponseMessage").Count() == items.Count) return;
                         // A short response after apparent success is ambiguous; individual

@@ -177,7 +177,7 @@ public sealed class EwsNoteSource : IServerTaskSource
                     new XElement(T + "FieldURI", new XAttribute("FieldURI", "item:LastModifiedTime")))),
                 new XElement(M + "ItemIds",
                     page.Select(b => EwsSession.ItemId(b.Id)))),
-                ct, includeTimeZone: true);
+                ct, allowMissingItems: true);
             // Each item is a direct child of `m:Items` carrying its own `ItemId`.
             foreach (var i in items.Descendants()
                 .Where(e => e.Element(T + "ItemId") != null
@@ -297,7 +297,7 @@ public sealed class EwsNoteSource : IServerTaskSource
                 await ews.CallAsync(CreateMimeRequest(item), ct);
                 await ews.CallAsync(new XElement(M + "DeleteItem",
                     new XAttribute("DeleteType", "MoveToDeletedItems"),
-                    new XElement(M + "ItemIds", EwsSession.ItemId(existing))), ct, includeTimeZone: true);
+                    new XElement(M + "ItemIds", EwsSession.ItemId(existing))), ct, allowMissingItems: true);
             }
         }
         // Resyncing picks up the new id and change key, since neither create nor update reads them
@@ -316,7 +316,7 @@ public sealed class EwsNoteSource : IServerTaskSource
         using var ews = Session();
         await ews.CallAsync(new XElement(M + "DeleteItem",
             new XAttribute("DeleteType", "MoveToDeletedItems"),
-            new XElement(M + "ItemIds", EwsSession.ItemId(item.ServerFile[Prefix.Length..]))), ct, includeTimeZone: true);
+            new XElement(M + "ItemIds", EwsSession.ItemId(item.ServerFile[Prefix.Length..]))), ct, allowMissingItems: true);
         // The cache drops the note only after the server call succeeds; a failed delete throws
         // first and the cache is left unchanged.
         SaveCache(Cached().Where(n => Prefix + n.Id != item.ServerFile));

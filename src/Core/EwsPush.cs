@@ -224,7 +224,7 @@ public static class EwsPush
         XElement response = await session.CallAsync(new XElement(EwsSession.M + "Subscribe",
           new XElement(EwsSession.M + "StreamingSubscriptionRequest",
             new XElement(EwsSession.T + "FolderIds", folders.Select(f => EwsSession.FolderId(f.Id))),
-            new XElement(EwsSession.T + "EventTypes", new[] { "NewMailEvent", "CreatedEvent", "DeletedEvent", "ModifiedEvent", "MovedEvent", "CopiedEvent" }.Select(e => new XElement(EwsSession.T + "EventType", e))))), ct, countRequest: false);
+            new XElement(EwsSession.T + "EventTypes", new[] { "NewMailEvent", "CreatedEvent", "DeletedEvent", "ModifiedEvent", "MovedEvent", "CopiedEvent" }.Select(e => new XElement(EwsSession.T + "EventType", e))))), ct, allowMissingItems: false);
         subscription = response.Descendants(EwsSession.M + "SubscriptionId").FirstOrDefault()?.Value;
         if (string.IsNullOrWhiteSpace(subscription)) throw new InvalidDataException("Missing EWS subscription ID.");
         progress?.Report("Connected");
@@ -341,7 +341,7 @@ public static class EwsPush
       {
         if (subscription is not null)
         {
-          try { using var cleanup = new CancellationTokenSource(TimeSpan.FromSeconds(5)); await session.CallAsync(new XElement(EwsSession.M + "Unsubscribe", new XElement(EwsSession.M + "SubscriptionId", subscription)), cleanup.Token, countRequest: false); }
+          try { using var cleanup = new CancellationTokenSource(TimeSpan.FromSeconds(5)); await session.CallAsync(new XElement(EwsSession.M + "Unsubscribe", new XElement(EwsSession.M + "SubscriptionId", subscription)), cleanup.Token, allowMissingItems: false); }
           catch { progress?.Report("Reconnecting…"); }
         }
       }

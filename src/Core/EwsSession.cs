@@ -6,9 +6,11 @@ using System.Xml.Linq;
 namespace DesktopMail.Core;
 
 /// <summary>
-/// Code keeps the server's ResponseCode, so IsTransient can pick the retryable ones.
+/// Code keeps the server's ResponseCode, so IsTransient can pick the retryable ones; Status is the
+/// HTTP status of a request the server refused.
 /// </summary>
-public sealed class EwsException(string code) : IOException($"EWS error: {code}") { public string Code { get; } = code; }
+public sealed class EwsException(string code, HttpStatusCode? status = null, string? message = null) : IOException(message ?? $"EWS error: {code}")
+{ public string Code { get; } = code; public HttpStatusCode? Status { get; } = status; }
 
 public sealed class EwsSession : IDisposable
 {
@@ -151,7 +153,7 @@ public sealed class EwsSession : IDisposable
         // Only 429, 502, 503 and 504 count as busy and may be retried. Every other non-success
         // status is final.
         if ((int)response.StatusCode is 429 or >= 502 and <= 504) throw new TransientHttpException($"EWS HTTP {(int)response.StatusCode}: the server is busy.");
-        if (!response.IsSuccessStatusCode) throw new IOException($"EWS HTTP {(int)response.StatusCode}. Check the endpoint, credentials and server access. No automatic retry was sent.");
+        if (!response.IsSuccessStatusCode) throw new EwsException("HTTP" + (int)response.StatusCode, response.StatusCode, $"EWS HTTP {(int)response.StatusCode}. Check the endpoint, credentials and server access. No automatic retry was sent.");
         using var body = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
         // DTDs are rejected and no external resolver is used. Documents over 100 million
         // characters fail to load.
@@ -185,7 +187,7 @@ public sealed class EwsSession : IDisposable
         request.Headers.TryAddWithoutValidation("SOAPAction", "\"" + M.NamespaceName + "/" + operation.Name.LocalName + "\"");
         using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseContentRead, ct).ConfigureAwait(false);
         if ((int)response.StatusCode is 429 or >= 502 and <= 504) throw new TransientHttpException($"EWS HTTP {(int)response.StatusCode}: the server is busy.");
-        if (!response.IsSuccessStatusCode) throw new IOException($"EWS HTTP {(int)response.StatusCode}. Check the endpoint, credentials and server access. No automatic retry was sent.");
+        if (!response.IsSuccessStatusCode) throw new EwsException("HTTP" + (int)response.StatusCode, response.StatusCode, $"EWS HTTP {(int)response.StatusCode}. Check the endpoint, credentials and server access. No automatic retry was sent.");
         using var body = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
         using var reader = XmlReader.Create(body, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 100L * 1024 * 1024 });
         var envelope = XElement.Load(reader);

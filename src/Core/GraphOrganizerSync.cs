@@ -9,7 +9,7 @@ using System.Text.Json.Nodes;
 
 namespace DesktopMail.Core;
 public sealed record GraphOrganizerResult(int Items,IReadOnlyList<string> Warnings);
-public sealed class GraphException:IOException{public System.Net.HttpStatusCode Status{get;}public string Code{get;}public bool ItemMissing=>Status==System.Net.HttpStatusCode.NotFound&&Code=="ErrorItemNotFound";}
+public sealed class GraphException(System.Net.HttpStatusCode status,string code):IOException($"Microsoft Graph request failed: HTTP {(int)status} {code}"){public System.Net.HttpStatusCode Status{get;}=status;public string Code{get;}=code;public bool ItemMissing=>Status==System.Net.HttpStatusCode.NotFound&&Code=="ErrorItemNotFound";}
 public sealed class GraphSession:IDisposable
 {
  readonly HttpClient _http;readonly Func<CancellationToken,Task<string>> _token;string? _cachedToken;DateTimeOffset _tokenAt;readonly SemaphoreSlim _tokenGate=new(1,1);readonly string? _sharedUser;

@@ -684,7 +684,7 @@ public sealed class KerioMailService : IPermanentEmptyBackend, IMailBackend
                 var index=new MailIndex(storage); PopMail.Folders(index);
                 // The Sent copy takes a POP identity derived from the archived file name, which
                 // keeps it unique per outgoing file.
-                var sentUid=index.PopIdentity("SENT:"+Path.GetFileName(archivedOutgoing)).uid;
+                var sentUid=index.PopIdentity("SENT:"+Path.GetFileName(archivedOutgoing)).Uid;
                 await using var source=File.OpenRead(archivedOutgoing);
                 // POP has no server Sent folder. Copy before forgetting; the local original remains in OutgoingArchive.
                 await PopMail.SaveAsync(source,storage,index,"Sent Items",sentUid,CancellationToken.None,"original-pop3-or-local-copy","1");

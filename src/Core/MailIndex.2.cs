@@ -146,7 +146,7 @@ public sealed partial class MailIndex
         return (long)c.ExecuteScalar()!;
     }
 
-    public (long Id, string Item, string Operation, string Payload)[] GraphActions()
+    public (long LocalId, string ItemId, string Kind, string PayloadJson)[] GraphActions()
     {
         EnsureGraph();
         using var db = Open();

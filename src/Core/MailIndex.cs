@@ -50,7 +50,7 @@ public sealed partial class MailIndex
     /// <summary>
     /// A folder with no checkpoint gives two empty strings.
     /// </summary>
-    public (string State,string Run) EwsCheckpoint(string folder) { EnsureEws();using var db=Open();using var c=db.CreateCommand();c.CommandText="SELECT state,initial_run FROM ews_checkpoints WHERE folder_id=$f";c.Parameters.AddWithValue("$f",folder);using var r=c.ExecuteReader();return r.Read()?(r.GetString(0),r.GetString(1)):("",""); }
+    public (string SyncState,string LastReadChecksum) EwsCheckpoint(string folder) { EnsureEws();using var db=Open();using var c=db.CreateCommand();c.CommandText="SELECT state,initial_run FROM ews_checkpoints WHERE folder_id=$f";c.Parameters.AddWithValue("$f",folder);using var r=c.ExecuteReader();return r.Read()?(r.GetString(0),r.GetString(1)):("",""); }
     public void SaveEwsCheckpoint(string folder,string state,string run){
         EnsureEws();using var db=Open();using var c=db.CreateCommand();c.CommandText="INSERT INTO ews_checkpoints VALUES($f,$s,$r) ON CONFLICT(folder_id) DO UPDATE SET state=$s,initial_run=$r";c.Parameters.AddWithValue("$f",folder);c.Parameters.AddWithValue("$s",state);c.Parameters.AddWithValue("$r",run);c.ExecuteNonQuery();}
     /// <summary>

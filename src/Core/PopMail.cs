@@ -22,7 +22,8 @@ public static class PopMail
         if (File.Exists(path))
         {
             await using var existing = File.OpenRead(path);
-            if (!CryptographicOperations.FixedTimeEquals(await SHA256.HashDataAsync(input, ct), await SHA256.HashDataAsync(existing, ct)))
+            byte[] incoming = await SHA256.HashDataAsync(input, ct), stored = await SHA256.HashDataAsync(existing, ct);
+            if (!CryptographicOperations.FixedTimeEquals(incoming, stored))
                 throw new InvalidDataException("POP archive identity collision: original EML preserved; restore receipt ledger.");
         }
         else

@@ -248,6 +248,18 @@ public static partial class SenderSignalReader
     public static bool IsOther(SenderSignals s)
         => !s.Important && (s.ListHeader || s.UnsubscribeLink || s.MarketingAddress.Length > 0);
 
+    /// <summary>
+    /// The signals of one message file, read once per path: its headers and body text are
+    /// scanned as FromMessage does; the link is the first address of List-Unsubscribe.
+    /// </summary>
+    static FileSignals ReadFile(string file) => fileCache.GetOrAdd(file, path =>
+    {
+        using var message = MimeMessage.Load(path);
+        var signals = FromMessage(message);
+        var link = Regex.Match(message.Headers[HeaderId.ListUnsubscribe] ?? "", "<([^>]*)>").Groups[1].Value;
+        return new(signals.UnsubscribeLink, signals.ListHeader, signals.AutomatedHeader, signals.BulkService, link);
+    });
+
     public static SenderSignals Read(string file, string address, IEnumerable<string> subjects, string ownDomain = "")
     {
         // The unsubscribe link text in the file is read but not carried into the result.
