@@ -1,0 +1,70 @@
+using System.Globalization;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using DesktopMail.Core;
+using HarmonyLib;
+using MailKit;
+using MailKit.Net.Imap;
+using MailKit.Security;
+using MimeKit;
+using Xunit;
+
+namespace DesktopMail.Tests;
+
+/// <summary>
+/// Runs against the loopback Dovecot server that .ci/run starts (.ci/dovecot-test): IMAPS on
+/// localhost:10993, user dmtest.
+/// </summary>
+public class ImapSyncTests
+{
+    const string Host = "localhost", User = "dmtest", Password = "dmtest-pass";
+    const int Port = 10993;
+
+    // Saved passwords are DPAPI-protected, and DPAPI exists only on Windows: here the saved
+    // password is taken as its plain bytes.
+    static bool PlainSecret(byte[] data, ref byte[] __result) { __result = data; return false; }
+
+    [Fact]
+    public async Task InboxLandsInTheIndexAndOnDiskAndReadStateReachesTheServer()
+    {
+        new Harmony("DesktopMail.Tests.ImapSync").Patch(typeof(SecretProtection).GetMethod(nameof(SecretProtection.Unprotect)),
+            prefix: new HarmonyMethod(typeof(ImapSyncTests).GetMethod(nameof(PlainSecret), BindingFlags.NonPublic | BindingFlags.Static)));
+        using var server = new ImapClient();
+        try { await server.ConnectAsync(Host, Port, SecureSocketOptions.SslOnConnect); }
+        catch (SocketException ex) { Assert.Fail($"No Dovecot test server on {Host}:{Port} ({ex.Message}); .ci/run starts it with .ci/dovecot-test."); }
+        await server.AuthenticateAsync(User, Password);
+        var inbox = server.Inbox;
+        await inbox.OpenAsync(FolderAccess.ReadWrite);
+        if (inbox.Count > 0) { await inbox.AddFlagsAsync(UniqueIdRange.All, MessageFlags.Deleted, true); await inbox.ExpungeAsync(); }
+        foreach (var subject in new[] { "Quarterly report", "Lunch on Friday" })
+            await inbox.AppendAsync(new MimeMessage([new MailboxAddress("Bob", "bob@localhost")], [new MailboxAddress("", User + "@localhost")],
+                subject, new TextPart("plain") { Text = subject + " text" }));
+        string validity = inbox.UidValidity.ToString(CultureInfo.InvariantCulture);
+
+        string dir = Path.Combine(Path.GetTempPath(), "dm-imap-" + Guid.NewGuid().ToString("N"));
+        var account = new AccountSettings
+        {
+            ImapHost = Host, ImapPort = Port, UserName = User, EmailAddress = User + "@localhost", DataDirectory = dir,
+            EncryptedPassword = Convert.ToBase64String(Encoding.UTF8.GetBytes(Password)),
+        };
+        var storage = new MessageStorage(account);
+        var service = new KerioMailService();
+        await service.SyncAsync(account, new MailIndex(storage), storage, null, CancellationToken.None);
+
+        var rows = new MailIndex(storage).GetMessages("INBOX", validity, "", 0);
+        Assert.Equal(["Lunch on Friday", "Quarterly report"], rows.Select(r => r.Subject).Order());
+        Assert.All(rows, r => Assert.Contains(r.Subject + " text", File.ReadAllText(r.FilePath)));
+        Assert.All(rows, r => Assert.False(r.IsRead));
+
+        var report = rows.Single(r => r.Subject == "Quarterly report");
+        await service.SetReadAsync(account, report, true, CancellationToken.None);
+        await inbox.CloseAsync();
+        await inbox.OpenAsync(FolderAccess.ReadOnly);
+        var flags = (await inbox.FetchAsync(0, -1, MessageSummaryItems.Envelope | MessageSummaryItems.Flags))
+            .ToDictionary(m => m.Envelope.Subject, m => m.Flags!.Value.HasFlag(MessageFlags.Seen));
+        Assert.Equal(new Dictionary<string, bool> { ["Quarterly report"] = true, ["Lunch on Friday"] = false }, flags);
+        await server.DisconnectAsync(true);
+        Directory.Delete(dir, true);
+    }
+}
