@@ -194,7 +194,7 @@ public partial class GroupwareView
             string captured = view;
             // Buttons are keyed by view name so ApplyContactView can mark the active one with Tag
             // "on".
-            contactViewButtons[view] = Ribbon(icon, view, tip, () => SetContactView(captured), panel: panel);
+            contactViewButtons[view] = Ribbon(icon, view, tip, () => SetContactView(captured), target: panel);
         }
     }
 
@@ -355,7 +355,7 @@ public partial class GroupwareView
             {
                 if (IsVisible && ContactsSyncDue())
                 {
-                    await SyncNowAsync(silent: false);
+                    await SyncNowAsync(interactive: true);
                 }
             };
             BuildPeopleView();
@@ -450,7 +450,7 @@ public partial class GroupwareView
         var actions = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };
         void AddAction(string icon, string action, string tip, Action run, bool enabled)
         {
-            var button = Ribbon(icon, action, tip, run, panel: actions);
+            var button = Ribbon(icon, action, tip, run, target: actions);
             // Actions are also disabled while busy. The card is built once per selection, so they
             // keep that state until it is rebuilt.
             button.IsEnabled = enabled && !IsBusy;

@@ -64,7 +64,7 @@ public partial class GroupwareView : UserControl
     /// <summary>
     /// Setting a button's Tag to "on" draws it in the toggled-on state.
     /// </summary>
-    private static readonly Style RibbonStyle = (Style)System.Windows.Markup.XamlReader.Parse(
+    internal static readonly Style RibbonStyle = (Style)System.Windows.Markup.XamlReader.Parse(
         """
         <Style xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' TargetType='Button'>
          <Setter Property='Foreground' Value='#1B1B1B'/><Setter Property='Padding' Value='6,4'/><Setter Property='Margin' Value='0'/><Setter Property='FontSize' Value='13'/>
@@ -114,6 +114,41 @@ public partial class GroupwareView : UserControl
     internal TextBox Details = null!;
     internal Border ContactCard = null!;
     internal TextBlock Status = null!;
+    internal TextBlock WorkHours = null!;
+
+    // The account shown, and which of its lists: contacts, server tasks, or else the calendar.
+    private AccountSettings? account;
+    private MessageStorage? storage;
+    private bool contacts, tasks;
+    // Set while a sync, save or delete runs (IsBusy); the calendar's own source belongs to the
+    // render in progress, and each render bumps the revision.
+    private CancellationTokenSource? cancellation, calendarCancellation;
+    private int calendarRevision;
+    private string? calendarNotice;
+    private bool offlineLoaded, syncingNav;
+    private CalendarEntry? selectedEntry;
+    private DateTime? selectedSlot;
+    private (Border, Brush)? selectedSlotVisual;
+    private IReadOnlyList<GroupwareRow>? listedRows;
+    private System.Collections.IList? peopleSource;
+
+    // Built with the calendar and contacts chrome, and the people view.
+    private Button newButton = null!, newRecurringButton = null!, openButton = null!, reminderButton = null!, recurrenceButton = null!,
+        deleteButton = null!, syncButton = null!, stopButton = null!, importButton = null!, exportButton = null!;
+    private Button contactNew = null!, contactOpen = null!, contactDelete = null!, contactEmail = null!, contactSync = null!,
+        contactStop = null!, contactImport = null!, contactExport = null!;
+    private StackPanel contactFolders = null!, calendarList = null!;
+    private System.Windows.Controls.Calendar navMonth1 = null!, navMonth2 = null!;
+    private Grid peopleHost = null!;
+    private ListBox peopleList = null!;
+    private Border personCard = null!;
+
+    // The contact views, named as on their ribbon buttons.
+    internal const string PeopleView = "People", CardView = "Business Cards", PhoneView = "Phone";
+    /// <summary>A month chip is 19 high; with its margins it takes the 21 that FitChips counts.</summary>
+    private const double ChipHeight = 19;
+    /// <summary>The height of a half-hour slot: an hour is 44 high.</summary>
+    private const double SlotHeight = 22;
 
     /// <summary>Builds the ribbons, the toolbar, the lists, the calendar
     /// surface, the detail pane and the status line.</summary>
@@ -207,11 +242,27 @@ public partial class GroupwareView : UserControl
         AddContactRow = Action("Add contact", New_Click);
         ContactsNav = new Border { Child = AddContactRow, BorderBrush = Line, BorderThickness = new Thickness(0, 0, 1, 0), Padding = new Thickness(6) };
         Place(ContactsNav, 0, 0, ContentHost);
-        ItemsGrid = new DataGrid { IsReadOnly = true, SelectionMode = DataGridSelectionMode.Single };
+        ItemsGrid = new DataGrid { IsReadOnly = true, SelectionMode = DataGridSelectionMode.Single, AutoGenerateColumns = false };
+        // Columns 0-5 are the calendar and task list; from 6 on, the phone list of contacts.
+        foreach (var (header, path) in new[] { ("Type", "Kind"), ("Name / Subject", "Title"), ("When", "When"), ("Email", "Email"), ("Phone", "Phone"), ("Location / Company", "Location"),
+                     ("Full Name", "Title"), ("Job Title", "Card.JobTitle"), ("Company", "Location"), ("Business Phone", "Card.BusinessPhone"), ("Mobile Phone", "Card.MobilePhone"), ("Home Phone", "Card.HomePhone"), ("E-mail", "Email") })
+            ItemsGrid.Columns.Add(new DataGridTextColumn { Header = header, Binding = new Binding(path) });
         ItemsGrid.PreviewMouseDoubleClick += Item_DoubleClick;
         ItemsGrid.SelectionChanged += Selection_Changed;
         Place(ItemsGrid, 0, 1, ContentHost);
-        ContactCards = new ListBox();
+        ContactCards = new ListBox { BorderThickness = new Thickness(0) };
+        // The business cards show the rows of the grid, and share its selection.
+        ContactCards.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(ItemsGrid.ItemsSource)) { Source = ItemsGrid });
+        ContactCards.SetBinding(System.Windows.Controls.Primitives.Selector.SelectedItemProperty, new Binding(nameof(ItemsGrid.SelectedItem)) { Source = ItemsGrid, Mode = BindingMode.TwoWay });
+        ScrollViewer.SetHorizontalScrollBarVisibility(ContactCards, ScrollBarVisibility.Disabled);
+        ContactCards.ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(WrapPanel)));
+        ContactCards.ItemTemplate = (DataTemplate)System.Windows.Markup.XamlReader.Parse("""
+            <DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'>
+             <Border Width='240' Margin='6' Padding='10,8' BorderBrush='#E1E1E1' BorderThickness='1' Background='White'>
+              <StackPanel><TextBlock Text='{Binding Title}' FontWeight='SemiBold' Foreground='#0F6CBD' TextTrimming='CharacterEllipsis'/>
+               <TextBlock Text='{Binding Subtitle}' Foreground='#616161' TextTrimming='CharacterEllipsis'/>
+               <TextBlock Text='{Binding Email}' TextTrimming='CharacterEllipsis'/><TextBlock Text='{Binding Phone}'/></StackPanel></Border></DataTemplate>
+            """);
         ContactCards.PreviewMouseDoubleClick += Item_DoubleClick;
         Place(ContactCards, 0, 1, ContentHost);
         CalendarHost = new Grid();
@@ -226,6 +277,9 @@ public partial class GroupwareView : UserControl
 
         Status = new TextBlock { Foreground = Muted, Margin = new Thickness(8, 4, 8, 4), TextTrimming = TextTrimming.CharacterEllipsis };
         Place(Status, 4, 0, root);
+        // The time at the foot of the scrolled day or week grid.
+        WorkHours = new TextBlock { Foreground = Muted, Margin = new Thickness(8, 4, 8, 4), HorizontalAlignment = HorizontalAlignment.Right };
+        Place(WorkHours, 4, 0, root);
 
         Content = root;
     }
@@ -247,7 +301,7 @@ public partial class GroupwareView : UserControl
     /// or CalDAV/CardDAV. Every failure ends in the status line and a message box, so this async
     /// void method never throws to its caller.
     /// </summary>
-    private async void EditItem(GroupwareRow? row, string? imported, bool focusReminder = false, DateTime? initialDay = null, DateTime? initialStart = null, DateTime? initialEnd = null, bool initialAllDay = false, bool openRecurrence = false)
+    private async void EditItem(GroupwareRow? row = null, string? imported = null, bool focusReminder = false, DateTime? initialDay = null, DateTime? initialStart = null, DateTime? initialEnd = null, bool initialAllDay = false, bool openRecurrence = false)
     {
         if (account is null || storage is null || IsBusy) return;
         try

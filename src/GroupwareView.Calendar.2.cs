@@ -198,7 +198,7 @@ public partial class GroupwareView
         return e.Row.Title + "\n" + when + (e.Row.Location.Length > 0 ? "\n" + e.Row.Location : "") + (e.Recurring ? "\nRecurring" : "") + "\nCalendar: " + calendarOfFile.GetValueOrDefault(e.Row.File, "Calendar");
     }
 
-    private Border Chip(CalendarEntry entry, bool month)
+    private Border Chip(CalendarEntry entry, bool month = true)
     {
         var (fill, edge) = ColorsFor(entry.Row.File);
         var text = new TextBlock { Foreground = Ink, FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis, TextWrapping = month ? TextWrapping.NoWrap : TextWrapping.Wrap };

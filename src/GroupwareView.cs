@@ -93,7 +93,7 @@ public partial class GroupwareView
                 // new appointment before the switch to Day view.
                 e.Handled = true;                 // Beat the cell's "new appointment"
                 displayDay = day;
-                SetMode(CalendarMode.Day);
+                SetMode(1);
             };
 
             var body = new DockPanel { LastChildFill = true };
@@ -264,7 +264,7 @@ public partial class GroupwareView
             header.MouseLeftButtonDown += (_, _) =>
             {
                 displayDay = fieldDay;
-                SetMode(CalendarMode.Day);
+                SetMode(1);
             };
             Grid.SetColumn(header, d + 1);
             head.Children.Add(header);
@@ -472,7 +472,7 @@ public partial class GroupwareView
 
                 var chip = Chip(segment.Entry, false);
                 chip.BorderThickness = new Thickness(4, 1, 1, 1);
-                chip.BorderBrush = ColorsFor(segment.Entry.Row.File).Dot;
+                chip.BorderBrush = ColorsFor(segment.Entry.Row.File).Edge;
                 // One slot stands for 30 minutes. 9:30 is 570 minutes, which is 19 slots down; the
                 // 1 offsets the chip below the gridline.
                 Canvas.SetTop(chip, (segment.Start - day).TotalMinutes / 30 * SlotHeight + 1);

@@ -193,7 +193,7 @@ public partial class GroupwareView : UserControl
     if(eventId==null) { Status.Text="Sync the calendar before deleting this item."; return; }
     if(!(ConfirmCalendar??DefaultConfirm)("Delete calendar entry","Delete "+row.Title+" from your Microsoft 365 calendar? Outlook and your phone will also see the removal. For a meeting you organized, Microsoft 365 tells the attendees.")) return;
     var acc=account;
-    await RunCalendarActionAsync("Deleting from Microsoft 365…",row.Title+" deleted from your Microsoft 365 calendar.",ct=>GraphWriteAsync(acc,(w,t)=>w.DeleteAsync(eventId,t),ct),remember:true);
+    await RunCalendarActionAsync("Deleting from Microsoft 365…",row.Title+" deleted from your Microsoft 365 calendar.",ct=>GraphWriteAsync(acc,(w,t)=>w.DeleteAsync(eventId,t),ct),resyncDav:true);
     return;
    }
    MessageBox.Show(Window.GetWindow(this), MicrosoftReadOnlyMessage,"Read-only Microsoft 365 item",MessageBoxButton.OK,MessageBoxImage.Information); return;
@@ -228,7 +228,7 @@ public partial class GroupwareView : UserControl
  void Item_DoubleClick(object sender, MouseButtonEventArgs e) { if(IsBusy || e.OriginalSource is not DependencyObject source) return; // in-progress sync will refresh this view and may remove the selected row
             if(sender is ItemsControl list && ItemsControl.ContainerFromElement(list,source) is FrameworkElement {DataContext:GroupwareRow item}) {e.Handled=true; EditItem(item);} }
  void New_Click(object sender, RoutedEventArgs e) => EditItem();
- void Reminder_Click(object sender,RoutedEventArgs e) { if(!contacts && !tasks && ItemsGrid.SelectedItem is GroupwareRow item) EditItem(item,reminderOnly:true); }
+ void Reminder_Click(object sender,RoutedEventArgs e) { if(!contacts && !tasks && ItemsGrid.SelectedItem is GroupwareRow item) EditItem(item,focusReminder:true); }
  void Edit_Click(object sender, RoutedEventArgs e)
  {
   if(ItemsGrid.SelectedItem is GroupwareRow item) EditItem(item);

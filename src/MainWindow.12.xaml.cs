@@ -180,10 +180,10 @@ public partial class MainWindow : Window
             button.Click += (_, _) => { answered = true; window.Close(); act(); };
             actions.Children.Add(button);
         }
-        Choose("Open task", () => view.OpenReminderItem(item));
-        Choose("Snooze 15 min", () => view.SnoozeReminderItem(item, TimeSpan.FromMinutes(15)));
-        Choose("Snooze 1 hour", () => view.SnoozeReminderItem(item, TimeSpan.FromHours(1)));
-        Choose("Dismiss", () => view.DismissReminderItem(item));
+        Choose("Open task", () => view.OpenTask(item));
+        Choose("Snooze 15 min", () => view.SnoozeReminder(item, TimeSpan.FromMinutes(15)));
+        Choose("Snooze 1 hour", () => view.SnoozeReminder(item, TimeSpan.FromHours(1)));
+        Choose("Dismiss", () => view.DismissReminder(item));
 
         // Closing without choosing snoozes rather than acknowledging, so a task is
         // never silently lost. _closing covers app shutdown (Alt+F4 off the owning
@@ -196,7 +196,7 @@ public partial class MainWindow : Window
             // can throw; the snooze is already recorded either way, so the exception is ignored.
             e.Cancel = true;
             answered = true;
-            view.SnoozeReminderItem(item, TimeSpan.FromMinutes(15));
+            view.SnoozeReminder(item, TimeSpan.FromMinutes(15));
             try { window.Close(); } catch { }
         };
         // Clearing the field lets CheckTaskReminders show the next reminder.

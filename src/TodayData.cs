@@ -97,7 +97,7 @@ internal sealed record TodayData(
             // When the groupware read throws one of the listed errors, meetings and tasks are
             // built from an empty directory instead of failing the account.
             IReadOnlyList<DM.GroupwareRow> directory = [];
-            try { directory = new DM.DavService().Read(source.Storage); }
+            try { directory = new DM.DavService().Read(source.Storage, false); }
             catch (System.Exception outer) when (outer is System.IO.IOException or System.UnauthorizedAccessException
                 or System.Text.Json.JsonException or System.IO.InvalidDataException) { }
 
@@ -136,7 +136,7 @@ internal sealed record TodayData(
             IReadOnlyList<DM.GroupwareRow> directory = [];
             // This read asks for groupware as required, unlike the read in groupTask. Each task
             // reads the directory separately.
-            try { directory = new DM.DavService().Read(source.Storage, groupwareRequired: true); }
+            try { directory = new DM.DavService().Read(source.Storage, contacts: true); }
             catch (System.Exception outer) when (outer is System.IO.IOException or System.UnauthorizedAccessException
                 or System.Text.Json.JsonException or System.IO.InvalidDataException) { }
             // Entries that do not parse become an empty string, and the @ filter removes them.

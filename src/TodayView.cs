@@ -38,6 +38,22 @@ sealed class TodayView : ScrollViewer
     int revision;
     int lastAccounts;
 
+    /// <summary>The page is centred and keeps to the viewport's width; F5 reloads it.</summary>
+    internal TodayView(MainWindow host)
+    {
+        this.host = host;
+        Background = PageBack;
+        Focusable = true;
+        HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled;
+        VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
+        page.Margin = new Thickness(24, 16, 24, 24);
+        page.MaxWidth = 1100;
+        page.HorizontalAlignment = HorizontalAlignment.Center;
+        Content = page;
+        KeyDown += OnKeyDown;
+        SizeChanged += OnSizeChanged;
+    }
+
     /// <summary>Text sizes, on the same scale as the ribbon, Refresh and the mail views. Glyphs keep their own point size.</summary>
     internal const double TitleSize = 24;   // the day's name
     internal const double HeadingSize = 16; // card headings
