@@ -202,7 +202,7 @@ public partial class AccountsWindow : Window
      if(result==true&&window.SavedAccount is {} saved){AccountsChanged=true;ReloadAccounts(saved.StorageIdentity);Status.Text="Shared mailbox "+saved.EmailAddress+" added. Its folders download in the background; choose it in the folder pane.";}
  }
  private void Edit_Click(object s,RoutedEventArgs e){if(SelectedAccount is {} account)EditAccount(account);}
- private void EditAccount(AccountSettings? account){if(!CanChange())return;var window=new SettingsWindow(account,first:false){Owner=this};if(window.ShowDialog()==true&&window.SavedAccount is {} saved){AccountsChanged=true;ReloadAccounts(saved.StorageIdentity);Status.Text="Account saved. Use Send / Receive in the main window to check mail.";}}
+ private void EditAccount(AccountSettings? account){if(!CanChange())return;var window=new SettingsWindow(account,activateOnSave:false){Owner=this};if(window.ShowDialog()==true&&window.SavedAccount is {} saved){AccountsChanged=true;ReloadAccounts(saved.StorageIdentity);Status.Text="Account saved. Use Send / Receive in the main window to check mail.";}}
  private void Default_Click(object s,RoutedEventArgs e){
   var account=SelectedAccount;
   if(account==null||!CanChange())return;

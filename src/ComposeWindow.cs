@@ -656,7 +656,7 @@ public partial class ComposeWindow : System.Windows.Window
 				var undoSeconds = SendTiming.Load().UndoSeconds;
 				// Example: with no schedule and UndoSeconds 10, sendAfter is now plus 10 seconds;
 				// with UndoSeconds 0 it is null.
-				var sendAfter = scheduled is { } later ? new DateTimeOffset(later)
+				DateTimeOffset? sendAfter = scheduled is { } later ? new DateTimeOffset(later)
 					: undoSeconds > 0 ? DateTimeOffset.UtcNow.AddSeconds(undoSeconds) : null;
 				// Reply tracking needs a Message-Id, so one is created before queueing when a
 				// reminder is set.

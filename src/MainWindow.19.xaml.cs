@@ -36,7 +36,7 @@ public partial class MainWindow : Window
 
     internal enum UpdateChoice
     {
-        Install = 0,
+        InstallNow = 0,
         Later = 1,
         DontRemind = 2,
     }

@@ -277,7 +277,7 @@ public partial class MainWindow : Window
             AccountSettings? settings = _settings.DefaultAccount();
             if (settings is null)
             {
-                SettingsWindow setup = new(settings, firstRun: true) { Owner = this };
+                SettingsWindow setup = new(settings, activateOnSave: true) { Owner = this };
                 // Setup only runs when no account is saved, so settings is always null here and
                 // cancelling the dialog always returns.
                 if (setup.ShowDialog() == true && setup.SavedAccount is not null)

@@ -93,7 +93,7 @@ public partial class MainWindow : Window
         // Checked again after waiting, because reminders may have been turned off or the window
         // closed meanwhile.
         if (_closing || !UpdateRemindersOn) return;
-        var choice = (UpdatePromptOverride ?? (u => new UpdatePrompt(u) { Owner = this }.Ask()))(info);
+        var choice = (UpdatePromptOverride ?? ((UpdateInfo u) => new UpdatePrompt(u) { Owner = this }.Ask()))(info);
         if (choice == UpdateChoice.InstallNow)
             await InstallUpdateAsync(info, confirm: false);
         else if (choice == UpdateChoice.DontRemind)

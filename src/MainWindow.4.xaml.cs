@@ -93,7 +93,7 @@ public partial class MainWindow : Window
                 // newest refresh fills the list.
                 var current = Interlocked.Increment(ref version);
                 status.Text = "Updating local suggestions…";
-                var work = new CleanupReviewWork(store);
+                var work = new CleanupReviewWork(store, index, _storage!);
                 work.Rebuild();
                 work.ExpirePending();
                 var items = await Task.Run(() => work.TopCandidates(), cancel.Token);
@@ -194,7 +194,7 @@ public partial class MainWindow : Window
                 return;
             try
             {
-                var work = new CleanupReviewWork(store);
+                var work = new CleanupReviewWork(store, index, _storage!);
                 await Task.Run(() => batch.Length == 1
                     ? work.Keep(selected, loadedVersion: batch[0].Item2, muteSender: markSender == MessageBoxResult.Yes)
                     : work.KeepBatch(batch, markSender == MessageBoxResult.Yes));

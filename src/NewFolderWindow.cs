@@ -23,6 +23,10 @@ public sealed class NewFolderWindow : Window
     /// <summary>The existing folder to create inside, or null to create at the top level.</summary>
     public string? ParentFolder { get; private set; }
 
+    public NewFolderWindow(IEnumerable<FolderRow> folders, string accountLabel) : this(new StoredAccount(folders.ToArray(), accountLabel))
+    {
+    }
+
     public NewFolderWindow(StoredAccount account)
     {
         // A missing or unreadable embedded icon must not stop the dialog from opening, so any
@@ -82,7 +86,7 @@ public sealed class NewFolderWindow : Window
         {
             try
             {
-                FolderName = FolderCreation.ValidateName(name.Text);
+                FolderName = FolderCreation.ValidateName(name.Text, '\0');
                 // The parent is read after validation, so a rejected name leaves ParentFolder
                 // untouched.
                 ParentFolder = (parent.SelectedItem as ComboBoxItem)?.Tag as string;

@@ -325,7 +325,7 @@ internal sealed class SenderCleanupWindow : Window
             "Clean up with AI",
             _ => AiPrompts.Cleanup(payload),
             null,
-            new("Show the advice"))
+            new AiAction<string>("Show the advice"))
         { Owner = this };
         if (window.ShowDialog() != true)
         {

@@ -374,7 +374,7 @@ internal sealed class UnifiedInboxView : Grid
             // The prompt uses the plain text from the saved message. Copy puts the result on the
             // clipboard only when the dialog ends with that choice.
             var chat = new AiWindow("Summarise with AI", _ => AiPrompts.Summary(
-                    item.Mail.Subject, item.Mail.From, info.Text),
+                    item.Mail.Subject, item.Mail.From, info.Body),
                 null, new AiAction<string>("Copy"), null)
             {
                 Owner = Window.GetWindow(this)
@@ -635,9 +635,9 @@ internal sealed class UnifiedInboxView : Grid
             {
                 this.from.Text = info.From;
             }
-            if (info.To.Length > 0)
+            if (info.ToText.Length > 0)
             {
-                ShowTo(row.RecipientRole, info.To);
+                ShowTo(row.RecipientRole, info.ToText);
             }
             // The row's DateDisplay stays in place when no date could be parsed from the message.
             if (info.Rest.Item1 is { } parsed)
@@ -645,13 +645,13 @@ internal sealed class UnifiedInboxView : Grid
                 when.Text = ReadingHeader.TimeText(parsed);
                 when.ToolTip = parsed.LocalDateTime.ToString("F");
             }
-            foreach (var a in info.Attachments)
+            foreach (var a in info.Attach)
             {
                 // Each card keeps the file path and the attachment index. Open and Save reload the
                 // message later and find the part by that position.
-                attachments.Children.Add(AttachmentCard(row.FilePath, a.Index, a.Name, a.Length));
+                attachments.Children.Add(AttachmentCard(row.FilePath, a.index, a.name, a.size));
             }
-            await preview.ShowAsync(info.Html, info.Text, false, true);
+            await preview.ShowAsync(info.Html, info.Body, false, true);
 
             // Mark as read is useful the same way in either inbox.
             if (!row.IsRead)
