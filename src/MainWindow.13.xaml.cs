@@ -104,11 +104,11 @@ public partial class MainWindow
         // The 10-pixel left margin on Close is the only spacing between the two buttons.
         var close = new Button { Content = "Close", Padding = new Thickness(12, 6, 12, 6), Margin = new Thickness(10, 0, 0, 0) };
         // The guide is closed before account settings open so the two modal dialogs never stack;
-        // ShowDialog has already returned by the time AccountSettings_Click runs, and the settings
+        // ShowDialog has already returned by the time Settings_Click runs, and the settings
         // window then owns focus against the main window rather than against a closing guide. A
         // fresh RoutedEventArgs is passed because the handler is reused as-is and is not expected
         // to read the event source or routed event.
-        accounts.Click += delegate { window.Close(); AccountSettings_Click(this, new RoutedEventArgs()); };
+        accounts.Click += delegate { window.Close(); Settings_Click(this, new RoutedEventArgs()); };
         // Close only closes the guide; the dialog returns no result and the caller does nothing
         // afterwards.
         close.Click += delegate { window.Close(); };

@@ -579,7 +579,7 @@ public partial class MainWindow : Window
 
         if (_workingCts != null) AddFolderMenuItem("Stop Current Operation", Stop_Click);
         context.Items.Add(new Separator());
-        AddFolderMenuItem("Account / Synchronization Settings…", (_, _) => OpenAccountManagement());
+        AddFolderMenuItem("Account / Synchronization Settings…", Settings_Click);
         AddFolderMenuItem("Properties…", FolderProperties_Click);
 
         void AddFolderMenuItem(string header, RoutedEventHandler click, bool window = false)

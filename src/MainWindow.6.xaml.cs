@@ -236,7 +236,7 @@ public partial class MainWindow
         if (_account?.IsEws == true)
         {
             var outOfOffice = new MenuItem { Header = "Automatic Replies (Out of Office)…" };
-            outOfOffice.Click += (_, _) => OpenAutoReply();
+            outOfOffice.Click += (_, _) => ShowAutomaticReplies();
             menu.Items.Add(outOfOffice);
         }
         else AddKerioWebItem(menu, "Out of Office… (Kerio webmail)",

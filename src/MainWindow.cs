@@ -68,8 +68,8 @@ namespace DesktopMail
         /// <summary>
         /// Builds a flat, depth-tagged tree. Internal folders are dropped, only Pictures-location
         /// rows are kept, and Gmail containers are kept only when their count is non-zero. Within
-        /// each level, all siblings are added in display-name order before any of their subtrees
-        /// are visited.
+        /// each level, all siblings are added in the saved pane order, then in display-name order,
+        /// before any of their subtrees are visited.
         /// </summary>
         internal static System.Collections.Generic.IReadOnlyList<FolderRow> ArrangeMailFolders(
             System.Collections.Generic.IEnumerable<FolderRow> source,
@@ -104,8 +104,8 @@ namespace DesktopMail
                         && !rows.ContainsKey(p) && p.StartsWith(
                             parent.Length == 0 ? "" : parent + "/",
                             StringComparison.Ordinal));
-                foreach (var row in group.OrderBy(r => r.DisplayName,
-                    StringComparer.CurrentCultureIgnoreCase))
+                foreach (var row in PaneOrder.Apply(group.OrderBy(r => r.DisplayName,
+                    StringComparer.CurrentCultureIgnoreCase), r => r.FullName, order))
                     result.Add(row.AtDepth(depth));
                 // Pictures parents that have no row of their own get a synthetic row with a count
                 // of 0, at the same depth as the real siblings.
