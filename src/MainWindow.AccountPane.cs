@@ -272,9 +272,13 @@ public partial class MainWindow
     {
         if (_closing) return;
         _remindersChecked = DateTime.Now;
-        var tasks = TasksView.DueReminders(DateTime.Now);
-        ReminderStatus.Text = tasks.Count switch { 0 => "", 1 => "1 task reminder", _ => $"{tasks.Count} task reminders" };
-        CheckTaskReminders(tasks);
+        try
+        {
+            var tasks = TasksView.DueReminders(DateTime.Now);
+            ReminderStatus.Text = tasks.Count switch { 0 => "", 1 => "1 task reminder", _ => $"{tasks.Count} task reminders" };
+            CheckTaskReminders(tasks);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         ShowMailReminder();
         CheckCalendarReminders();
     }
@@ -286,8 +290,7 @@ public partial class MainWindow
         (string, string, DateTimeOffset) pending;
         try
         {
-            pending = index.DueFollowUpReminders(DateTimeOffset.Now)
-                .Select(r => (r.File, r.Subject, r.Reminder)).FirstOrDefault(scope.IsNotShown);
+            pending = index.DueFollowUpReminders(DateTimeOffset.Now).FirstOrDefault(scope.IsNotShown);
         }
         catch (Exception ex) when (ex is IOException or Microsoft.Data.Sqlite.SqliteException) { return; }
         if (pending.Item1 is null) return;

@@ -353,14 +353,21 @@ public partial class MainWindow
     private void SetDownloadPriority(bool on)
     {
         if (_account is not { } account) return;
-        var saved = _settings.Accounts().FirstOrDefault(a => a.StorageIdentity == account.StorageIdentity);
-        if (saved is not null)
+        try
         {
-            saved.PauseExtraInboxChecks = on;
-            _settings.SaveProfile(saved);
+            var saved = _settings.Accounts().FirstOrDefault(a => a.StorageIdentity == account.StorageIdentity);
+            if (saved is not null)
+            {
+                saved.PauseExtraInboxChecks = on;
+                _settings.SaveProfile(saved);
+            }
+            account.PauseExtraInboxChecks = on;
+            if (_storage is not null) InboxPriority.SetChecksPaused(_storage.Root, on);
         }
-        account.PauseExtraInboxChecks = on;
-        if (_storage is not null) InboxPriority.SetChecksPaused(_storage.Root, on);
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            StatusText.Text = "Could not change download priority: " + ex.Message;
+        }
     }
 
     private void UpdateDownloadPriorityUi() =>
