@@ -242,19 +242,7 @@ public partial class MainWindow
             Cursor = Cursors.Hand,
             Child = new TextBlock { Text = "Mail" }
         };
-        _mailChip.MouseLeftButtonUp += (_, _) =>
-        {
-            _activeTab = null;
-            foreach (var tab in _tabs)
-            {
-                tab.Content.Visibility = Visibility.Collapsed;
-                tab.Chip.Background = ChipIdle;
-                tab.Chip.BorderThickness = new Thickness(0);
-            }
-            _mailChip.Background = ChipActive;
-            _mailChip.BorderThickness = new Thickness(0, 0, 0, 2);
-            ModuleTabs.Visibility = Visibility.Visible;
-        };
+        _mailChip.MouseLeftButtonUp += (_, _) => SelectDocumentTab(null);
         _tabRow.Children.Add(_mailChip);
         _tabStrip = new Border { Child = _tabRow, Background = ChipIdle, Visibility = Visibility.Collapsed };
         var area = new DockPanel();

@@ -114,7 +114,6 @@ public partial class MainWindow
             _ when _autoSync.NextRun is { } next => $"Next sync {next.LocalDateTime:HH:mm} (every {_autoSync.IntervalMinutes} min)",
             _ => "Automatic sync off"
         };
-        UpdateDownloadPriorityUi();
     }
 
     private async void SendReceiveAllAccounts_Click(object sender, RoutedEventArgs e) => await RequestAllAccountsReceiveAsync();
@@ -342,67 +341,6 @@ public partial class MainWindow
 
     /// <summary>Ends a running receive of all accounts, including the account it is receiving now.</summary>
     private void StopParallelReceive() => _parallelReceiveStop?.Cancel();
-
-    private bool IsBackgroundSynchronizationInProgress() =>
-        _mailDownloadRunning || _allReceiveRunning || _idleFolderUpdatesRunning || _automaticRun
-        || _currentReceiveAccount is not null || _queuedDownloadAccount is not null;
-
-    /// <summary>Download priority: extra new-mail and deletion checks of the open account are paused until its download finishes.</summary>
-    private bool DownloadPriorityActive() => _account?.PauseExtraInboxChecks == true;
-
-    private void SetDownloadPriority(bool on)
-    {
-        if (_account is not { } account) return;
-        try
-        {
-            var saved = _settings.Accounts().FirstOrDefault(a => a.StorageIdentity == account.StorageIdentity);
-            if (saved is not null)
-            {
-                saved.PauseExtraInboxChecks = on;
-                _settings.SaveProfile(saved);
-            }
-            account.PauseExtraInboxChecks = on;
-            if (_storage is not null) InboxPriority.SetChecksPaused(_storage.Root, on);
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            StatusText.Text = "Could not change download priority: " + ex.Message;
-        }
-    }
-
-    private void UpdateDownloadPriorityUi() =>
-        AutoSyncStatus.ToolTip = DownloadPriorityActive()
-            ? "Download priority is on: extra new-mail checks are paused until this account's download finishes."
-            : null;
-
-    /// <summary>Says how many folder changes of the open account still wait to reach the server.</summary>
-    private void UpdateQueueSummary()
-    {
-        if (_storage is null) return;
-        int queued;
-        try { queued = SpecialFolderPending.Read(_storage).Length; }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return; }
-        if (queued > 0)
-            StatusText.Text = $"{queued:N0} folder update{(queued == 1 ? "" : "s")} queued for the server.";
-    }
-
-    /// <summary>Sends the open account's queued folder updates to the server now.</summary>
-    private async void ApplyOlderDownloadsForSelectedAccount()
-    {
-        if (_account is { } account)
-            await ApplyFolderUpdatesAsync(account, text => StatusText.Text = text);
-    }
-
-    /// <summary>Runs a change made from an activity window; a failure is shown in the status bar.</summary>
-    private Task RunOperationAsync(string operation, Action action)
-    {
-        try { action(); }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
-        {
-            StatusText.Text = $"Error while {operation}: {ex.Message}";
-        }
-        return Task.CompletedTask;
-    }
 
     /// <summary>The folder open in the open account. Read from the account, so any thread may ask.</summary>
     private string? CurrentFolderName() => _account?.OpenMailFolder;
