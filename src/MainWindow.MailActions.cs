@@ -197,12 +197,22 @@ public partial class MainWindow
             panel.Children.Add(at);
         }
         var save = new Button { Content = "Save", IsDefault = true, Padding = new Thickness(14, 4, 14, 4), Margin = new Thickness(0, 16, 0, 0), HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
-        save.Click += (_, _) => window.DialogResult = true;
+        DateTime? date = null;
+        DateTimeOffset? remind = row.FollowUpReminder;
+        save.Click += (_, _) =>
+        {
+            // The pickers refuse a time they cannot read; the dialog stays open.
+            try
+            {
+                date = due.Value?.Date;
+                // Without the reminder part, a reminder the row already has is kept.
+                if (reminder) remind = at.Value is { } time ? new DateTimeOffset(time) : null;
+            }
+            catch (ArgumentException ex) { MessageBox.Show(window, ex.Message, window.Title); return; }
+            window.DialogResult = true;
+        };
         panel.Children.Add(save);
         if (window.ShowDialog() != true) return;
-        DateTime? date = due.Value?.Date;
-        // Without the reminder part, a reminder the row already has is kept.
-        DateTimeOffset? remind = reminder ? at.Value is { } time ? (DateTimeOffset?)new DateTimeOffset(time) : null : row.FollowUpReminder;
         await SaveAnnotationsAsync([row], (index, r) => index.SetFollowUp(r, date, remind),
             reminder && remind is { } reminderAt ? $"Reminder set for {reminderAt.LocalDateTime:g}." : "Follow-up saved on this computer.");
     }
@@ -279,11 +289,16 @@ public partial class MainWindow
         var cancel = new Button { Content = "Cancel", IsCancel = true, MinWidth = 80, Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(8, 0, 0, 0) };
         ok.Click += (_, _) =>
         {
-            if (picker.Value is not { } at || at <= DateTime.Now)
+            // The picker refuses a time it cannot read.
+            try
             {
-                MessageBox.Show(window, "Choose a date and time later than now.", title);
-                return;
+                if (picker.Value is not { } at || at <= DateTime.Now)
+                {
+                    MessageBox.Show(window, "Choose a date and time later than now.", title);
+                    return;
+                }
             }
+            catch (ArgumentException ex) { MessageBox.Show(window, ex.Message, title); return; }
             window.DialogResult = true;
         };
         buttons.Children.Add(ok);
