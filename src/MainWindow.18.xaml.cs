@@ -190,16 +190,10 @@ public partial class MainWindow
                     // refreshed only when something may have been sent.
                     var refreshedGoogle = account.IsMicrosoft365 &&
                         await Task.Run(() => store.List().Any(i => i.State == "Queued"));
-                    var sendingIds = new HashSet<Guid>();
-                    await Task.Run(() => GoogleOutbox.DrainAsync(account, true,
-                        (item, ct) => GoogleClient.SendRawAsync(
-                            GoogleClient.CreateSendMime(
-                                account.ProviderAddress, account.UserName,
-                                [.. item.Recipients], item.DsnNotify), ct),
-                        _outboxStop.Token,
-                        (s, _) => ReportOutboxProgress(s, sendingIds),
-                        async result => ReportOutboxResults(account, storage,
-                            sendingIds, [TrackingStatus(result, "Sending")])));
+                    // The account's queued messages go out through the mail backend.
+                    var scope = new OutboxSendScope { ecq = new() { eco = this }, store = store, account = account, storage = storage };
+                    var sendingIds = await Task.Run(() => scope.ActiveIds());
+                    await Task.Run(() => scope.ProcessAsync());
                     // Items that reported Sending are reconciled against the stored outbox after
                     // the drain.
                     if (sendingIds.Count > 0 && !_closing)

@@ -261,6 +261,7 @@ public partial class MainWindow : Window
         if (_offlinePrepared)
         {
             _autoTimer.Start();
+            StartOutbox();
             await DiscoverFoldersAsync();
             return;
         }
@@ -289,6 +290,7 @@ public partial class MainWindow : Window
             // The saved local index is opened inside this coordinator so
             // SQLite construction stays off the GUI thread.
             await InitializeSavedAccountAsync(settings);
+            StartOutbox();
         }
         catch (Exception ex)
         {

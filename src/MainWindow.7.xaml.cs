@@ -275,7 +275,7 @@ public partial class MainWindow
         // of a GUID. Two backups started in the same second still get distinct folders, e.g.
         // "Triosync-backup-20240101-120000-a1b2c3".
         var destination = Path.Combine(dialog.FolderName, "Triosync-backup-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N")[..6]);
-        await RunArchiveOperation((progress, ct) => Task.Run(() => DataArchive.Backup(_storage.DataDirectory, destination, progress, ct), ct));
+        await RunArchiveOperation((progress, ct) => Task.Run(() => CreateVerifiedBackupAsync(destination, progress, ct), ct));
     }
 
     async void Restore_Click(object sender, RoutedEventArgs e)
@@ -290,7 +290,7 @@ public partial class MainWindow
         // Restore never writes over the source or the live data; it always creates a fresh
         // uniquely named folder under the chosen target.
         var destination = Path.Combine(target.FolderName, "Triosync-restored-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N")[..6]);
-        await RunArchiveOperation((progress, ct) => Task.Run(() => DataArchive.Restore(source.FolderName, destination, progress, ct), ct));
+        await RunArchiveOperation((progress, ct) => Task.Run(() => RestoreBackupCopyAsync(source.FolderName, destination, progress, ct), ct));
     }
 
     /// <summary>
