@@ -45,8 +45,7 @@ public partial class MainWindow
         var panel = new StackPanel { Orientation = Orientation.Horizontal };
         panel.Children.Add(label);
         panel.Children.Add(close);
-        var chip = new Border { Child = panel, Padding = new Thickness(10, 4, 4, 4), Margin = new Thickness(0, 0, 4, 0),
-            CornerRadius = new CornerRadius(4), Background = ChipIdle, Cursor = Cursors.Hand };
+        var chip = new Border { Child = panel, Padding = new Thickness(14, 5, 6, 5), Cursor = Cursors.Hand };
         var tab = new DocumentTab { Kind = "Compose", Content = content, Compose = compose, Account = account, Storage = storage, Chip = chip, Label = label };
         UpdateComposeTabLabel(tab, compose);
         compose.SubjectBox.TextChanged += (_, _) => UpdateComposeTabLabel(tab, compose);
@@ -65,7 +64,8 @@ public partial class MainWindow
         _tabs.Remove(tab);
         _tabRow?.Children.Remove(tab.Chip);
         _documentHost?.Children.Remove(tab.Content);
-        if (ReferenceEquals(_activeTab, tab) || _tabs.Count == 0) SelectDocumentTab(_tabs.LastOrDefault());
+        // Closing the tab on screen goes back to the mail.
+        SelectDocumentTab(ReferenceEquals(_activeTab, tab) ? null : _activeTab);
     }
 
     /// <summary>Shows one document tab, or the mail and module tabs when <paramref name="tab"/> is null.</summary>
@@ -75,12 +75,18 @@ public partial class MainWindow
         foreach (var t in _tabs)
         {
             t.Content.Visibility = ReferenceEquals(t, tab) ? Visibility.Visible : Visibility.Collapsed;
-            t.Chip.Background = ReferenceEquals(t, tab) ? ChipActive : ChipIdle;
+            MarkChip(t.Chip, ReferenceEquals(t, tab));
         }
-        if (_mailChip != null) _mailChip.Background = tab is null ? ChipActive : ChipIdle;
-        if (_documentHost != null) _documentHost.Visibility = tab is null ? Visibility.Collapsed : Visibility.Visible;
+        if (_mailChip != null) MarkChip(_mailChip, tab is null);
         if (_tabStrip != null) _tabStrip.Visibility = _tabs.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         ModuleTabs.Visibility = tab is null ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    private static void MarkChip(Border chip, bool active)
+    {
+        chip.Background = active ? ChipActive : ChipIdle;
+        chip.BorderBrush = TabAccent;
+        chip.BorderThickness = new Thickness(0, 0, 0, active ? 2 : 0);
     }
 
     /// <summary>

@@ -138,13 +138,12 @@ public partial class MainWindow
 
     /// <summary>
     /// Runs the import (or, with <paramref name="reindex"/>, the rebuild of the search index) of
-    /// an archive in a small window of its own; closing the window leaves the job running.
+    /// an archive in a small window of its own, which mail sync does not wait for.
     /// </summary>
     private void StartLocalMailJob(LocalMailArchive archive, bool reindex)
     {
         if (_localJobs.TryGetValue(archive.Root, out var running))
         {
-            running.window.Show();
             running.window.Activate();
             return;
         }
@@ -165,7 +164,8 @@ public partial class MainWindow
         };
         bool finished = false;
         stop.Click += (_, _) => { if (finished) window.Close(); else { cts.Cancel(); stop.IsEnabled = false; } };
-        window.Closing += (_, args) => { if (!finished) { args.Cancel = true; window.Hide(); } };
+        // Closing the window stops the job like Stop does; what was saved stays for Resume / retry.
+        window.Closing += (_, _) => { if (!finished) cts.Cancel(); };
         _localJobs[archive.Root] = (window, cts);
         NoteImportActivity(archive, operation + " running", text.Text);
         window.Show();
@@ -209,8 +209,8 @@ public partial class MainWindow
     /// <summary>Puts an archive's current import state in the import activity panel.</summary>
     private void NoteImportActivity(LocalMailArchive archive, string status, string detail)
     {
-        var row = new ImportActivityRow { Archive = archive.Info.Name, Status = status, Detail = detail.Replace('\n', ' '), Root = archive.Root };
-        var old = _importActivity.FirstOrDefault(r => r.Root == archive.Root);
+        var row = new ImportActivityRow(DateTime.Now, archive.Info.Name, status, detail.Replace('\n', ' '));
+        var old = _importActivity.LastOrDefault(r => r.Source == archive.Info.Name);
         if (old is null) _importActivity.Add(row); else _importActivity[_importActivity.IndexOf(old)] = row;
         ImportActivityContainer.Visibility = Visibility.Visible;
     }
@@ -331,8 +331,7 @@ public partial class MainWindow
                 await view.CloseAsync();
             }
             LocalDataFiles.Children.Remove(node);
-            var row = _importActivity.FirstOrDefault(r => r.Root == archive.Root);
-            if (row != null) _importActivity.Remove(row);
+            foreach (var row in _importActivity.Where(r => r.Source == archive.Info.Name).ToArray()) _importActivity.Remove(row);
         }
         catch (Exception ex) { MessageBox.Show(this, ex.Message, "Cannot remove Local Mail"); }
     }
