@@ -99,7 +99,7 @@ public partial class MainWindow
         if (_closing || _account is not { } current || _storage is not { } storage) return;
         if (_outboxViewTimer is null)
         {
-            _outboxViewTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
+            _outboxViewTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
             _outboxViewTimer.Tick += (_, _) => StartOutbox();
             _outboxViewTimer.Start();
         }
