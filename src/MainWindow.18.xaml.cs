@@ -194,8 +194,8 @@ public partial class MainWindow
                     var scope = new OutboxSendScope { ecq = new() { eco = this }, store = store, account = account, storage = storage };
                     var sendingIds = await Task.Run(() => scope.ActiveIds());
                     await Task.Run(() => scope.ProcessAsync());
-                    // Items that reported Sending are reconciled against the stored outbox after
-                    // the drain.
+                    // Items that were queued or sending are reconciled against the stored outbox
+                    // after the drain.
                     if (sendingIds.Count > 0 && !_closing)
                     {
                         var items = await Task.Run(() => store.List());
