@@ -103,7 +103,7 @@ public partial class MainWindow
             if (folders.Count > 0)
             {
                 var appliedRules = await ApplyRulesAsync(false, working.Token);
-                ruleWarnings = appliedRules.Warnings;
+                ruleWarnings = appliedRules.Review;
             }
             // A finished sync is recorded only if every synced folder reached Complete and no rule
             // produced warnings, so a partial or flagged run is retried later.
@@ -132,7 +132,7 @@ public partial class MainWindow
         }
     }
     async Task KeepAssignedSyncedAsync(AccountSettings account, MessageStorage storage,
-        MailIndex index, Progress<SyncProgress> progress, CancellationTokenSource cts)
+        MailIndex index, Progress<string> progress, CancellationTokenSource cts)
     {
         try
         {
@@ -142,8 +142,8 @@ public partial class MainWindow
                 {
                     // Notifications with no message ids are ignored.
                     if (ids.Length == 0) return;
-                    var applied = await ApplyRulesAsync(false, ct2, ids);
-                    if (applied.Changed > 0) RefreshFolders();
+                    var applied = await ApplyRulesAsync(false, ct2);
+                    if (applied.Applied > 0) RefreshFolders();
                 }, progress, cts.Token);
             }
             else
