@@ -20,7 +20,7 @@ public partial class MainWindow : Window
         _listPreviewCts?.Cancel();
         _previewVersion++;
         _messageLoadRevision++;
-        FinishCleanupRead(force: false);
+        FinishCleanupRead(movedToNext: false);
         HideLocalPst();
         HideOutboxFolder();
         // The account, storage and index are cleared only after push and previews have stopped, so
@@ -135,7 +135,7 @@ public partial class MainWindow : Window
             // Cleared before SetAccount, not only in finally, so anything SetAccount starts sees
             // the switch as done.
             _navigatingAccount = false;
-            SetAccount(account, index, openInbox: true);
+            SetAccount(account, index, deferNetwork: true);
             // Wait for the destination account's own folder load before looking up the requested folder.
             await _folderRefreshTask;
             if (revision != _accountNavigationRevision) return;
@@ -147,7 +147,7 @@ public partial class MainWindow : Window
                 // of its own; the message list is then reloaded explicitly.
                 _restoringFolders = true;
                 try { FolderList.SelectedItem = null; } finally { _restoringFolders = false; }
-                ReloadMessages(force: true, reenter: false);
+                ReloadMessages(resetPage: true, preserveSelection: false);
                 StatusText.Text = "This folder has not been downloaded yet.";
             }
             await _localMessageLoad;

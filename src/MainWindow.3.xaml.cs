@@ -73,7 +73,7 @@ public partial class MainWindow : Window
                 // counts as an attempt.
                 File.WriteAllText(LastCheckFile, DateTime.UtcNow.ToString("O"));
                 using var http = UpdateHttp();
-                info = await AppUpdate.CheckAsync(http, AppIdentity.BuildNumber);
+                info = await AppUpdate.CheckAsync(http, AppIdentity.BuildNumber, _bodyLifetime.Token);
             }
             catch (Exception e) when (e is HttpRequestException or TaskCanceledException
                 or IOException or UnauthorizedAccessException or InvalidDataException
@@ -140,7 +140,7 @@ public partial class MainWindow : Window
         try
         {
             using var http = UpdateHttp();
-            info = await AppUpdate.CheckAsync(http, AppIdentity.BuildNumber);
+            info = await AppUpdate.CheckAsync(http, AppIdentity.BuildNumber, _bodyLifetime.Token);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException
             or InvalidDataException or JsonException or KeyNotFoundException or InvalidOperationException)

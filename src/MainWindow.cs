@@ -253,7 +253,7 @@ namespace DesktopMail
                     }
                     // The user has since opened another folder, so this stale request is skipped.
                     if (account.OpenMailFolder != folder) continue;
-                    await RunSyncAsync(folder, forceMetadata: true);
+                    await RunSyncAsync(folder, automatic: true);
                 }
             }
             catch (Exception ex)
