@@ -352,7 +352,7 @@ public partial class MainWindow : Window
         HeaderLeftMenu.Items.Add(UpdateRemindersMenu);
         HeaderLeftMenu.Items.Add(Header(NewItem(ShowPstActivity_Click), "Import Activity"));
         HeaderLeftMenu.Items.Add(Header(NewItem(ImportEml_Click), "Import .eml Files…"));
-        AttachPstAction = Header(NewItem(new MenuItem(), OpenPst_Click), "Open Outlook Data File (.pst)…");
+        AttachPstAction = Header(NewItem(new MenuItem(), OpenPst_Click), "Open .pst File (read-only)…");
         HeaderLeftMenu.Items.Add(AttachPstAction);
         AttachPstAsEmlAction = Header(NewItem(new MenuItem(), ImportPstLocal_Click), "Import .pst into Local Mail…");
         HeaderLeftMenu.Items.Add(AttachPstAsEmlAction);
