@@ -408,7 +408,7 @@ public partial class MainWindow : Window
     internal static async Task<(string Html, string Body, string From, string ToText, IReadOnlyList<(int index, string name, long size)> Attach,
         string SenderName, string SenderAddress, DateTimeOffset? Sent)> LoadDailyPreviewAsync(string path)
     {
-        var preview = await LoadPreviewAsync(path, includeAttachments: false);
+        var preview = await LoadPreviewAsync(path, images: false);
         return (preview.Html, preview.Body,
             preview.From, preview.ToText, preview.Attachments.Select(a => (a.Index, a.FileName, a.Size)).ToArray(),
             preview.SenderName, preview.SenderAddress, preview.Sent);

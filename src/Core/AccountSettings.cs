@@ -27,6 +27,8 @@ public sealed class AccountSettings
     [JsonIgnore] public bool IsNativeEas => IncomingProtocol == "EAS";
     [JsonIgnore] public bool IsEws => IncomingProtocol == "EWS";
     [JsonIgnore] public bool IsMicrosoft365 => IncomingProtocol == "O365";
+    /// <summary>The Gmail / Proton Mail setup check (CloudSetupCheck.For).</summary>
+    [JsonIgnore] public CloudSetupCheck CloudSetupStatus => CloudSetupCheck.For(this);
     public string PopAccountIdentity { get; set; } = "";
     public bool PopLeaveOnServer { get; set; } = true;
     public bool DownloadHeadersOnly { get; set; }
