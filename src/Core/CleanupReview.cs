@@ -17,6 +17,7 @@ public sealed class CleanupReviewStore
       c.ExecuteNonQuery(); }
     private SqliteConnection Open() { var db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = _path }.ToString()); db.Open(); return db; }
     public bool Enabled { get { using var db = Open(); using var c = db.CreateCommand(); c.CommandText = "SELECT enabled FROM preferences WHERE id=1"; return Convert.ToInt64(c.ExecuteScalar()) == 1; } set { using var db = Open(); using var c = db.CreateCommand(); c.CommandText = "UPDATE preferences SET enabled=$e WHERE id=1"; c.Parameters.AddWithValue("$e", value ? 1 : 0); c.ExecuteNonQuery(); } }
+    public Task SetEnabledAsync(bool enabled) => Task.Run(() => Enabled = enabled);
     public void RecordView(string path, double seconds, bool movedToNext)
     {
         // Nothing is recorded while disabled, and zero, negative, NaN or infinite durations are

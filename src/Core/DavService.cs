@@ -498,7 +498,7 @@ public sealed class DavService
         return memory.ToArray();
     }
 
-    public IReadOnlyList<GroupwareRow> Read(MessageStorage storage,bool contacts)
+    public IReadOnlyList<GroupwareRow> Read(MessageStorage storage,bool contacts=false)
     {
         // A migrated native-Exchange item keeps its Outlook/Exchange ItemId as the UID.
         // Prefer that authoritative native copy rather than showing a duplicate CalDAV one.

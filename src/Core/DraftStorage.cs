@@ -90,6 +90,20 @@ public sealed class DraftStore
 		System.IO.File.Move(temporaryPath, path, overwrite: true);
 	}
 
+	/// <summary>The saved drafts, newest first; files that cannot be read are counted apart.</summary>
+	public IReadOnlyList<SavedDraft> List(out int unreadable)
+	{
+		var drafts = new List<SavedDraft>();
+		unreadable = 0;
+		if (!System.IO.Directory.Exists(DirectoryPath)) return drafts;
+		foreach (var file in System.IO.Directory.EnumerateFiles(DirectoryPath, "*.json"))
+		{
+			try { if (JsonSerializer.Deserialize<SavedDraft>(System.IO.File.ReadAllText(file)) is { } draft) drafts.Add(draft); else unreadable++; }
+			catch (Exception ex) when (ex is System.IO.IOException or JsonException or UnauthorizedAccessException) { unreadable++; }
+		}
+		return drafts.OrderByDescending(d => d.Updated).ToArray();
+	}
+
 	public SavedDraft? Get(Guid id)
 	{
 		try

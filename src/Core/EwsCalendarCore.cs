@@ -81,10 +81,6 @@ public sealed class EwsDirectory : IDisposable
     public void Dispose() { session?.Dispose(); gate.Dispose(); }
 }
 
-/// <summary>EWS mail folder with its display path, distinguished kind and counts.</summary>
-public sealed record EwsFolder(string Id, string Name, string Kind, int Total, int Unread)
-{ public FolderAttributes Attributes => Kind switch { "inbox" => FolderAttributes.Inbox, "sentitems" => FolderAttributes.Sent, "deleteditems" => FolderAttributes.Trash, "junkemail" => FolderAttributes.Junk, "drafts" => FolderAttributes.Drafts, _ => FolderAttributes.None }; }
-
 public static class EwsFolders
 {
     public static async Task<EwsFolder[]> DiscoverAsync(EwsSession session, CancellationToken ct)

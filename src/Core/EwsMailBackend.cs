@@ -865,7 +865,7 @@ public sealed partial class EwsMailBackend : IMailBackend, IPermanentEmptyBacken
                     new XElement(EwsSession.T + "Message", new XElement(EwsSession.T + "IsRead", read)))))));
         await session.CallAsync(request, ct, allowBusyRetry: false).ConfigureAwait(false);
         // The local snapshot is updated too, so the next sync does not treat the change as new.
-        index.SetRead(folder.Name, "1", uid, read, updateSnapshot: true);
+        index.SetRead(folder.Name, "1", uid, read, true);
     }
 
     /// <summary>One lock span and one EWS connection for a whole permanent

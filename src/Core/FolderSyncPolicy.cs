@@ -93,7 +93,7 @@ public static class FolderSyncPolicy
         .Any(part => part.Equals("RSS Feeds", StringComparison.OrdinalIgnoreCase) ||
                      part.Equals("RSS Subscriptions", StringComparison.OrdinalIgnoreCase));
 
-    public static bool IsEnabled(AccountSettings account, string fullName, FolderAttributes attributes, char separator)
+    public static bool IsEnabled(AccountSettings account, string fullName, FolderAttributes attributes, char separator = '/')
     {
         // Feed and internal folders are excluded before any user selection is consulted, so
         // choosing them in Settings has no effect.

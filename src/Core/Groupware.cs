@@ -257,7 +257,7 @@ public static class GroupwareParser
     /// Returns one row per top-level VEVENT, VTODO or VCARD. Nested components only change the
     /// depth and add no rows.
     /// </summary>
-    public static IReadOnlyList<GroupwareRow> Parse(string raw, string file)
+    public static IReadOnlyList<GroupwareRow> Parse(string raw, string file = "")
     {
         var result = new List<GroupwareRow>();
         var unfolded = Regex.Replace(raw, "\\r?\\n[ \\t]", "");

@@ -18,6 +18,9 @@ public static class HtmlMail
     /// </summary>
     static readonly HashSet<string> Attributes = new("style class id title alt width height align valign bgcolor color face size border cellpadding cellspacing colspan rowspan dir".Split(' '));
 
+    /// <summary>Plain text as HTML the way the preview shows it: encoded, in a wrapping pre block.</summary>
+    public static string PlainTextToHtml(string text) => "<pre style='white-space:pre-wrap'>" + WebUtility.HtmlEncode(text) + "</pre>";
+
     public static string ToPlainText(string html)
     {
         // Quoting an oversized message fails loudly here, while Preview degrades to a notice

@@ -10,7 +10,8 @@ public sealed partial class MailIndex
 {
     internal string LastQuery { get; private set; } = "";
 
-    public MailIndex(MessageStorage storage, string? databasePath = null, bool pooling = true)
+    public MailIndex(MessageStorage storage, string? databasePath = null, bool pooling = true,
+        bool readOnly = false, bool log = false, bool logLookups = false, bool system = false)
     {
         _databasePath = databasePath ?? storage.IndexPath;
         _pooling = pooling;
@@ -137,7 +138,7 @@ public sealed partial class MailIndex
         command.ExecuteNonQuery();
     }
 
-    public void EnsureFolderIfMissing(string name, string uidValidity)
+    public void EnsureFolderIfMissing(string name, string uidValidity = "1")
     {
         using var db = Open();
         using var command = db.CreateCommand();

@@ -260,7 +260,7 @@ public sealed partial class MailIndex
         return actual;
     }
 
-    public IReadOnlyList<MailRow> TodayRows(string folder, string uidValidity, DateTimeOffset? since, int limit, bool flaggedOnly = false)
+    public IReadOnlyList<MailRow> TodayRows(string? folder = null, string? uidValidity = null, DateTimeOffset? since = null, int limit = 100, bool flaggedOnly = false)
     {
         var result = new List<MailRow>();
         using var db = Open();

@@ -14,7 +14,7 @@ public static class MessageIds
     /// </summary>
     public const string FallbackDomain = "quatevik.invalid";
 
-    public static string New(string? senderAddress)
+    public static string New(string? senderAddress = null)
         => MimeUtils.GenerateMessageId(Domain(senderAddress));
 
     /// <summary>The sender's own domain, or a reserved one if it cannot be read or is this machine's name.</summary>

@@ -26,6 +26,9 @@ public sealed class MessageStorage
         Root=StorageLayout.Resolve(account);
         StorageLayout.Initialize(account,Root);
     }
+    /// <summary>The data directory whose "accounts" folder holds this account's folder.</summary>
+    public string DataDirectory=>Path.GetFileName(Path.GetDirectoryName(Root)) is "accounts"?Path.GetDirectoryName(Path.GetDirectoryName(Root))!:Root;
+    public string OutboxMimePath(string accountEmail,Guid id)=>new OutboxStore(this).MimePath(id);
     public string IndexPath=>Path.Combine(Root,"mail-index.db");
     public string MessagesPath=>Path.Combine(Root,"Messages");
     public string FileFor(string folder,string uidValidity,uint uid)

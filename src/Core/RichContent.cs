@@ -19,7 +19,7 @@ public static class RichContent
         return Convert.ToBase64String(stream.ToArray());
     }
 
-    public static FlowDocument Load(string? package, string fallback)
+    public static FlowDocument Load(string? package, string fallback = "")
     {
         // Fallback text stays when package is null or empty; a package that is present replaces it
         // entirely.

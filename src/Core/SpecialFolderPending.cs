@@ -53,7 +53,7 @@ public static class SpecialFolderPending {
 			return await LocalSpecialMail.TransferAsync(account, row, target, copy, ct).ConfigureAwait(false);
 		} finally { gate.Release(); }
 	}
-	public static async Task<IReadOnlyList<(MailRow Row, Exception Error)>> StageManyAsync(AccountSettings account, IReadOnlyList<MailRow> rows, string target, IProgress<int>? progress, CancellationToken ct, (MessageStorage Storage, MailIndex Index)? opened = null) {
+	public static async Task<IReadOnlyList<(MailRow Row, Exception Error)>> StageManyAsync(AccountSettings account, IReadOnlyList<MailRow> rows, string target, IProgress<int>? progress, CancellationToken ct = default, (MessageStorage Storage, MailIndex Index)? opened = null) {
 		var storage = opened?.Storage ?? new MessageStorage(account);
 		var index = opened?.Index ?? new MailIndex(storage);
 		var gate = OperationGate(storage);
