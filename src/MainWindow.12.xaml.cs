@@ -105,11 +105,8 @@ public partial class MainWindow : Window
             // stored account, not the caller's copy, and fails if the account was removed
             // meanwhile.
             var saved = _settings.Accounts().FirstOrDefault(a => AccountIdentity.SameMailbox(a, selected)) ?? throw new InvalidOperationException("Account was removed.");
-            await Task.Run(async () =>
-            {
-                await foreach (var result in (verifier ?? new SyncVerification(_settings)).VerifyAsync(saved, cancel.Token, text))
-                    ((IProgress<VerificationResult>)updates).Report(result);
-            }, cancel.Token);
+            await Task.Run(() => (verifier ?? new SyncVerification()).RunAsync(saved, new MessageStorage(saved),
+                ((IProgress<VerificationResult>)updates).Report, ((IProgress<string>)text).Report, cancel.Token), cancel.Token);
             // Progress posts are queued asynchronously. Yielding at Background priority lets the
             // queued row adds run before the rows are counted below.
             await Dispatcher.Yield(DispatcherPriority.Background);
@@ -180,10 +177,10 @@ public partial class MainWindow : Window
             button.Click += (_, _) => { answered = true; window.Close(); act(); };
             actions.Children.Add(button);
         }
-        Choose("Open task", () => view.OpenReminderItem(item));
-        Choose("Snooze 15 min", () => view.SnoozeReminderItem(item, TimeSpan.FromMinutes(15)));
-        Choose("Snooze 1 hour", () => view.SnoozeReminderItem(item, TimeSpan.FromHours(1)));
-        Choose("Dismiss", () => view.DismissReminderItem(item));
+        Choose("Open task", () => view.OpenTask(item));
+        Choose("Snooze 15 min", () => view.SnoozeReminder(item, TimeSpan.FromMinutes(15)));
+        Choose("Snooze 1 hour", () => view.SnoozeReminder(item, TimeSpan.FromHours(1)));
+        Choose("Dismiss", () => view.DismissReminder(item));
 
         // Closing without choosing snoozes rather than acknowledging, so a task is
         // never silently lost. _closing covers app shutdown (Alt+F4 off the owning
@@ -196,7 +193,7 @@ public partial class MainWindow : Window
             // can throw; the snooze is already recorded either way, so the exception is ignored.
             e.Cancel = true;
             answered = true;
-            view.SnoozeReminderItem(item, TimeSpan.FromMinutes(15));
+            view.SnoozeReminder(item, TimeSpan.FromMinutes(15));
             try { window.Close(); } catch { }
         };
         // Clearing the field lets CheckTaskReminders show the next reminder.
