@@ -393,7 +393,7 @@ public partial class MainWindow : Window
         if (item.Mail.IsHeaderOnly) { StatusText.Text = "Open the message first so it is downloaded, then delete it."; return false; }
         try
         {
-            await Task.Run(() => SpecialFolderPending.StageAsync(item.Account, item.Mail, "Deleted Items", expunge: false,
+            await Task.Run(() => SpecialFolderPending.StageAsync(item.Account, item.Mail, "Deleted Items", false,
                 System.Threading.CancellationToken.None));
             StatusText.Text = "Deleted from " + item.Account.EmailAddress + ". The server is updated in the background.";
             // The folder list is refreshed only when the deleted item belongs to the account shown

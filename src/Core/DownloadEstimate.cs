@@ -48,7 +48,7 @@ public sealed class DownloadEstimate
     }
 
     /// <summary>Time left for <paramref name="remaining"/> messages at the recent rate; null while unknown (no rate yet, or downloads paused).</summary>
-    public TimeSpan? TimeLeft(long remaining)
+    public TimeSpan? TimeLeftFor(long remaining)
     {
         if (remaining <= 0) return TimeSpan.Zero;
         // Below 0.05 messages per minute (one message in 20 minutes) downloads count as paused,
@@ -72,10 +72,68 @@ public sealed class DownloadEstimate
     {
         0 => "Done",
         < 0 => "Unknown until the server reports folder totals",
-        _ => TimeLeft(remaining) is { } e ? "About " + FormatDuration(e)
+        _ => TimeLeftFor(remaining) is { } e ? "About " + FormatDuration(e)
             : PerMinute is null ? "Measuring download speed…"
             : "Unknown: downloads are paused or very slow",
     };
 
     public string SpeedText() => PerMinute is { } m ? $"{m:N0} messages per minute" : "Measuring…";
+
+    /// <summary>What the account's index holds: messages saved whole and their bytes, messages
+    /// saved as headers only, and the server's last reported total (-1 when none). With a folder
+    /// name the counts are that folder's.</summary>
+    public sealed record StoredCounts(long KnownMessages, long KnownBytes, long HeaderOnlyMessages, long ServerTotal);
+
+    private long headerOnly;
+    private StoredCounts? source;
+    private long remaining = -1;
+
+    public static StoredCounts FromLocalMetadata(AccountSettings? account, string? folderName) =>
+        account is null ? new(0, 0, 0, -1) : Count(account, folderName);
+
+    public static StoredCounts FromStoredSource(AccountSettings account, string? folderName) => Count(account, folderName);
+
+    private static StoredCounts Count(AccountSettings account, string? folder)
+    {
+        var path = Path.Combine(StorageLayout.Resolve(account), "mail-index.db");
+        if (!File.Exists(path)) return new(0, 0, 0, -1);
+        using var db = new Microsoft.Data.Sqlite.SqliteConnection(new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder { DataSource = path, Mode = Microsoft.Data.Sqlite.SqliteOpenMode.ReadOnly, Pooling = false }.ToString());
+        db.Open();
+        using var c = db.CreateCommand();
+        c.CommandText = "SELECT COALESCE(SUM(file_path NOT LIKE '%.header-only'),0), COALESCE(SUM(CASE WHEN file_path NOT LIKE '%.header-only' AND size_bytes>0 THEN size_bytes ELSE 0 END),0), COALESCE(SUM(file_path LIKE '%.header-only'),0) FROM messages WHERE active=1 AND ($f IS NULL OR folder=$f)";
+        c.Parameters.AddWithValue("$f", (object?)folder ?? DBNull.Value);
+        long known, bytes, headers;
+        using (var r = c.ExecuteReader()) { r.Read(); known = r.GetInt64(0); bytes = r.GetInt64(1); headers = r.GetInt64(2); }
+        long total = -1;
+        c.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name='folder_server_counts'";
+        if (folder is not null && (long)c.ExecuteScalar()! > 0)
+        {
+            c.CommandText = "SELECT total FROM folder_server_counts WHERE name=$f AND total>=0";
+            if (c.ExecuteScalar() is long stored) total = stored;
+        }
+        return new(known, bytes, headers, total);
+    }
+
+    /// <summary>A count of saved messages; successive counts give the download speed.</summary>
+    public void AddKnown(long messages, long bytes) => Add(DateTime.Now, messages);
+
+    public void AddHeaderOnly(long messages) => headerOnly = messages;
+
+    /// <summary>The stored counts of the folder being downloaded; used while the server has not
+    /// reported the folder's total in this pass.</summary>
+    public void ReplaceSource(StoredCounts counts) => source = counts;
+
+    /// <summary>What is left on the server in the folder being downloaded.</summary>
+    public string ForSource(int folderTotal, int folderMessages)
+    {
+        remaining = folderTotal > 0 ? Math.Max(0, folderTotal - folderMessages)
+            : source is { ServerTotal: >= 0 } s ? Math.Max(0, s.ServerTotal - s.KnownMessages) : -1;
+        return remaining < 0 ? "Unknown until the server reports folder totals"
+            : $"{remaining:N0} messages" + (headerOnly > 0 ? $" ({headerOnly:N0} saved as headers only)" : "");
+    }
+
+    public string Speed => SpeedText();
+
+    /// <summary>Time left for what ForSource last found on the server.</summary>
+    public string TimeLeft => TimeLeftText(remaining);
 }

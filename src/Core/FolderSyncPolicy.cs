@@ -93,6 +93,10 @@ public static class FolderSyncPolicy
         .Any(part => part.Equals("RSS Feeds", StringComparison.OrdinalIgnoreCase) ||
                      part.Equals("RSS Subscriptions", StringComparison.OrdinalIgnoreCase));
 
+    /// <summary>A location the folder pane shows: any mail folder path, also one with no folder
+    /// row of its own, except feed and internal folders.</summary>
+    public static bool IsPicturesLocation(string fullName) => !IsRssFolder(fullName) && !IsInternalMailFolder(fullName);
+
     public static bool IsEnabled(AccountSettings account, string fullName, FolderAttributes attributes, char separator = '/')
     {
         // Feed and internal folders are excluded before any user selection is consulted, so
