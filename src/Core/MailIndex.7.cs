@@ -227,8 +227,8 @@ SELECT CASE WHEN conversation_key<>'' THEN conversation_key ELSE file_path END A
         return rows;
     }
 
-    /// <summary>Marks the messages stored at these paths read or unread here; a Microsoft 365
-    /// account also queues the change for its server.</summary>
+    /// <summary>Marks the messages stored at these paths read or unread in this index; the server
+    /// step has already been taken by the caller.</summary>
     public Task ApplyMarkAsync(IEnumerable<string> paths, bool read) => Task.Run(() =>
     {
         var rows = new List<(string Folder, string Validity, uint Uid)>();
@@ -240,7 +240,7 @@ SELECT CASE WHEN conversation_key<>'' THEN conversation_key ELSE file_path END A
             using var r = c.ExecuteReader();
             while (r.Read()) rows.Add((r.GetString(0), r.GetString(1), checked((uint)r.GetInt64(2))));
         }
-        foreach (var row in rows) SetRead(row.Folder, row.Validity, row.Uid, read);
+        foreach (var row in rows) SetRead(row.Folder, row.Validity, row.Uid, read, queueGraph: false);
     });
 
     /// <summary>The stored row of a clean-up candidate, found by its file; null when the message

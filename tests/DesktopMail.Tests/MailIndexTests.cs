@@ -25,7 +25,7 @@ public class MailIndexTests : IDisposable
     FolderRow Inbox => index.ListFolders().Single(f => f.FullName == "INBOX");
 
     async Task<string> SaveAsync(string subject, string from, string body, DateTimeOffset sent, DateTimeOffset? received = null,
-        string? messageId = null, string? inReplyTo = null, string? listUnsubscribe = null)
+        string? messageId = null, string? inReplyTo = null, string? listUnsubscribe = null, string folder = "INBOX")
     {
         var message = new MimeMessage { Subject = subject, Date = sent, Body = new TextPart("plain") { Text = body } };
         message.From.Add(MailboxAddress.Parse(from));
@@ -34,7 +34,7 @@ public class MailIndexTests : IDisposable
         if (inReplyTo is not null) { message.InReplyTo = inReplyTo; message.References.Add(inReplyTo); }
         if (listUnsubscribe is not null) message.Headers.Add(HeaderId.ListUnsubscribe, listUnsubscribe);
         if (received is { } at) message.Headers.Insert(0, new Header(HeaderId.Received, "from mx.example.com by mail.example.org; " + MimeKit.Utils.DateUtils.FormatDate(at)));
-        var manifest = new MessageManifest("INBOX", "7", nextUid++);
+        var manifest = new MessageManifest(folder, "7", nextUid++);
         var path = storage.FileFor(manifest.Folder, manifest.UidValidity, manifest.Uid);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         await message.WriteToAsync(path);
@@ -161,6 +161,40 @@ public class MailIndexTests : IDisposable
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             foreach (var dir in new[] { root + "-backup", root + "-restored" }) if (Directory.Exists(dir)) Directory.Delete(dir, true);
         }
+    }
+
+    sealed class FakeServer(List<string> items, int failAt) : IPermanentEmptyBackend
+    {
+        public readonly List<string> Deleted = [];
+        public Task<IPermanentEmptySession> OpenEmptySessionAsync(AccountSettings account, CancellationToken ct) =>
+            Task.FromResult<IPermanentEmptySession>(new PermanentEmptySession(
+                (folder, _) => Task.FromResult(items.Select(id => new PermanentEmptyItem(folder, "7", id)).ToArray()),
+                (row, _) => Task.FromResult(new PermanentEmptyItem(row.Folder, row.UidValidity, row.Uid.ToString())),
+                (item, _) => Deleted.Count == failAt ? throw new IOException("connection lost") : Task.Run(() => Deleted.Add(item.Id)),
+                () => { }));
+    }
+
+    [Fact]
+    public async Task PermanentEmptyResumesItsSavedListAfterAnInterruption()
+    {
+        index.SetFolder("Deleted Items", "7");
+        var kept = await SaveAsync("Old news", "a@example.com", "x", DateTimeOffset.Now, folder: "Deleted Items");
+        await SaveAsync("Older news", "b@example.com", "x", DateTimeOffset.Now, folder: "Deleted Items");
+        var account = new AccountSettings { EmailAddress = "me@example.org", UserName = "me", ImapHost = "localhost" };
+        var server = new FakeServer(["s1", "s2", "s3"], failAt: 2);
+
+        await Assert.ThrowsAsync<IOException>(() => PermanentFolderEmpty.RunAsync(account, index, storage, "Deleted Items", server, null, CancellationToken.None));
+        Assert.True(PermanentFolderEmpty.Pending(storage, "Deleted Items"));
+        Assert.Throws<InvalidOperationException>(() => PermanentFolderEmpty.CheckMove(storage, "INBOX", "Deleted Items"));
+
+        server = new FakeServer(["s9"], failAt: -1);   // the server's list now differs: only the saved one is resumed
+        Assert.Equal(2, await PermanentFolderEmpty.RunAsync(account, index, storage, "Deleted Items", server, null, CancellationToken.None));
+        Assert.Equal(["s3"], server.Deleted);
+        Assert.False(PermanentFolderEmpty.Pending(storage, "Deleted Items"));
+        Assert.Empty(index.GetMessages("Deleted Items", "7", "", 0, 50));
+        Assert.True(File.Exists(kept) && PermanentFolderEmpty.RetainsOriginal(storage, kept));
+        Assert.True(PermanentFolderEmpty.IsSpecial("Junk", MailKit.FolderAttributes.None));
+        Assert.False(PermanentFolderEmpty.IsSpecial("INBOX", MailKit.FolderAttributes.Trash));
     }
 
     [Fact]
