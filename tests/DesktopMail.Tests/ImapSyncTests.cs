@@ -28,8 +28,15 @@ public class ImapSyncTests
     [Fact]
     public async Task InboxLandsInTheIndexAndOnDiskAndReadStateReachesTheServer()
     {
-        new Harmony("DesktopMail.Tests.ImapSync").Patch(typeof(SecretProtection).GetMethod(nameof(SecretProtection.Unprotect)),
+        var harmony = new Harmony("DesktopMail.Tests.ImapSync");
+        harmony.Patch(typeof(SecretProtection).GetMethod(nameof(SecretProtection.Unprotect)),
             prefix: new HarmonyMethod(typeof(ImapSyncTests).GetMethod(nameof(PlainSecret), BindingFlags.NonPublic | BindingFlags.Static)));
+        try { await SyncAndMarkRead(); }
+        finally { harmony.UnpatchAll(harmony.Id); }
+    }
+
+    static async Task SyncAndMarkRead()
+    {
         using var server = new ImapClient();
         try { await server.ConnectAsync(Host, Port, SecureSocketOptions.SslOnConnect); }
         catch (SocketException ex) { Assert.Fail($"No Dovecot test server on {Host}:{Port} ({ex.Message}); .ci/run starts it with .ci/dovecot-test."); }
