@@ -261,6 +261,7 @@ public partial class MainWindow : Window
         if (_offlinePrepared)
         {
             _autoTimer.Start();
+            StartOutbox();
             await DiscoverFoldersAsync();
             return;
         }
@@ -277,7 +278,7 @@ public partial class MainWindow : Window
             AccountSettings? settings = _settings.DefaultAccount();
             if (settings is null)
             {
-                SettingsWindow setup = new(settings, firstRun: true) { Owner = this };
+                SettingsWindow setup = new(settings, activateOnSave: true) { Owner = this };
                 // Setup only runs when no account is saved, so settings is always null here and
                 // cancelling the dialog always returns.
                 if (setup.ShowDialog() == true && setup.SavedAccount is not null)
@@ -289,6 +290,7 @@ public partial class MainWindow : Window
             // The saved local index is opened inside this coordinator so
             // SQLite construction stays off the GUI thread.
             await InitializeSavedAccountAsync(settings);
+            StartOutbox();
         }
         catch (Exception ex)
         {

@@ -81,7 +81,7 @@ public partial class MainWindow
         // new-mail alerts at line 125.
         if (settings is null) DisplayScale.Register();
         InitializeComponent();
-        ConfigureOutlookMain168();
+        ConfigureOutlook();
         StateChanged += (_, _) => ApplyMaximizedInset();
         SourceInitialized += (_, _) => ApplyMaximizedInset();
         ApplyMaximizedInset();
@@ -275,7 +275,7 @@ public partial class MainWindow
         // of a GUID. Two backups started in the same second still get distinct folders, e.g.
         // "Triosync-backup-20240101-120000-a1b2c3".
         var destination = Path.Combine(dialog.FolderName, "Triosync-backup-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N")[..6]);
-        await RunArchiveOperation((progress, ct) => Task.Run(() => DataArchive.Backup(_storage.DataDirectory, destination, progress, ct), ct));
+        await RunArchiveOperation((progress, ct) => Task.Run(() => CreateVerifiedBackupAsync(destination, progress, ct), ct));
     }
 
     async void Restore_Click(object sender, RoutedEventArgs e)
@@ -290,7 +290,7 @@ public partial class MainWindow
         // Restore never writes over the source or the live data; it always creates a fresh
         // uniquely named folder under the chosen target.
         var destination = Path.Combine(target.FolderName, "Triosync-restored-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N")[..6]);
-        await RunArchiveOperation((progress, ct) => Task.Run(() => DataArchive.Restore(source.FolderName, destination, progress, ct), ct));
+        await RunArchiveOperation((progress, ct) => Task.Run(() => RestoreBackupCopyAsync(source.FolderName, destination, progress, ct), ct));
     }
 
     /// <summary>
@@ -304,7 +304,7 @@ public partial class MainWindow
         // entirely, so no mail action can start against the data being copied.
         _archiveOperation = true;
         _workingCts = new();
-        ToggleWorking(true, contentBusy: true);
+        ToggleWorking(true, true);
         CalendarView.IsEnabled = PeopleView.IsEnabled = ServerTasksView.IsEnabled = TasksView.IsEnabled = NotesView.IsEnabled = NewMailButton.IsEnabled = false;
         try
         {
@@ -329,7 +329,7 @@ public partial class MainWindow
             // "idle" (see canAct in BuildMailContextMenu and the guards in Backup_Click and
             // Restore_Click).
             _workingCts.Dispose(); _workingCts = null;
-            ToggleWorking(false, contentBusy: true);
+            ToggleWorking(false, true);
             CalendarView.IsEnabled = PeopleView.IsEnabled = ServerTasksView.IsEnabled = TasksView.IsEnabled = NotesView.IsEnabled = NewMailButton.IsEnabled = true;
         }
     }
