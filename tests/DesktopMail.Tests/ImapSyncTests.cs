@@ -52,7 +52,7 @@ public class ImapSyncTests
         string dir = Path.Combine(Path.GetTempPath(), "dm-imap-" + Guid.NewGuid().ToString("N"));
         var account = new AccountSettings
         {
-            ImapHost = Host, ImapPort = Port, UserName = User, EmailAddress = User + "@localhost", DataDirectory = dir,
+            ImapHost = Host, ImapPort = Port, UserName = User, EmailAddress = User + "@localhost", DataDirectory = dir, SyncFolders = ["INBOX"],
             EncryptedPassword = Convert.ToBase64String(Encoding.UTF8.GetBytes(Password)),
         };
         var storage = new MessageStorage(account);
@@ -69,7 +69,7 @@ public class ImapSyncTests
         await inbox.CloseAsync();
         await inbox.OpenAsync(FolderAccess.ReadOnly);
         var flags = (await inbox.FetchAsync(0, -1, MessageSummaryItems.Envelope | MessageSummaryItems.Flags))
-            .ToDictionary(m => m.Envelope.Subject, m => m.Flags!.Value.HasFlag(MessageFlags.Seen));
+            .ToDictionary(m => m.Envelope.Subject!, m => m.Flags!.Value.HasFlag(MessageFlags.Seen));
         Assert.Equal(new Dictionary<string, bool> { ["Quarterly report"] = true, ["Lunch on Friday"] = false }, flags);
         await server.DisconnectAsync(true);
         Directory.Delete(dir, true);
