@@ -103,7 +103,7 @@ public partial class MainWindow
             if (folders.Count > 0)
             {
                 var appliedRules = await ApplyRulesAsync(false, working.Token);
-                ruleWarnings = appliedRules.Warnings;
+                ruleWarnings = appliedRules.Review;
             }
             // A finished sync is recorded only if every synced folder reached Complete and no rule
             // produced warnings, so a partial or flagged run is retried later.
@@ -132,7 +132,7 @@ public partial class MainWindow
         }
     }
     async Task KeepAssignedSyncedAsync(AccountSettings account, MessageStorage storage,
-        MailIndex index, Progress<SyncProgress> progress, CancellationTokenSource cts)
+        MailIndex index, Progress<string> progress, CancellationTokenSource cts)
     {
         try
         {
@@ -142,8 +142,8 @@ public partial class MainWindow
                 {
                     // Notifications with no message ids are ignored.
                     if (ids.Length == 0) return;
-                    var applied = await ApplyRulesAsync(false, ct2, ids);
-                    if (applied.Changed > 0) RefreshFolders();
+                    var applied = await ApplyRulesAsync(false, ct2);
+                    if (applied.Applied > 0) RefreshFolders();
                 }, progress, cts.Token);
             }
             else
@@ -190,18 +190,12 @@ public partial class MainWindow
                     // refreshed only when something may have been sent.
                     var refreshedGoogle = account.IsMicrosoft365 &&
                         await Task.Run(() => store.List().Any(i => i.State == "Queued"));
-                    var sendingIds = new HashSet<Guid>();
-                    await Task.Run(() => GoogleOutbox.DrainAsync(account, true,
-                        (item, ct) => GoogleClient.SendRawAsync(
-                            GoogleClient.CreateSendMime(
-                                account.ProviderAddress, account.UserName,
-                                [.. item.Recipients], item.DsnNotify), ct),
-                        _outboxStop.Token,
-                        (s, _) => ReportOutboxProgress(s, sendingIds),
-                        async result => ReportOutboxResults(account, storage,
-                            sendingIds, [TrackingStatus(result, "Sending")])));
-                    // Items that reported Sending are reconciled against the stored outbox after
-                    // the drain.
+                    // The account's queued messages go out through the mail backend.
+                    var scope = new OutboxSendScope { ecq = new() { eco = this }, store = store, account = account, storage = storage };
+                    var sendingIds = await Task.Run(() => scope.ActiveIds());
+                    await Task.Run(() => scope.ProcessAsync());
+                    // Items that were queued or sending are reconciled against the stored outbox
+                    // after the drain.
                     if (sendingIds.Count > 0 && !_closing)
                     {
                         var items = await Task.Run(() => store.List());
