@@ -369,7 +369,7 @@ public partial class MainWindow
                 // POP accounts sync the calendar only when a calendar URL is set. The same rule
                 // applies to people with the contacts URL.
                 if ((!_account.IsPop || !string.IsNullOrWhiteSpace(_account.CalendarUrl)) &&
-                    !await CalendarView.SyncNowAsync(ct, showErrorDialog: false))
+                    !await CalendarView.SyncNowAsync(ct, interactive: false))
                     _syncErrors.Add("Calendar: see Calendar status");
                 ServerTasksView.RefreshData();
                 ct.ThrowIfCancellationRequested();
