@@ -42,9 +42,10 @@ public static class CalendarReminderData
     /// </summary>
     public static IReadOnlyList<CalendarReminder> Due(MessageStorage storage, DateTime now)
     {
-        var root = Path.Combine(storage.Root, "Calendar");
-        if (!Directory.Exists(root)) return [];
-        var entries = CalendarDisplay.Expand(Directory.EnumerateFiles(root, "*.ics", SearchOption.AllDirectories), now.AddDays(-1), now.AddDays(30)).Entries;
+        // The events the calendar shows: synced, Exchange and on this computer (not the recovery
+        // copies of saves, which would ring twice).
+        var files = new DavService().Read(storage, false).Where(r => r.Kind == "Event").Select(r => r.File!).Distinct();
+        var entries = CalendarDisplay.Expand(files, now.AddDays(-1), now.AddDays(30)).Entries;
         var minutes = new Dictionary<string, TimeSpan?>();
         var due = new List<CalendarReminder>();
         foreach (var entry in entries)

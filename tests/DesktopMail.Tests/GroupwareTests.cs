@@ -98,6 +98,7 @@ public class GroupwareTests(CalDavServer server) : IClassFixture<CalDavServer>
         var text = File.ReadAllText(file);
         Assert.Equal(Start, GroupwareEditor.Read(text, false).Start);
         Assert.Contains("TRIGGER:-PT10M", text);
+        Assert.Contains(CalendarReminderData.Due(storage, Start.AddMinutes(-5)), r => r.File == file);
         var rrule = GroupwareEditor.Lines(text).Single(l => l.StartsWith("RRULE:"));
         Assert.Equal(rule.ToRRule(false), CalendarRecurrenceRule.FromRRule(rrule, Start)!.ToRRule(false));
         Assert.Equal(5, CalendarDisplay.Expand([file], Start.Date, Start.Date.AddDays(14)).Entries.Count);
