@@ -97,9 +97,9 @@ public partial class SettingsWindow : Window
         if (_loginVerification != null || _discoveryCts != null || _googleSignIn != null) return;
         if (SelectedProtocol == "O365")
         {
-            // Microsoft 365 is verified by its own sign-in window with allowContinue set, so this
+            // Microsoft 365 is verified by its own sign-in window in verify-only mode, so this
             // path never builds a candidate or computes a fingerprint here.
-            var sign = new Microsoft365AccountWindow(_originalSettings, _activateOnSave, allowContinue: true)
+            var sign = new Microsoft365AccountWindow(_originalSettings, _activateOnSave, makeDefault: false, verifyOnly: true)
             {
                 Owner = this
             };
@@ -673,7 +673,7 @@ public partial class SettingsWindow : Window
             if (SelectedProtocol == "O365")
             {
                 var signIn = new Microsoft365AccountWindow(_originalSettings, _activateOnSave, DefaultAccountBox.IsChecked == true,
-                    allowContinue: false) { Owner = this };
+                    verifyOnly: false) { Owner = this };
                 if (signIn.ShowDialog() == true)
                 {
                     SavedAccount = signIn.SavedAccount;
