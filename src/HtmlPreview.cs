@@ -63,7 +63,8 @@ public sealed class HtmlPreview : UserControl
         this.links = links;
         openLink = null;
         if (string.IsNullOrEmpty(html)) { Text = text; return; }
-        if (!await ReadyAsync()) { Text = text; return; }
+        // NavigateToString takes up to 2 MB of markup; anything larger shows as text.
+        if (html.Length > 1_500_000 || !await ReadyAsync()) { Text = text; return; }
         this.html = html;
         plain.Visibility = Visibility.Collapsed;
         web!.Visibility = Visibility.Visible;

@@ -34,7 +34,7 @@ public sealed class InlineQuotePreview : UserControl
     private readonly Grid host = new();
     private WebView2? web;
     private Task? ready;
-    private string lastHtml = "", lastText = "";
+    private string lastHtml = "", lastText = "", document = "";
 
     public event Action? Edited;
     public event Action<string, string>? ContentChanged;
@@ -65,7 +65,18 @@ public sealed class InlineQuotePreview : UserControl
         lastHtml = "";
         plain.Visibility = Visibility.Collapsed;
         web!.Visibility = Visibility.Visible;
-        web.NavigateToString(html);
+        // NavigateToString takes up to 2 MB; a quote with large inline pictures is opened from a
+        // file of its own instead.
+        if (html.Length < 1_500_000) web.NavigateToString(html);
+        else
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "DesktopMail", "Quotes");
+            Directory.CreateDirectory(folder);
+            var file = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".html");
+            await File.WriteAllTextAsync(file, html);
+            document = new Uri(file).AbsoluteUri;
+            web.CoreWebView2.Navigate(document);
+        }
         EditingHtml = true;
     }
 
@@ -145,7 +156,7 @@ public sealed class InlineQuotePreview : UserControl
         // The quote is edited, never navigated: link clicks and new windows are refused.
         core.NavigationStarting += (_, e) =>
         {
-            if (!e.Uri.StartsWith("data:", StringComparison.OrdinalIgnoreCase) && e.Uri != "about:blank") e.Cancel = true;
+            if (!e.Uri.StartsWith("data:", StringComparison.OrdinalIgnoreCase) && e.Uri != "about:blank" && e.Uri != document) e.Cancel = true;
         };
         core.NewWindowRequested += (_, e) => e.Handled = true;
         core.WebMessageReceived += (_, e) =>
