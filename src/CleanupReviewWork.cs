@@ -58,8 +58,8 @@ public sealed class CleanupReviewWork(CleanupReviewStore store, MailIndex index,
     }
 
     /// <summary>Keeps one message: it is not suggested again. With <paramref name="muteSender"/>
-    /// nothing from its sender is suggested for 90 days either.</summary>
-    public void Keep(MailRow message, string loadedVersion, bool muteSender)
+    /// nothing from its sender is suggested for 90 days either. Returns the number kept.</summary>
+    public int Keep(MailRow message, string loadedVersion, bool muteSender)
     {
         store.Protect(message.FilePath);
         if (muteSender && Sender(message) is { } address)
@@ -67,12 +67,11 @@ public sealed class CleanupReviewWork(CleanupReviewStore store, MailIndex index,
             Muted()[address] = DateTimeOffset.UtcNow + MuteFor;
             SaveMuted();
         }
+        return 1;
     }
 
-    public void KeepBatch(IReadOnlyList<(MailRow Message, string Version)> batch, bool muteSender)
-    {
-        foreach (var (message, version) in batch) Keep(message, version, muteSender);
-    }
+    public int KeepBatch(IReadOnlyList<(MailRow Message, string Version)> batch, bool muteSender) =>
+        batch.Sum(b => Keep(b.Message, b.Version, muteSender));
 
     private static string? Sender(MailRow row) =>
         MimeKit.MailboxAddress.TryParse(row.From, out var m) && m.Address.Contains('@') ? m.Address.ToLowerInvariant() : null;

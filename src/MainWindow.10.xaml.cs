@@ -454,7 +454,7 @@ public partial class MainWindow : System.Windows.Window
         RefreshFolders();
         ShowHeldStatus("Not sent. The message is back in Drafts.", TimeSpan.FromSeconds(10));
         if (!reopen) return true;
-        OpenComposeTab(new ComposeWindow(account, storage, null, draft, visibleAccounts: _settings.VisibleAccounts()), account, storage);
+        OpenComposeTab(new ComposeWindow(account, storage, null, draft, accounts: _settings.VisibleAccounts()), account, storage);
         return true;
     }
 

@@ -193,7 +193,7 @@ public partial class MainWindow
         // Set during pop-out so selection changes do not start a second close of the same window.
         _inlineClosing = true;
         bool closed;
-        try { closed = await compose.CloseHostedAsync(preserveCurrentDraftWhenClean: true); }
+        try { closed = await compose.CloseHostedAsync(keepDraft: true); }
         finally { _inlineClosing = false; }
         if (!closed) return;
         // The draft is looked up by the id captured before closing; if it is not found, the user

@@ -252,7 +252,7 @@ public static partial class SenderSignalReader
     /// The signals of one message file, read once per path: its headers and body text are
     /// scanned as FromMessage does; the link is the first address of List-Unsubscribe.
     /// </summary>
-    static FileSignals ReadFile(string file) => fileCache.GetOrAdd(file, path =>
+    internal static FileSignals ReadFile(string file) => fileCache.GetOrAdd(file, path =>
     {
         using var message = MimeMessage.Load(path);
         var signals = FromMessage(message);
