@@ -204,15 +204,16 @@ internal static class ToolTipPolicy
 {
     private static bool registered;
 
-    /// <summary>Tooltips appear quickly, stay long enough to read and also show on disabled
-    /// controls, which explain why they are disabled.</summary>
+    /// <summary>Tooltips appear quickly and stay long enough to read the longer explanations.
+    /// An override WPF refuses (already made for the type) leaves its default.</summary>
     public static void Register()
     {
         if (registered) return;
         registered = true;
-        ToolTipService.InitialShowDelayProperty.OverrideMetadata(typeof(FrameworkElement), new FrameworkPropertyMetadata(400));
-        ToolTipService.ShowDurationProperty.OverrideMetadata(typeof(FrameworkElement), new FrameworkPropertyMetadata(20000));
-        ToolTipService.ShowOnDisabledProperty.OverrideMetadata(typeof(FrameworkElement), new FrameworkPropertyMetadata(true));
+        try { ToolTipService.InitialShowDelayProperty.OverrideMetadata(typeof(FrameworkElement), new FrameworkPropertyMetadata(400)); }
+        catch (ArgumentException) { }
+        try { ToolTipService.ShowDurationProperty.OverrideMetadata(typeof(FrameworkElement), new FrameworkPropertyMetadata(20000)); }
+        catch (ArgumentException) { }
     }
 }
 
