@@ -126,7 +126,7 @@ public static class SenderCleanup
     /// newsletter or marketing.</summary>
     internal static (string? Kind, string Suggestion) Classify(SenderSignals signals, int count, bool known)
     {
-        if (signals.Important) return ("Important", "Keep");
+        if (signals.Important) return known ? (null, "") : ("Important", "Keep");
         if (signals.MarketingAddress.Length > 0 || signals.BulkService.Length > 0) return ("Marketing", "Delete");
         if (signals.ListHeader || signals.UnsubscribeLink) return ("Newsletter", "Delete");
         if (known) return (null, "");
