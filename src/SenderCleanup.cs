@@ -139,7 +139,7 @@ public static class SenderCleanup
     {
         var inbox = source.Folder("INBOX");
         if (inbox is null) return [];
-        return source.Index.GetMessages(inbox.FullName, inbox.UidValidity, address, 0, 100_000, "All", "Sender")
+        return source.Index.GetMessages(inbox.FullName, inbox.UidValidity, address, 0, 100_000, "All", "From")
             .Where(r => MailboxAddress.TryParse(r.From, out var m) && m.Address.Equals(address, StringComparison.OrdinalIgnoreCase))
             .ToArray();
     }
