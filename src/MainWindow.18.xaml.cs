@@ -138,13 +138,10 @@ public partial class MainWindow
         {
             if (account.IsEws)
             {
-                await EwsPush.WatchAsync(account, async (ids, ct2) =>
-                {
-                    // Notifications with no message ids are ignored.
-                    if (ids.Length == 0) return;
-                    var applied = await ApplyRulesAsync(false, ct2);
-                    if (applied.Applied > 0) RefreshFolders();
-                }, progress, cts.Token);
+                // Each notice names the changed folders, and an empty list is the scheduled check
+                // during an outage; CatchUpFoldersAsync syncs them once mail work is idle.
+                await EwsPush.WatchAsync(account, (names, ct2) => CatchUpFoldersAsync(account, names, ct2),
+                    progress, cts.Token);
             }
             else
             {
