@@ -8,9 +8,6 @@ namespace DesktopMail;
 
 public partial class MainWindow
 {
-    /// <summary>The four choices of Options → When new mail arrives, in menu order; the fifth item shows a test alert.</summary>
-    private static readonly string[] NewMailAlertChoices = ["sound", "silent", "off", "flash"];
-
     /// <summary>Every 15 seconds the Inbox of each visible account is read for mail that arrived since the last look.</summary>
     private void ConfigureNewMailAlerts()
     {
@@ -85,22 +82,19 @@ public partial class MainWindow
         ShowAllInboxes();
     }
 
-    private string? NewMailAlertChoice(MenuItem item) =>
-        item.Tag as string ?? (NewMailAlertsMenu.Items.IndexOf(item) is var i and >= 0 && i < NewMailAlertChoices.Length
-            ? NewMailAlertChoices[i] : null);
-
     private void NewMailAlerts_SubmenuOpened(object sender, RoutedEventArgs e)
     {
         // Opened also bubbles up from child items; only the submenu's own event sets the ticks.
         if (!ReferenceEquals(e.OriginalSource, NewMailAlertsMenu)) return;
+        // Each choice carries its setting in Tag: "sound", "silent", "off" or "flash"; the test item has none.
         foreach (var item in NewMailAlertsMenu.Items.OfType<MenuItem>())
-            if (NewMailAlertChoice(item) is { } choice)
+            if (item.Tag is string choice)
                 item.IsChecked = choice == "flash" ? _alertSettings.FlashTaskbar : _alertSettings.Mode == choice;
     }
 
     private void NewMailAlertOption_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is not MenuItem item || NewMailAlertChoice(item) is not { } choice) return;
+        if ((sender as MenuItem)?.Tag is not string choice) return;
         try
         {
             if (choice == "flash") _alertSettings.FlashTaskbar = !_alertSettings.FlashTaskbar;
