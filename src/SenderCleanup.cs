@@ -126,7 +126,7 @@ public static class SenderCleanup
     /// newsletter or marketing.</summary>
     internal static (string? Kind, string Suggestion) Classify(SenderSignals signals, int count, bool known)
     {
-        if (signals.Important) return ("Important", "Keep");
+        if (signals.Important) return known ? (null, "") : ("Important", "Keep");
         if (signals.MarketingAddress.Length > 0 || signals.BulkService.Length > 0) return ("Marketing", "Delete");
         if (signals.ListHeader || signals.UnsubscribeLink) return ("Newsletter", "Delete");
         if (known) return (null, "");
@@ -139,7 +139,7 @@ public static class SenderCleanup
     {
         var inbox = source.Folder("INBOX");
         if (inbox is null) return [];
-        return source.Index.GetMessages(inbox.FullName, inbox.UidValidity, address, 0, 100_000, "All", "Sender")
+        return source.Index.GetMessages(inbox.FullName, inbox.UidValidity, address, 0, 100_000, "All", "From")
             .Where(r => MailboxAddress.TryParse(r.From, out var m) && m.Address.Equals(address, StringComparison.OrdinalIgnoreCase))
             .ToArray();
     }
