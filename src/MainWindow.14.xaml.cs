@@ -251,6 +251,9 @@ public partial class MainWindow : Window
     public void InitializeComponent()
     {
         Loaded += Window_Loaded;
+        // A window loaded from XAML gets its name scope from the loader; this one is built in
+        // code, so ConfigureOutlook's RegisterName needs one set here.
+        System.Windows.NameScope.SetNameScope(this, new System.Windows.NameScope());
         Title = AppIdentity.DisplayName;
         Width = 1280;
         Height = 820;
