@@ -28,7 +28,9 @@ public partial class App : Application
         // the error.
         try { await window.PrepareOfflineAsync(); }
         catch (Exception) { }
-        window.Show();
+        // The welcome comes first, so the first-run account setup that Window_Loaded opens does
+        // not stack on it; closing it does not end the program, which ends with MainWindow.
         WelcomeWindow.ShowOnce();
+        window.Show();
     }
 }
