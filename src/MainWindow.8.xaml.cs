@@ -369,7 +369,7 @@ public partial class MainWindow
                 // POP accounts sync the calendar only when a calendar URL is set. The same rule
                 // applies to people with the contacts URL.
                 if ((!_account.IsPop || !string.IsNullOrWhiteSpace(_account.CalendarUrl)) &&
-                    !await CalendarView.SyncNowAsync(ct, showErrorDialog: false))
+                    !await CalendarView.SyncNowAsync(ct, interactive: false))
                     _syncErrors.Add("Calendar: see Calendar status");
                 ServerTasksView.RefreshData();
                 ct.ThrowIfCancellationRequested();
@@ -472,6 +472,6 @@ public partial class MainWindow
     {
         if (_archiveOperation) return;
         if (_account is null || _storage is null) { MessageBox.Show(this, "Set up an account first.", "No account"); return; }
-        ShowComposeWindow(new ComposeWindow(_account, _storage, contacts: _settings.VisibleAccounts()), _account);
+        ShowComposeWindow(new ComposeWindow(_account, _storage, accounts: _settings.VisibleAccounts()), _account);
     }
 }
