@@ -83,8 +83,9 @@ public sealed partial class MailIndex
         return Convert.ToInt32(c.ExecuteScalar());
     }
 
-    /// <summary>Gives a focus value to rows indexed before it was kept, in batches. A file that
-    /// cannot be read counts as Focused, so every selected row leaves the set.</summary>
+    /// <summary>Gives a focus value to rows indexed before it was kept, in batches. Header-only rows
+    /// wait for their message, which is judged when it is indexed; a file that cannot be read
+    /// counts as Focused, so every selected row leaves the set.</summary>
     public int FillFocus(CancellationToken ct, out int focused, int batch = 400)
     {
         focused = 0;
@@ -95,7 +96,7 @@ public sealed partial class MailIndex
             using (var read = Open())
             using (var c = read.CreateCommand())
             {
-                c.CommandText = "SELECT id,file_path FROM messages WHERE focus_other=-1 LIMIT $n";
+                c.CommandText = "SELECT id,file_path FROM messages WHERE focus_other=-1 AND file_path NOT LIKE '%.header-only' LIMIT $n";
                 c.Parameters.AddWithValue("$n", batch);
                 using var r = c.ExecuteReader();
                 while (r.Read()) due.Add((r.GetInt64(0), r.GetString(1)));
