@@ -212,14 +212,17 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Receives the mail of an account that is not open, in the background. Its progress goes to
-    /// the activity rows and the sync log, and its folder counts in the pane are refreshed after.
+    /// Receives the mail of an account that is not open, in the background. Like a queued first
+    /// download it counts as a running download, so work on the open account can interrupt it. Its
+    /// progress goes to the activity rows and the sync log, and its folder counts in the pane are
+    /// refreshed after.
     /// </summary>
     private async Task ReceiveAccountAsync(AccountSettings account, CancellationToken stop)
     {
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(stop);
         _workingCts = cts;
         _currentReceiveAccount = account;
+        _mailDownloadRunning = true;
         UpdateAutoSyncStatus();
         string? root = null;
         var progress = new Progress<SyncProgress>(p =>
@@ -247,6 +250,7 @@ public partial class MainWindow
         {
             _workingCts = null;
             _currentReceiveAccount = null;
+            _mailDownloadRunning = false;
             if (!_closing)
             {
                 RecordSyncActivity(account, new SyncProgress("", 0, 0,
@@ -280,7 +284,8 @@ public partial class MainWindow
                 StartOutbox(next);
                 // A running Microsoft 365 or EWS download of this account only takes an Inbox
                 // check, after which the download continues.
-                if (_mailDownloadRunning && _queuedDownloadAccount is null && _account?.StorageIdentity == identity
+                if (_mailDownloadRunning && _queuedDownloadAccount is null && _currentReceiveAccount is null
+                    && _account?.StorageIdentity == identity
                     && (next.IsEws || next.IsMicrosoft365))
                 {
                     _newMailRequestPending = _storage is null || !InboxPriority.Request(_storage.Root, true);
