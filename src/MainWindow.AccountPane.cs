@@ -228,8 +228,10 @@ public partial class MainWindow
     /// </summary>
     private void ConfigureTabs()
     {
-        var root = (DockPanel)ModuleTabs.Parent;
-        root.Children.Remove(ModuleTabs);
+        // The strip and the host take the place of the module tabs in the window's layout.
+        var root = (Panel)ModuleTabs.Parent;
+        int at = root.Children.IndexOf(ModuleTabs);
+        root.Children.RemoveAt(at);
         _documentHost = new Grid();
         _documentHost.Children.Add(ModuleTabs);
         _tabRow = new StackPanel { Orientation = Orientation.Horizontal };
@@ -249,7 +251,7 @@ public partial class MainWindow
         DockPanel.SetDock(_tabStrip, Dock.Top);
         area.Children.Add(_tabStrip);
         area.Children.Add(_documentHost);
-        root.Children.Add(area);
+        root.Children.Insert(at, area);
     }
 
     /// <summary>
