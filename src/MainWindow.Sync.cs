@@ -43,7 +43,8 @@ public partial class MainWindow
                 await RunSyncAsync(null, automatic: true);
                 return;
             }
-            if (_autoSync.TryStart(now, busy))
+            // A paused download stays paused: the schedule does not sync an account paused by Stop.
+            if (_autoSync.TryStart(now, busy || _initialSyncPaused))
             {
                 await RunSyncAsync(null, automatic: true);
                 return;
@@ -185,7 +186,11 @@ public partial class MainWindow
             foreach (var account in _settings.VisibleAccounts().Where(a => targets.Contains(a.StorageIdentity))
                          .OrderByDescending(a => a.StorageIdentity == _account?.StorageIdentity))
             {
-                if (_allReceiveStop || stop.IsCancellationRequested || _closing) break;
+                // Work that started between two accounts (a push notice, say) finishes first.
+                var clock = Stopwatch.StartNew();
+                while (_workingCts is not null && !stop.IsCancellationRequested && !_closing && clock.Elapsed < TimeSpan.FromSeconds(30))
+                    await Task.Delay(50);
+                if (_allReceiveStop || stop.IsCancellationRequested || _closing || _workingCts is not null) break;
                 if (account.StorageIdentity == _account?.StorageIdentity)
                     await RunSyncAsync(null, false, false, stop.Token);
                 else
@@ -219,6 +224,7 @@ public partial class MainWindow
     /// </summary>
     private async Task ReceiveAccountAsync(AccountSettings account, CancellationToken stop)
     {
+        if (_workingCts is not null) return;
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(stop);
         _workingCts = cts;
         _currentReceiveAccount = account;
