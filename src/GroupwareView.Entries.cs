@@ -32,7 +32,7 @@ public partial class GroupwareView
     /// <summary>An Exchange meeting that another organizer sent.</summary>
     private static bool ReceivedInvitation(EwsCalendarItem? native) => native is { Meeting: true, Organizer: false };
 
-    private void NewAppointment(DateTime start, bool allDay = false, bool recurring = false) =>
+    internal void NewAppointment(DateTime start, bool allDay = false, bool recurring = false) =>
         EditItem(null, null, initialDay: start.Date, initialStart: allDay ? start.Date : start,
             initialEnd: allDay ? start.Date.AddDays(1) : start.AddMinutes(30), initialAllDay: allDay, openRecurrence: recurring);
 
