@@ -59,7 +59,8 @@ public sealed class CleanupReviewWork(CleanupReviewStore store, MailIndex index,
 
     /// <summary>Keeps one message: it is not suggested again. With <paramref name="muteSender"/>
     /// nothing from its sender is suggested for 90 days either.</summary>
-    public void Keep(MailRow message, string loadedVersion, bool muteSender)
+    /// <returns>How many messages were kept, as KeepBatch returns.</returns>
+    public int Keep(MailRow message, string loadedVersion, bool muteSender)
     {
         store.Protect(message.FilePath);
         if (muteSender && Sender(message) is { } address)
@@ -67,11 +68,13 @@ public sealed class CleanupReviewWork(CleanupReviewStore store, MailIndex index,
             Muted()[address] = DateTimeOffset.UtcNow + MuteFor;
             SaveMuted();
         }
+        return 1;
     }
 
-    public void KeepBatch(IReadOnlyList<(MailRow Message, string Version)> batch, bool muteSender)
+    public int KeepBatch(IReadOnlyList<(MailRow Message, string Version)> batch, bool muteSender)
     {
         foreach (var (message, version) in batch) Keep(message, version, muteSender);
+        return batch.Count;
     }
 
     private static string? Sender(MailRow row) =>

@@ -316,7 +316,7 @@ public partial class MainWindow : Window
             // The original is protected from cleanup. A failure here is ignored so the reply can
             // still be written.
             try { new CleanupReviewStore(storage).Protect(row.FilePath, true); } catch { }
-            var compose = new ComposeWindow(account, storage, draft, existingAccounts: _settings.VisibleAccounts());
+            var compose = new ComposeWindow(account, storage, draft, accounts: _settings.VisibleAccounts());
             // If the reading pane cannot host the draft, it opens in a tab instead.
             if (await ComposeInAllInboxesAsync(compose, account, storage, row.FilePath)) return;
             OpenComposeTab(compose, account, storage);
@@ -364,11 +364,11 @@ public partial class MainWindow : Window
             var id = compose.DraftId;
             // The draft is saved before it is reopened in its own window. If closing is refused,
             // the draft stays hosted.
-            if (!await compose.CloseHostedAsync(saveExisting: true)) return;
+            if (!await compose.CloseHostedAsync(true)) return;
             var draft = await Task.Run(() => new DraftStore(storage).Get(id));
             if (draft == null) { StatusText.Text = "The message was saved in Drafts. Open it from Drafts."; return; }
             // The reopened draft is always put in the Draft state.
-            ShowComposeWindow(new ComposeWindow(account, storage, null, draft with { State = "Draft" }, existingAccounts: _settings.VisibleAccounts()), account);
+            ShowComposeWindow(new ComposeWindow(account, storage, null, draft with { State = "Draft" }, accounts: _settings.VisibleAccounts()), account);
         };
         view.ShowCompose(compose.HostIn(this), sourceFile);
         StatusText.Text = "Writing in the reading pane. Pop Out opens it in its own window.";
@@ -408,7 +408,7 @@ public partial class MainWindow : Window
     internal static async Task<(string Html, string Body, string From, string ToText, IReadOnlyList<(int index, string name, long size)> Attach,
         string SenderName, string SenderAddress, DateTimeOffset? Sent)> LoadDailyPreviewAsync(string path)
     {
-        var preview = await LoadPreviewAsync(path, includeAttachments: false);
+        var preview = await LoadPreviewAsync(path);
         return (preview.Html, preview.Body,
             preview.From, preview.ToText, preview.Attachments.Select(a => (a.Index, a.FileName, a.Size)).ToArray(),
             preview.SenderName, preview.SenderAddress, preview.Sent);
@@ -430,7 +430,7 @@ public partial class MainWindow : Window
     // Soft refresh of All Inboxes while it is shown.
     internal void RefreshAllInboxesIfShown()
     {
-        if (PstHost.Visibility == Visibility.Visible && PstHost.Content is UnifiedInboxView view) view.ReloadAsync(soft: true);
+        if (PstHost.Visibility == Visibility.Visible && PstHost.Content is UnifiedInboxView view) view.ReloadAsync(true);
     }
 
     // The disk warning checks the storage root of each visible account once a minute and once the application is idle.
