@@ -258,7 +258,7 @@ internal sealed class UnifiedInboxView : Grid
     private static DataTemplate RowTemplate()
     {
         return (DataTemplate)XamlReader.Parse(
-@"<DataTemplate xmlns=""http://schemas.microsoft.com/winfx/2006/xaml/presentation"" xmlns:x=""http://schemas.microsoft.com/winfx/2006/xaml"" xmlns:local=""clr-namespace:DesktopMail;assembly=Quatevik"">
+@"<DataTemplate xmlns=""http://schemas.microsoft.com/winfx/2006/xaml/presentation"" xmlns:x=""http://schemas.microsoft.com/winfx/2006/xaml"" xmlns:local=""clr-namespace:DesktopMail;assembly=DesktopMail"">
   <Grid ToolTip=""{Binding Mail.CorrespondentAddress}""><Grid.Background><MultiBinding Converter=""{x:Static local:MailFormatConverter.Instance}"" ConverterParameter=""Background""><Binding Path=""Mail""/><Binding Path=""FormattingEngine"" RelativeSource=""{RelativeSource AncestorType={x:Type local:MainWindow}}""/><Binding Path=""IsSelected"" RelativeSource=""{RelativeSource AncestorType=ListBoxItem}""/><Binding Path=""Mail.IsRead""/><Binding Path=""Mail.Flagged""/></MultiBinding></Grid.Background>
     <Grid.ColumnDefinitions><ColumnDefinition Width=""3""/><ColumnDefinition Width=""*""/><ColumnDefinition Width=""Auto""/></Grid.ColumnDefinitions>
     <Grid.RowDefinitions><RowDefinition Height=""Auto""/><RowDefinition Height=""Auto""/><RowDefinition Height=""Auto""/><RowDefinition Height=""Auto""/></Grid.RowDefinitions>
