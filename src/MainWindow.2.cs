@@ -255,6 +255,8 @@ public partial class MainWindow
         var more = new Button { Content = "•••", FontSize = 18, Style = (Style)FindResource("CommandButton"), ToolTip = "More mail actions" }; more.Click += ToolbarMore_Click;
         ribbon.Items.Add(read);
         ribbon.Items.Add(more);
+        // The title-bar search box follows the left edge of the message list.
+        LayoutUpdated += new RibbonScope { owner = this, read = read, ribbon = ribbon }.OnLayoutChanged;
         MailCommandRow.Children.Add(ribbon);
         Grid.SetColumn(ribbon, 0);
 
