@@ -60,6 +60,23 @@ public sealed class MailActionsTests : IDisposable
     }
 
     [Fact]
+    public async Task CleanupDeleteMovesDownloadedMailAndKeepsHeaderOnlyRows()
+    {
+        var newsletter = await Add("INBOX", 1, "Newsletter");
+        index.StoreHeader(storage, "INBOX", 2, "Not downloaded", "ann@example.com", "me@example.com", DateTimeOffset.UtcNow.ToString("o"), false);
+        var header = Page("INBOX").Single(r => r.Subject == "Not downloaded");
+        Assert.True(header.IsHeaderOnly);
+
+        // DeleteCleanupRowsAsync: a message whose body is not here cannot be staged and stays.
+        var failures = await SpecialFolderPending.StageManyAsync(account, [newsletter, header], "Deleted Items", null,
+            CancellationToken.None, (storage, index));
+
+        Assert.Same(header, Assert.Single(failures).Row);
+        Assert.Equal(new[] { "Not downloaded" }, Page("INBOX").Select(r => r.Subject));
+        Assert.Contains(Page("Deleted Items"), r => r.Subject == "Newsletter");
+    }
+
+    [Fact]
     public async Task SnoozedRowIsHiddenUntilItsTime()
     {
         var row = await Add("INBOX", 1, "Later");
