@@ -14,12 +14,11 @@ namespace DesktopMail.Tests;
 
 /// <summary>
 /// Runs against the loopback Dovecot server that .ci/run starts (.ci/dovecot-test): IMAPS on
-/// localhost:10993, user dmtest.
+/// localhost at the port in DESKTOPMAIL_IMAP_PORT, user dmtest.
 /// </summary>
 public class ImapSyncTests
 {
     const string Host = "localhost", User = "dmtest", Password = "dmtest-pass";
-    const int Port = 10993;
 
     // Saved passwords are DPAPI-protected, and DPAPI exists only on Windows: here the saved
     // password is taken as its plain bytes.
@@ -37,9 +36,11 @@ public class ImapSyncTests
 
     static async Task SyncAndMarkRead()
     {
+        if (!int.TryParse(Environment.GetEnvironmentVariable("DESKTOPMAIL_IMAP_PORT"), out var port))
+            Assert.Fail("DESKTOPMAIL_IMAP_PORT is not set: .ci/run starts the loopback Dovecot server (.ci/dovecot-test) and sets it.");
         using var server = new ImapClient();
-        try { await server.ConnectAsync(Host, Port, SecureSocketOptions.SslOnConnect); }
-        catch (SocketException ex) { Assert.Fail($"No Dovecot test server on {Host}:{Port} ({ex.Message}); .ci/run starts it with .ci/dovecot-test."); }
+        try { await server.ConnectAsync(Host, port, SecureSocketOptions.SslOnConnect); }
+        catch (SocketException ex) { Assert.Fail($"No Dovecot test server on {Host}:{port} ({ex.Message}); .ci/run starts it with .ci/dovecot-test."); }
         await server.AuthenticateAsync(User, Password);
         var inbox = server.Inbox;
         await inbox.OpenAsync(FolderAccess.ReadWrite);
@@ -52,7 +53,7 @@ public class ImapSyncTests
         string dir = Path.Combine(Path.GetTempPath(), "dm-imap-" + Guid.NewGuid().ToString("N"));
         var account = new AccountSettings
         {
-            ImapHost = Host, ImapPort = Port, UserName = User, EmailAddress = User + "@localhost", DataDirectory = dir, SyncFolders = ["INBOX"],
+            ImapHost = Host, ImapPort = port, UserName = User, EmailAddress = User + "@localhost", DataDirectory = dir, SyncFolders = ["INBOX"],
             EncryptedPassword = Convert.ToBase64String(Encoding.UTF8.GetBytes(Password)),
         };
         var storage = new MessageStorage(account);
