@@ -22,6 +22,8 @@ public partial class App : Application
         IdentityMigration.Run();
         OwnerFocus.Register();
         TaskbarPin.RepairInBackground();
+        // Meeting join links open in the browser or the provider's app that the shell picks.
+        OnlineMeeting.Open = url => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
         var window = new MainWindow();
         MainWindow = window;
         // A failed offline start leaves the account to Window_Loaded, which opens it and shows
