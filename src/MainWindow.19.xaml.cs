@@ -56,7 +56,12 @@ public partial class MainWindow : Window
         ResetFolderViewIfChanged();
         UpdateFolderShortcuts();
         RefreshFavoriteCounts();
-        if (FavoriteFilter == "Snoozed") RefreshSnoozedCount();
+        if (FavoriteFilter == "Snoozed")
+        {
+            RefreshSnoozedCount();
+            // The Snoozed view also tells of the messages scheduled to send later.
+            ShowScheduledBar(_storage is null ? Array.Empty<OutboxItem>() : new OutboxStore(_storage).Scheduled());
+        }
         else ShowScheduledBar(Array.Empty<OutboxItem>());
         // Drafts and Outbox have their own views, used only when the search covers the current
         // folder and no FollowUp, Large or Snoozed filter applies.
