@@ -37,7 +37,6 @@ public partial class MainWindow
     /// </summary>
     private void OpenComposeTab(ComposeWindow compose, AccountSettings account, MessageStorage storage)
     {
-        if (_tabRow is null || _documentHost is null) { ShowComposeWindow(compose, account); return; }
         var content = compose.HostIn(this);
         var label = new TextBlock { VerticalAlignment = VerticalAlignment.Center, MaxWidth = 220, TextTrimming = TextTrimming.CharacterEllipsis };
         var close = new Button { Content = "✕", ToolTip = "Close (the message is kept in Drafts)", Padding = new Thickness(6, 0, 6, 0),
@@ -54,8 +53,8 @@ public partial class MainWindow
         chip.MouseLeftButtonUp += (_, _) => SelectDocumentTab(tab);
         close.Click += async (_, e) => { e.Handled = true; await compose.CloseHostedAsync(); };
         _tabs.Add(tab);
-        _tabRow.Children.Add(chip);
-        _documentHost.Children.Add(content);
+        _tabRow!.Children.Add(chip);
+        _documentHost!.Children.Add(content);
         SelectDocumentTab(tab);
     }
 
