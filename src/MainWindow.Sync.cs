@@ -59,7 +59,10 @@ public partial class MainWindow
             if (RegularMailSchedule.Next(others, _regularMailDue, now) is { } other)
             {
                 _regularMailDue[other.StorageIdentity] = RegularMailSchedule.After(other, now);
-                await ReceiveAccountAsync(other, CancellationToken.None);
+                // A regular check of another account is only a quick look for new Inbox mail.
+                NewMailCheck.Active = true;
+                try { await ReceiveAccountAsync(other, CancellationToken.None); }
+                finally { NewMailCheck.Active = false; }
             }
         }
         catch (Exception ex)
