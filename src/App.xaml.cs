@@ -22,13 +22,17 @@ public partial class App : Application
         IdentityMigration.Run();
         OwnerFocus.Register();
         TaskbarPin.RepairInBackground();
+        // Meeting join links open in the browser or the provider's app that the shell picks.
+        OnlineMeeting.Open = url => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
         var window = new MainWindow();
         MainWindow = window;
         // A failed offline start leaves the account to Window_Loaded, which opens it and shows
         // the error.
         try { await window.PrepareOfflineAsync(); }
         catch (Exception) { }
-        window.Show();
+        // The welcome comes first, so the first-run account setup that Window_Loaded opens does
+        // not stack on it; closing it does not end the program, which ends with MainWindow.
         WelcomeWindow.ShowOnce();
+        window.Show();
     }
 }

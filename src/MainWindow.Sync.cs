@@ -43,7 +43,8 @@ public partial class MainWindow
                 await RunSyncAsync(null, automatic: true);
                 return;
             }
-            if (_autoSync.TryStart(now, busy))
+            // A paused download stays paused: the schedule does not sync an account paused by Stop.
+            if (_autoSync.TryStart(now, busy || _initialSyncPaused))
             {
                 await RunSyncAsync(null, automatic: true);
                 return;
@@ -58,7 +59,10 @@ public partial class MainWindow
             if (RegularMailSchedule.Next(others, _regularMailDue, now) is { } other)
             {
                 _regularMailDue[other.StorageIdentity] = RegularMailSchedule.After(other, now);
-                await ReceiveAccountAsync(other, CancellationToken.None);
+                // A regular check of another account is only a quick look for new Inbox mail.
+                NewMailCheck.Active = true;
+                try { await ReceiveAccountAsync(other, CancellationToken.None); }
+                finally { NewMailCheck.Active = false; }
             }
         }
         catch (Exception ex)
@@ -185,7 +189,11 @@ public partial class MainWindow
             foreach (var account in _settings.VisibleAccounts().Where(a => targets.Contains(a.StorageIdentity))
                          .OrderByDescending(a => a.StorageIdentity == _account?.StorageIdentity))
             {
-                if (_allReceiveStop || stop.IsCancellationRequested || _closing) break;
+                // Work that started between two accounts (a push notice, say) finishes first.
+                var clock = Stopwatch.StartNew();
+                while (_workingCts is not null && !stop.IsCancellationRequested && !_closing && clock.Elapsed < TimeSpan.FromSeconds(30))
+                    await Task.Delay(50);
+                if (_allReceiveStop || stop.IsCancellationRequested || _closing || _workingCts is not null) break;
                 if (account.StorageIdentity == _account?.StorageIdentity)
                     await RunSyncAsync(null, false, false, stop.Token);
                 else
@@ -212,14 +220,18 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Receives the mail of an account that is not open, in the background. Its progress goes to
-    /// the activity rows and the sync log, and its folder counts in the pane are refreshed after.
+    /// Receives the mail of an account that is not open, in the background. Like a queued first
+    /// download it counts as a running download, so work on the open account can interrupt it. Its
+    /// progress goes to the activity rows and the sync log, and its folder counts in the pane are
+    /// refreshed after.
     /// </summary>
     private async Task ReceiveAccountAsync(AccountSettings account, CancellationToken stop)
     {
+        if (_workingCts is not null) return;
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(stop);
         _workingCts = cts;
         _currentReceiveAccount = account;
+        _mailDownloadRunning = true;
         UpdateAutoSyncStatus();
         string? root = null;
         var progress = new Progress<SyncProgress>(p =>
@@ -247,6 +259,7 @@ public partial class MainWindow
         {
             _workingCts = null;
             _currentReceiveAccount = null;
+            _mailDownloadRunning = false;
             if (!_closing)
             {
                 RecordSyncActivity(account, new SyncProgress("", 0, 0,
@@ -280,7 +293,8 @@ public partial class MainWindow
                 StartOutbox(next);
                 // A running Microsoft 365 or EWS download of this account only takes an Inbox
                 // check, after which the download continues.
-                if (_mailDownloadRunning && _queuedDownloadAccount is null && _account?.StorageIdentity == identity
+                if (_mailDownloadRunning && _queuedDownloadAccount is null && _currentReceiveAccount is null
+                    && _account?.StorageIdentity == identity
                     && (next.IsEws || next.IsMicrosoft365))
                 {
                     _newMailRequestPending = _storage is null || !InboxPriority.Request(_storage.Root, true);
