@@ -105,7 +105,7 @@ public sealed class AccountSettings
     public string DataDirectory { get; set; } = Paths.DefaultDataDirectory;
     public string CalendarUrl { get; set; } = "";
     public string ContactsUrl { get; set; } = "";
-    public string[] SyncFolders { get; set; } = [];
+    public string[]? SyncFolders { get; set; }
     /// <summary>True once the user has chosen folders in the Folder Selection window. The selection
     /// is then authoritative: a folder that arrives empty from the server stays selected (its
     /// bodies have not been downloaded yet) rather than being replaced by a special-use default.</summary>
