@@ -111,6 +111,7 @@ public partial class MainWindow
         NavigationScroll.PreviewMouseWheel += (_, e) => MailScrolling.Wheel(NavigationScroll, e);
         DataContext = this;
         FolderList.ItemsSource = Folders;
+        SyncActivity.ItemsSource = SyncUpdates;
         ConfigureContextMenus();
         ConfigureMailDragDrop();
         ConfigureFolderReorder();
