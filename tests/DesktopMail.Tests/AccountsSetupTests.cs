@@ -1,0 +1,73 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
+using DesktopMail.Core;
+using MailKit;
+using Xunit;
+
+namespace DesktopMail.Tests;
+
+/// <summary>Accounts and setup: the account manager's store, the login check and folder choice.</summary>
+public class AccountsSetupTests
+{
+    static AccountSettings Imap(string user) => new() { ImapHost = "mail.example", SmtpHost = "mail.example", UserName = user, EmailAddress = user + "@example.com" };
+
+    [Fact]
+    public void AccountManagerKeepsOneAccountVisibleAndHandsTheActiveAccountOnWhenOneIsRemoved()
+    {
+        var store = new SettingsStore(Directory.CreateTempSubdirectory().FullName);
+        var a = Imap("a");
+        var b = Imap("b");
+        store.Activate(a);
+        store.SaveProfile(b);
+        store.SetDefault(b);
+        Assert.Equal(b.StorageIdentity, store.DefaultAccount()!.StorageIdentity);
+
+        store.SetHidden(b, true);
+        Assert.Equal([a.StorageIdentity], store.VisibleAccounts().Select(x => x.StorageIdentity));
+        Assert.Equal(a.StorageIdentity, store.DefaultAccount()!.StorageIdentity);
+        Assert.Throws<InvalidOperationException>(() => store.SetHidden(a, true));
+
+        store.SetHidden(b, false);
+        store.RemoveAccount(a);
+        Assert.Equal(b.StorageIdentity, store.Load()!.StorageIdentity);
+        Assert.Equal([b.StorageIdentity], store.Accounts().Select(x => x.StorageIdentity));
+    }
+
+    [Fact]
+    public async Task LoginCheckPassesImapThenNamesTheFailedSmtpAndTellsAWrongPasswordApart()
+    {
+        if (!int.TryParse(Environment.GetEnvironmentVariable("DESKTOPMAIL_IMAP_PORT"), out var port))
+            Assert.Fail("DESKTOPMAIL_IMAP_PORT is not set: .ci/run starts the loopback Dovecot server (.ci/dovecot-test) and sets it.");
+        // A loopback port with nothing listening stands for an unreachable SMTP server.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int closed = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var account = new AccountSettings { ImapHost = "localhost", ImapPort = port, UserName = "dmtest", SmtpHost = "localhost", SmtpPort = closed, SmtpSecurity = "SslOnConnect" };
+
+        var smtp = await Assert.ThrowsAsync<IOException>(() => AccountLoginVerification.VerifyAsync(account, "dmtest-pass", CancellationToken.None));
+        Assert.StartsWith("IMAP login verified, but outgoing SMTP verification failed", smtp.Message);
+        Assert.False(AccountLoginVerification.IsCredentialFailure(smtp));
+
+        var wrong = await Assert.ThrowsAnyAsync<Exception>(() => AccountLoginVerification.VerifyAsync(account, "not-the-password", CancellationToken.None));
+        Assert.True(AccountLoginVerification.IsCredentialFailure(wrong));
+        Assert.Equal("Incorrect user name or password", AccountLoginVerification.FailureWarning(account, wrong).Heading);
+    }
+
+    [Fact]
+    public void ANewMicrosoft365AccountDownloadsEveryFolderUntilFoldersAreChosen()
+    {
+        // As the Microsoft 365 sign-in window stores a new account.
+        var stored = JsonSerializer.Deserialize<AccountSettings>(JsonSerializer.Serialize(
+            new AccountSettings { IncomingProtocol = "O365", SpecialFolderSyncConfigured = true, SyncDeletedItems = false }))!;
+        Assert.True(FolderSyncPolicy.IsEnabled(stored, "Archive", FolderAttributes.None));
+        Assert.False(FolderSyncPolicy.IsEnabled(stored, "Deleted Items", FolderAttributes.Trash));
+
+        var chosen = AccountFolderChoice.Apply(stored, [
+            new AccountFolderChoice(new FolderRow("Inbox", "", 3), FolderAttributes.Inbox, stored) { Selected = true },
+            new AccountFolderChoice(new FolderRow("Archive", "", 9), FolderAttributes.None, stored) { Selected = false }]);
+        Assert.True(FolderSyncPolicy.IsEnabled(chosen, "Inbox", FolderAttributes.Inbox));
+        Assert.False(FolderSyncPolicy.IsEnabled(chosen, "Archive", FolderAttributes.None));
+    }
+}
