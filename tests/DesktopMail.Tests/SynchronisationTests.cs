@@ -10,58 +10,95 @@ using Xunit;
 
 namespace DesktopMail.Tests;
 
-/// <summary>Synchronisation against the loopback Dovecot server that .ci/run starts (.ci/dovecot-test).</summary>
-public class SynchronisationTests
+/// <summary>
+/// Synchronisation against the loopback Dovecot server that .ci/run starts (.ci/dovecot-test), in
+/// folders of their own so that the other IMAP test's Inbox is left alone.
+/// </summary>
+public sealed class SynchronisationTests : IDisposable
 {
-    const string Host = "localhost", User = "dmtest", Password = "dmtest-pass", Folder = "R1Verify";
+    const string Host = "localhost", User = "dmtest", Password = "dmtest-pass";
+    readonly Harmony _harmony = new("DesktopMail.Tests.Synchronisation");
+    readonly ImapClient _server = new();
 
     // DPAPI exists only on Windows: here the saved password is taken as its plain bytes.
     static bool PlainSecret(byte[] data, ref byte[] __result) { __result = data; return false; }
 
-    [Fact]
-    public async Task VerifyFindsNoDifferenceAfterASyncAndReportsMailThatReachedTheServerSince()
+    public SynchronisationTests() => _harmony.Patch(typeof(SecretProtection).GetMethod(nameof(SecretProtection.Unprotect)),
+        prefix: new HarmonyMethod(typeof(SynchronisationTests).GetMethod(nameof(PlainSecret), BindingFlags.NonPublic | BindingFlags.Static)));
+
+    public void Dispose() { _server.Dispose(); _harmony.UnpatchAll(_harmony.Id); }
+
+    static MimeMessage Mail(string subject) => new([new MailboxAddress("Bob", "bob@localhost")], [new MailboxAddress("", User + "@localhost")], subject, new TextPart("plain") { Text = subject });
+
+    /// <summary>Signs in and returns the named folder, created if need be, opened and emptied.</summary>
+    async Task<(int Port, IMailFolder Folder)> EmptyFolder(string name)
     {
         if (!int.TryParse(Environment.GetEnvironmentVariable("DESKTOPMAIL_IMAP_PORT"), out var port))
             Assert.Fail("DESKTOPMAIL_IMAP_PORT is not set: .ci/run starts the loopback Dovecot server (.ci/dovecot-test) and sets it.");
-        var harmony = new Harmony("DesktopMail.Tests.Synchronisation");
-        harmony.Patch(typeof(SecretProtection).GetMethod(nameof(SecretProtection.Unprotect)),
-            prefix: new HarmonyMethod(typeof(SynchronisationTests).GetMethod(nameof(PlainSecret), BindingFlags.NonPublic | BindingFlags.Static)));
-        try
+        if (!_server.IsConnected)
         {
-            using var server = new ImapClient();
-            await server.ConnectAsync(Host, port, SecureSocketOptions.SslOnConnect);
-            await server.AuthenticateAsync(User, Password);
-            var root = server.GetFolder(server.PersonalNamespaces[0]);
-            var folder = (await root.GetSubfoldersAsync()).FirstOrDefault(f => f.Name == Folder) ?? await root.CreateAsync(Folder, true);
-            await folder.OpenAsync(FolderAccess.ReadWrite);
-            if (folder.Count > 0) { await folder.AddFlagsAsync(UniqueIdRange.All, MessageFlags.Deleted, true); await folder.ExpungeAsync(); }
-            MimeMessage Mail(string subject) => new([new MailboxAddress("Bob", "bob@localhost")], [new MailboxAddress("", User + "@localhost")], subject, new TextPart("plain") { Text = subject });
-            await folder.AppendAsync(Mail("Minutes"));
-
-            var account = new AccountSettings
-            {
-                ImapHost = Host, ImapPort = port, UserName = User, EmailAddress = User + "@localhost", SyncFolders = [folder.FullName],
-                DataDirectory = Directory.CreateTempSubdirectory().FullName, EncryptedPassword = Convert.ToBase64String(Encoding.UTF8.GetBytes(Password)),
-            };
-            var storage = new MessageStorage(account);
-            await new KerioMailService().SyncAsync(account, new MailIndex(storage), storage, null, CancellationToken.None);
-
-            async Task<VerificationResult> Verify()
-            {
-                var results = new List<VerificationResult>();
-                await new SyncVerification().RunAsync(account, storage, results.Add, _ => { }, CancellationToken.None);
-                return Assert.Single(results);
-            }
-            var clean = await Verify();
-            Assert.Equal((folder.FullName, 1, 1, 0), (clean.Folder, clean.Server, clean.Local, clean.Missing));
-            Assert.StartsWith("No differences", clean.Status);
-
-            await folder.AppendAsync(Mail("Agenda"));
-            var behind = await Verify();
-            Assert.Equal((2, 1, 1), (behind.Server, behind.Local, behind.Missing));
-            Assert.StartsWith("Differences found", behind.Status);
-            await server.DisconnectAsync(true);
+            await _server.ConnectAsync(Host, port, SecureSocketOptions.SslOnConnect);
+            await _server.AuthenticateAsync(User, Password);
         }
-        finally { harmony.UnpatchAll(harmony.Id); }
+        var root = _server.GetFolder(_server.PersonalNamespaces[0]);
+        var folder = (await root.GetSubfoldersAsync()).FirstOrDefault(f => f.Name == name) ?? await root.CreateAsync(name, true);
+        await folder.OpenAsync(FolderAccess.ReadWrite);
+        if (folder.Count > 0) { await folder.AddFlagsAsync(UniqueIdRange.All, MessageFlags.Deleted, true); await folder.ExpungeAsync(); }
+        return (port, folder);
+    }
+
+    static AccountSettings Account(int port, params string[] folders) => new()
+    {
+        ImapHost = Host, ImapPort = port, UserName = User, EmailAddress = User + "@localhost", SyncFolders = folders, SyncDeletedItems = true, SyncSpam = true,
+        DataDirectory = Directory.CreateTempSubdirectory().FullName, EncryptedPassword = Convert.ToBase64String(Encoding.UTF8.GetBytes(Password)),
+    };
+
+    [Fact]
+    public async Task VerifyFindsNoDifferenceAfterASyncAndReportsMailThatReachedTheServerSince()
+    {
+        var (port, folder) = await EmptyFolder("R1Verify");
+        await folder.AppendAsync(Mail("Minutes"));
+        var account = Account(port, folder.FullName);
+        var storage = new MessageStorage(account);
+        await new KerioMailService().SyncAsync(account, new MailIndex(storage), storage, null, CancellationToken.None);
+
+        async Task<VerificationResult> Verify()
+        {
+            var results = new List<VerificationResult>();
+            await new SyncVerification().RunAsync(account, storage, results.Add, _ => { }, CancellationToken.None);
+            return Assert.Single(results);
+        }
+        var clean = await Verify();
+        Assert.Equal((folder.FullName, 1, 1, 0), (clean.Folder, clean.Server, clean.Local, clean.Missing));
+        Assert.StartsWith("No differences", clean.Status);
+
+        await folder.AppendAsync(Mail("Agenda"));
+        var behind = await Verify();
+        Assert.Equal((2, 1, 1), (behind.Server, behind.Local, behind.Missing));
+        Assert.StartsWith("Differences found", behind.Status);
+    }
+
+    [Fact]
+    public async Task AQueuedFolderMoveReachesTheServerWhenApplied()
+    {
+        var (_, target) = await EmptyFolder("R1Target");
+        var (port, source) = await EmptyFolder("R1Moves");
+        await source.AppendAsync(Mail("Invoice"));
+        var account = Account(port, source.FullName, target.FullName);
+        var storage = new MessageStorage(account);
+        var index = new MailIndex(storage);
+        var service = new KerioMailService();
+        await service.SyncAsync(account, index, storage, null, CancellationToken.None);
+        var row = Assert.Single(index.GetMessages(source.FullName, source.UidValidity.ToString(), "", 0));
+
+        Assert.Empty(await SpecialFolderPending.StageManyAsync(account, [row], target.FullName, null));
+        Assert.True(SpecialFolderPending.HasReady(account, index, storage));
+        await SpecialFolderPending.FlushAsync(account, index, storage, service, null, CancellationToken.None, () => true);
+
+        Assert.Contains(SpecialFolderPending.Read(storage, true), p => p.Target == target.FullName && p.State == "Complete");
+        await target.OpenAsync(FolderAccess.ReadOnly);
+        int moved = target.Count;
+        await source.OpenAsync(FolderAccess.ReadOnly);
+        Assert.Equal((0, 1), (source.Count, moved));
     }
 }
