@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
 using DesktopMail.Core;
+using HarmonyLib;
 using MailKit;
 using Xunit;
 
@@ -11,6 +12,34 @@ namespace DesktopMail.Tests;
 public class AccountsSetupTests
 {
     static AccountSettings Imap(string user) => new() { ImapHost = "mail.example", SmtpHost = "mail.example", UserName = user, EmailAddress = user + "@example.com" };
+
+    // DPAPI exists only on Windows: here a secret is kept as its plain bytes.
+    static bool PlainSecret(byte[] __0, ref byte[] __result) { __result = (byte[])__0.Clone(); return false; }
+
+    [Fact]
+    public void FirstAccountIsSavedWithItsPasswordAndIsTheOneThatOpens()
+    {
+        var harmony = new Harmony("DesktopMail.Tests.AccountsSetup");
+        var plain = new HarmonyMethod(typeof(AccountsSetupTests).GetMethod(nameof(PlainSecret), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static));
+        harmony.Patch(typeof(SecretProtection).GetMethod(nameof(SecretProtection.Protect)), prefix: plain);
+        harmony.Patch(typeof(SecretProtection).GetMethod(nameof(SecretProtection.Unprotect)), prefix: plain);
+        try
+        {
+            var store = new SettingsStore(Directory.CreateTempSubdirectory().FullName);
+            var first = Imap("first");
+            first.DataDirectory = Directory.CreateTempSubdirectory().FullName;
+            Assert.Throws<ArgumentException>(() => store.Save(first, ""));
+            Assert.Throws<ArgumentException>(() => store.Save(new AccountSettings { UserName = "x", ImapHost = "mail.example", EmailAddress = "x@example.com" }, "secret"));
+            Assert.Null(store.DefaultAccount());
+
+            store.Save(first, "secret");
+            var opened = store.DefaultAccount()!;
+            Assert.Equal(first.StorageIdentity, opened.StorageIdentity);
+            Assert.Equal("secret", store.GetPassword(opened));
+            Assert.Contains("Last successful mail sync: Not yet completed", AccountLocalInfo.Describe(new MessageStorage(opened)));
+        }
+        finally { harmony.UnpatchAll(harmony.Id); }
+    }
 
     [Fact]
     public void AccountManagerKeepsOneAccountVisibleAndHandsTheActiveAccountOnWhenOneIsRemoved()
