@@ -237,7 +237,7 @@ public partial class GroupwareView
         // contact.
         VirtualizingPanel.SetIsVirtualizingWhenGrouping(peopleList, true);
         peopleList.ItemTemplate = (DataTemplate)XamlReader.Parse("""
-            <DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' xmlns:local='clr-namespace:DesktopMail;assembly=Quatevik'>
+            <DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' xmlns:local='clr-namespace:DesktopMail;assembly=DesktopMail'>
              <DockPanel Margin='4,5,4,5'>
               <Border DockPanel.Dock='Left' Width='40' Height='40' CornerRadius='20' Background='{Binding Title, Converter={x:Static local:PeopleConverters.Avatar}}' Margin='0,0,12,0'>
                <TextBlock Text='{Binding Initials}' Foreground='White' FontWeight='SemiBold' FontSize='14' HorizontalAlignment='Center' VerticalAlignment='Center'/></Border>
