@@ -146,7 +146,12 @@ public partial class MainWindow
                         var at = r.ToLocalTime().DateTime;
                         // Only reminders already due within the last two days are raised, so an
                         // old overdue one does not repeat once two days have passed.
-                        if (at <= now && now - at <= TimeSpan.FromDays(2)) reminders.Add((p, at));
+                        if (at <= now && now - at <= TimeSpan.FromDays(2))
+                        {
+                            reminders.Add((p, at));
+                            // Recorded on its bill, so the next check (a minute later) does not raise it again.
+                            store.MarkReminded(store.Get(p.Id) ?? p, at.Date.AddDays(store.Policy(p)), now);
+                        }
                     }
                 }
                 return (IReadOnlyList<(Payment Payment, DateTime At)>)reminders;

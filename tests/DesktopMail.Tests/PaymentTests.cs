@@ -11,18 +11,19 @@ public class PaymentTests
         new(Guid.NewGuid(), "Rent", 900m, "EUR", first, "Monthly", null, remindDays, "", "", "", "");
 
     [Fact]
-    public void MarkingPaidMovesTheNextDueDateAndItsReminder()
+    public void AReminderIsRaisedOnceAndPayingMovesTheNextDueDate()
     {
         var store = Store();
         var today = DateTime.Today;
         var p = store.Save(Monthly(today.AddDays(2)));
         Assert.Equal(today.AddDays(2), PaymentSchedule.Next(p, today));
         Assert.Contains(new DateTimeOffset(today.AddDays(-1)), PaymentReminders.For(p, store.Policy(p)));
+        var reminded = store.MarkReminded(p, today.AddDays(2), today);
+        Assert.DoesNotContain(new DateTimeOffset(today.AddDays(-1)), PaymentReminders.For(reminded, store.Policy(reminded)));
 
-        var paid = store.MarkPaid(p, today.AddDays(2), today, 880m, "by card");
+        var paid = store.MarkPaid(reminded, today.AddDays(2), today, 880m, "by card");
 
         Assert.Equal(today.AddDays(2).AddMonths(1), PaymentSchedule.Next(paid, today));
-        Assert.DoesNotContain(new DateTimeOffset(today.AddDays(-1)), PaymentReminders.For(paid, store.Policy(paid)));
         Assert.Equal(880m, store.Get(p.Id)!.Records.Single().AmountPaid);
         Assert.False(paid.Paid);
     }
