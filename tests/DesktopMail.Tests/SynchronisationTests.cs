@@ -79,6 +79,24 @@ public sealed class SynchronisationTests : IDisposable
     }
 
     [Fact]
+    public async Task ActivityCountsWhatTheSyncSavedAndIsCompleteOnceTheSyncIsRecorded()
+    {
+        var (port, folder) = await EmptyFolder("R1Activity");
+        foreach (var subject in new[] { "One", "Two" }) await folder.AppendAsync(Mail(subject));
+        var account = Account(port, folder.FullName);
+        var storage = new MessageStorage(account);
+        await new KerioMailService().SyncAsync(account, new MailIndex(storage), storage, null, CancellationToken.None);
+
+        var snapshot = ActivitySnapshot.Read(account);
+        Assert.Null(snapshot.Error);
+        Assert.False(snapshot.Complete);
+        Assert.Equal(2, snapshot.Counts!.Downloaded);
+        Assert.Contains("INBOX", snapshot.Excluded!);
+        AccountLocalInfo.RecordSync(storage);
+        Assert.True(ActivitySnapshot.Read(account).Complete);
+    }
+
+    [Fact]
     public async Task AQueuedFolderMoveReachesTheServerWhenApplied()
     {
         var (_, target) = await EmptyFolder("R1Target");
