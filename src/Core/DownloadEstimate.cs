@@ -123,9 +123,11 @@ public sealed class DownloadEstimate
     /// reported the folder's total in this pass.</summary>
     public void ReplaceSource(StoredCounts counts) => source = counts;
 
-    /// <summary>What is left on the server in the folder being downloaded.</summary>
+    /// <summary>What is left on the server in the folder being downloaded. A reported folder
+    /// count is also the sample that the speed is measured from.</summary>
     public string ForSource(int folderTotal, int folderMessages)
     {
+        if (folderTotal > 0) Add(DateTime.Now, folderMessages);
         remaining = folderTotal > 0 ? Math.Max(0, folderTotal - folderMessages)
             : source is { ServerTotal: >= 0 } s ? Math.Max(0, s.ServerTotal - s.KnownMessages) : -1;
         return remaining < 0 ? "Unknown until the server reports folder totals"
