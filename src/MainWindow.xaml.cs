@@ -436,11 +436,13 @@ public partial class MainWindow : Window
         {
             _pausedInitialAccounts.Remove(identity);
             // Resuming clears retry backoff and schedules an immediate retry for the current
-            // account.
+            // account, whose push and automatic sync that Stop paused resume with it.
             _initialAccountRetries.Remove(identity);
             if (current)
             {
                 _initialSyncPaused = false;
+                _pushPaused = false;
+                _autoSync.Resume(DateTimeOffset.Now);
                 _initialRetryAt = DateTimeOffset.UtcNow;
             }
         }
