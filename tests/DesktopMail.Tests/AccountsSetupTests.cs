@@ -85,6 +85,24 @@ public class AccountsSetupTests
     }
 
     [Fact]
+    public void ExchangeAutodiscoverGivesTheAccountOnlyForTheServerThatWasAsked()
+    {
+        var server = EasAccountDiscovery.Server("mail.example.com");
+        static string Answer(string url) => $"""
+            <Autodiscover xmlns="http://schemas.microsoft.com/exchange/autodiscover/responseschema/2006">
+              <Response xmlns="http://schemas.microsoft.com/exchange/autodiscover/mobilesync/responseschema/2006">
+                <User><DisplayName>Ann</DisplayName><EMailAddress>ann@example.com</EMailAddress></User>
+                <Action><Settings><Server><Type>MobileSync</Type><Url>{url}</Url></Server></Settings></Action>
+              </Response>
+            </Autodiscover>
+            """;
+        Assert.Equal(("ann@example.com", "Ann", "https://mail.example.com/Microsoft-Server-ActiveSync"),
+            EasAccountDiscovery.Parse(Answer("https://mail.example.com/Microsoft-Server-ActiveSync"), server));
+        Assert.Throws<InvalidDataException>(() => EasAccountDiscovery.Parse(Answer("https://other.example.net/Microsoft-Server-ActiveSync"), server));
+        Assert.Throws<ArgumentException>(() => EasAccountDiscovery.Server("http://mail.example.com"));
+    }
+
+    [Fact]
     public void ANewMicrosoft365AccountDownloadsEveryFolderUntilFoldersAreChosen()
     {
         // As the Microsoft 365 sign-in window stores a new account.
