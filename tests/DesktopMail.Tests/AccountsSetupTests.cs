@@ -16,13 +16,19 @@ public class AccountsSetupTests
     // DPAPI exists only on Windows: here a secret is kept as its plain bytes.
     static bool PlainSecret(byte[] __0, ref byte[] __result) { __result = (byte[])__0.Clone(); return false; }
 
-    [Fact]
-    public void FirstAccountIsSavedWithItsPasswordAndIsTheOneThatOpens()
+    static Harmony PlainSecrets()
     {
         var harmony = new Harmony("DesktopMail.Tests.AccountsSetup");
         var plain = new HarmonyMethod(typeof(AccountsSetupTests).GetMethod(nameof(PlainSecret), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static));
         harmony.Patch(typeof(SecretProtection).GetMethod(nameof(SecretProtection.Protect)), prefix: plain);
         harmony.Patch(typeof(SecretProtection).GetMethod(nameof(SecretProtection.Unprotect)), prefix: plain);
+        return harmony;
+    }
+
+    [Fact]
+    public void FirstAccountIsSavedWithItsPasswordAndIsTheOneThatOpens()
+    {
+        var harmony = PlainSecrets();
         try
         {
             var store = new SettingsStore(Directory.CreateTempSubdirectory().FullName);
@@ -39,6 +45,24 @@ public class AccountsSetupTests
             Assert.Contains("Last successful mail sync: Not yet completed", AccountLocalInfo.Describe(new MessageStorage(opened)));
         }
         finally { harmony.UnpatchAll(harmony.Id); }
+    }
+
+    [Fact]
+    public void GoogleSignInTakesOnlyADesktopAppRegistration()
+    {
+        var harmony = PlainSecrets();
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        SettingsStore.TestDirectory = dir;
+        try
+        {
+            string File(string name, string json) { var path = Path.Combine(dir, name); System.IO.File.WriteAllText(path, json); return path; }
+            Assert.False(GoogleMailAuth.Available);
+            Assert.Throws<ArgumentException>(() => GoogleMailAuth.ImportRegistration(File("web.json", """{"web":{"client_id":"1.apps.googleusercontent.com","client_secret":"s"}}""")));
+            Assert.False(GoogleMailAuth.Available);
+            GoogleMailAuth.ImportRegistration(File("desktop.json", """{"installed":{"client_id":"1.apps.googleusercontent.com","client_secret":"s"}}"""));
+            Assert.True(GoogleMailAuth.Available);
+        }
+        finally { SettingsStore.TestDirectory = null; harmony.UnpatchAll(harmony.Id); }
     }
 
     [Fact]
