@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
+using System.Xml.Linq;
 using DesktopMail.Core;
 using HarmonyLib;
 using MailKit;
@@ -124,6 +125,20 @@ public class AccountsSetupTests
             EasAccountDiscovery.Parse(Answer("https://mail.example.com/Microsoft-Server-ActiveSync"), server));
         Assert.Throws<InvalidDataException>(() => EasAccountDiscovery.Parse(Answer("https://other.example.net/Microsoft-Server-ActiveSync"), server));
         Assert.Throws<ArgumentException>(() => EasAccountDiscovery.Server("http://mail.example.com"));
+    }
+
+    [Fact]
+    public void ASharedMailboxIsKeptApartFromItsOwnerAndAddressedByItsOwnAddress()
+    {
+        var owner = new AccountSettings { IncomingProtocol = "O365", MicrosoftTenantId = "t", MicrosoftUserId = "u", EmailAddress = "me@example.com" };
+        var shared = JsonSerializer.Deserialize<AccountSettings>(JsonSerializer.Serialize(owner))!;
+        shared.SharedMailbox = shared.EmailAddress = "team@example.com";
+        Assert.NotEqual(owner.StorageIdentity, shared.StorageIdentity);
+        Assert.Equal("users/team%40example.com/mailFolders/inbox", GraphSession.Target("me/mailFolders/inbox", shared.SharedMailbox));
+
+        var find = new XElement(EwsSession.M + "FindItem", new XElement(EwsSession.M + "ParentFolderIds", EwsSession.Distinguished("inbox")));
+        EwsSession.TargetMailbox(find, shared.SharedMailbox);
+        Assert.Equal("team@example.com", find.Descendants(EwsSession.T + "EmailAddress").Single().Value);
     }
 
     [Fact]
