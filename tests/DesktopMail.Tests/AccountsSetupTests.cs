@@ -89,6 +89,18 @@ public class AccountsSetupTests
     }
 
     [Fact]
+    public void SignaturesAreSavedWithTheAccountAndTheOpenAccountFollows()
+    {
+        var store = new SettingsStore(Directory.CreateTempSubdirectory().FullName);
+        var account = Imap("sig");
+        store.Activate(account);
+        store.SaveSignatures(account, "Regards\n  ", "Thanks");
+        Assert.Equal(("Regards", "Thanks"), (store.Load()!.SignatureFor(false), store.Load()!.SignatureFor(true)));
+        Assert.Equal("Regards", store.Accounts().Single().NewMessageSignature);
+        Assert.Throws<InvalidOperationException>(() => store.SaveSignatures(Imap("unsaved"), "x", "y"));
+    }
+
+    [Fact]
     public async Task LoginCheckPassesImapThenNamesTheFailedSmtpAndTellsAWrongPasswordApart()
     {
         if (!int.TryParse(Environment.GetEnvironmentVariable("DESKTOPMAIL_IMAP_PORT"), out var port))
