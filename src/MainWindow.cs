@@ -92,6 +92,8 @@ namespace DesktopMail
             var result = new List<FolderRow>();
             void Add(string parent, int depth, bool ancestorsCollapsed)
             {
+                // The subtree of a collapsed folder is not listed.
+                if (ancestorsCollapsed) return;
                 // A folder with no kept children adds nothing at this level.
                 if (!children.TryGetValue(parent, out var group)) return;
                 // A Pictures favorite may name an intermediate folder that has
@@ -187,7 +189,7 @@ namespace DesktopMail
                 : (list.Tag ?? "").ToString();
             string key = identity + "|" + folder;
             if (!_collapsedMailFolders.Add(key)) _collapsedMailFolders.Remove(key);
-            ArrangeAccountFolders(list.Items.OfType<FolderRow>(), identity);
+            _ = RefreshAccountFoldersAsync(identity);
         }
         static ListBox FindParentList(DependencyObject child)
         {

@@ -13,7 +13,7 @@ public sealed record FolderRow(string FullName, string UidValidity, int Count) :
     public int? ServerUnread { get => _serverUnread; init => _serverUnread = value; }
     public DateTimeOffset? CountCheckedAt { get => _countCheckedAt; init => _countCheckedAt = value; }
     public bool ShowServerUnread { get; init; }
-    public int Depth { get; init; }
+    public int Depth { get; private set; }
     public bool CanCollapse { get; private set; }
     public bool IsExpanded { get; private set; }
 
@@ -24,7 +24,7 @@ public sealed record FolderRow(string FullName, string UidValidity, int Count) :
     public string CountHint => $"{FriendlyName}: {Count:N0} messages here" +
         (ShowServerUnread && ServerUnread is { } unread ? $", {unread:N0} unread on the server" + (CountCheckedAt is { } at ? $" (checked {at.LocalDateTime:g})" : "") : "");
 
-    public FolderRow AtDepth(int depth) => this with { Depth = depth };
+    public FolderRow AtDepth(int depth) { Depth = depth; return this; }
     public void SetExpandable(bool expanded) { CanCollapse = true; IsExpanded = expanded; Changed(nameof(CanCollapse), nameof(IsExpanded)); }
     public void AddCount(FolderRow other) { _count += other.Count; Changed(nameof(Count), nameof(SidebarCount), nameof(CountHint)); }
     public void UpdateCounts(FolderRow fresh)
