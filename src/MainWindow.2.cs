@@ -255,8 +255,12 @@ public partial class MainWindow
         var more = new Button { Content = "•••", FontSize = 18, Style = (Style)FindResource("CommandButton"), ToolTip = "More mail actions" }; more.Click += ToolbarMore_Click;
         ribbon.Items.Add(read);
         ribbon.Items.Add(more);
-        // The title-bar search box follows the left edge of the message list.
-        LayoutUpdated += new RibbonScope { owner = this, read = read, ribbon = ribbon }.OnLayoutChanged;
+        // The title-bar search box follows the left edge of the message list; Home shows the mail
+        // module, and a right-click on Unread / Read offers both marks.
+        var scope = new RibbonScope { owner = this, read = read, ribbon = ribbon };
+        LayoutUpdated += scope.OnLayoutChanged;
+        home.Click += scope.ShowMail;
+        read.MouseRightButtonUp += scope.ShowReadMenu;
         MailCommandRow.Children.Add(ribbon);
         Grid.SetColumn(ribbon, 0);
 

@@ -444,10 +444,10 @@ public partial class MainWindow
         var show = ReadingPane.Visibility != Visibility.Visible;
         if (!show && _inlineCompose is not null) _ = PopOutInlineAsync();
         ReadingPane.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
-        // Column 4 holds the reader. Its minimum width must drop to 0 too, otherwise the collapsed
+        // Column 3 holds the reader. Its minimum width must drop to 0 too, otherwise the collapsed
         // column would still take up 260 pixels.
-        MailLayout.ColumnDefinitions[4].MinWidth = show ? 260 : 0;
-        MailLayout.ColumnDefinitions[4].Width = show ? new GridLength(1, GridUnitType.Star) : new GridLength(0);
+        MailLayout.ColumnDefinitions[3].MinWidth = show ? 260 : 0;
+        MailLayout.ColumnDefinitions[3].Width = show ? new GridLength(1, GridUnitType.Star) : new GridLength(0);
         // The collapsed reader yields its width to the message list.
         MailLayout.ColumnDefinitions[2].Width = show ? new GridLength(410) : new GridLength(1, GridUnitType.Star);
     }
