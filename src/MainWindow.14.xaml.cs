@@ -726,11 +726,13 @@ public partial class MainWindow : Window
         DockPanel.SetDock(SenderWarning, Dock.Top);
         readingDock.Children.Add(SenderWarning);
 
+        // The bars stay hidden until a message that needs them is shown.
         PicturesBar = Caption(NewButton(ShowPictures_Click), "Pictures in this message are blocked. Show pictures.");
+        PicturesBar.Visibility = Visibility.Collapsed;
         DockPanel.SetDock(PicturesBar, Dock.Top);
         readingDock.Children.Add(PicturesBar);
 
-        ReceiptBar = new Border();
+        ReceiptBar = new Border { Visibility = Visibility.Collapsed };
         var receiptPanel = new DockPanel();
         ReceiptActions = new StackPanel { Orientation = Orientation.Horizontal };
         ReceiptSendButton = Caption(NewButton(ReceiptSend_Click), "Send Receipt");
@@ -746,6 +748,7 @@ public partial class MainWindow : Window
         readingDock.Children.Add(ReceiptBar);
 
         JoinMeetingButton = NewButton(JoinMeeting_Click);
+        JoinMeetingButton.Visibility = Visibility.Collapsed;
         JoinMeetingLabel = new TextBlock();
         JoinMeetingButton.Content = JoinMeetingLabel;
         DockPanel.SetDock(JoinMeetingButton, Dock.Top);

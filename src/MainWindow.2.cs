@@ -266,6 +266,14 @@ public partial class MainWindow
 
         ReadingPane.BorderBrush = new SolidColorBrush(Color.FromRgb(215, 215, 215));
         ReadingPane.BorderThickness = new Thickness(1, 0, 0, 0);
+        // The empty state shows only while no message is selected; otherwise it would lie over
+        // the message.
+        var emptyStyle = new Style(typeof(TextBlock));
+        var noMessage = new DataTrigger { Binding = new Binding(nameof(ListBox.SelectedItem)) { Source = MessageGrid }, Value = null };
+        noMessage.Setters.Add(new Setter(VisibilityProperty, Visibility.Visible));
+        emptyStyle.Setters.Add(new Setter(VisibilityProperty, Visibility.Collapsed));
+        emptyStyle.Triggers.Add(noMessage);
+        ReadingEmptyState.Style = emptyStyle;
         var emptyState = (Grid)ReadingEmptyState.Parent;
         emptyState.Children.Remove(ReadingEmptyState);
         var emptyContent = new StackPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
