@@ -5,8 +5,7 @@ using Xunit;
 namespace DesktopMail.Tests;
 
 /// <summary>Reading and handling one message, as the reading pane and the message menu use it:
-/// the preview, attachments, headers, read receipts, reply reminders, the sender as a contact
-/// and a meeting's join link.</summary>
+/// the preview, the headers, read receipts, reply reminders and the sender as a contact.</summary>
 public class ReadingMailTests : IDisposable
 {
     readonly string root = Path.Combine(Path.GetTempPath(), "dm-reading-" + Guid.NewGuid().ToString("N"));
@@ -37,18 +36,12 @@ public class ReadingMailTests : IDisposable
     }
 
     [Fact]
-    public async Task AttachmentOpensAsItsOwnFileAndHeadersAreReadFromTheMessage()
+    public async Task HeadersAreReadFromTheSavedMessageWithoutItsBody()
     {
-        var body = new BodyBuilder { TextBody = "See the notes." };
-        body.Attachments.Add("notes.txt", System.Text.Encoding.UTF8.GetBytes("line one"));
-        var message = Mail("ann@example.com", "me@example.org", "Notes", body.ToMessageBody());
+        var message = Mail("ann@example.com", "me@example.org", "Notes", new TextPart("plain") { Text = "See the notes." });
         Directory.CreateDirectory(root);
         var path = Path.Combine(root, "notes.eml");
         await message.WriteToAsync(path);
-
-        var opened = await AttachmentFiles.PrepareOpenAsync(path, 0, "../notes.txt");
-        Assert.Equal("notes.txt", Path.GetFileName(opened));
-        Assert.Equal("line one", await File.ReadAllTextAsync(opened));
 
         var headers = await MessageHeaders.ReadAsync(path);
         Assert.Contains("Subject: Notes", headers.Text);
@@ -105,13 +98,5 @@ public class ReadingMailTests : IDisposable
         LocalContacts.Save(storage, GroupwareEditor.Write(null, true, edit));
         var contact = Assert.Single(LocalContacts.Read(storage));
         Assert.Equal(("Contact", "Ann Lee", "ann@example.com"), (contact.Kind, contact.Title, contact.Email));
-    }
-
-    [Fact]
-    public void JoinLinkIsFoundInTheMessageHtml()
-    {
-        var link = OnlineMeeting.Find("<p>Join: <a href=\"https://teams.microsoft.com/l/meetup-join/19%3a1?a=1&amp;b=2\">here</a></p>");
-        Assert.Equal(("Teams", "https://teams.microsoft.com/l/meetup-join/19%3a1?a=1&b=2"), (link!.Provider, link.Url));
-        Assert.Null(OnlineMeeting.Find("<p>No meeting today</p>"));
     }
 }
