@@ -255,13 +255,25 @@ public partial class MainWindow
         var more = new Button { Content = "•••", FontSize = 18, Style = (Style)FindResource("CommandButton"), ToolTip = "More mail actions" }; more.Click += ToolbarMore_Click;
         ribbon.Items.Add(read);
         ribbon.Items.Add(more);
-        // The title-bar search box follows the left edge of the message list.
-        LayoutUpdated += new RibbonScope { owner = this, read = read, ribbon = ribbon }.OnLayoutChanged;
+        // The title-bar search box follows the left edge of the message list; Home shows the mail
+        // module, and a right-click on Unread / Read offers both marks.
+        var scope = new RibbonScope { owner = this, read = read, ribbon = ribbon };
+        LayoutUpdated += scope.OnLayoutChanged;
+        home.Click += scope.ShowMail;
+        read.MouseRightButtonUp += scope.ShowReadMenu;
         MailCommandRow.Children.Add(ribbon);
         Grid.SetColumn(ribbon, 0);
 
         ReadingPane.BorderBrush = new SolidColorBrush(Color.FromRgb(215, 215, 215));
         ReadingPane.BorderThickness = new Thickness(1, 0, 0, 0);
+        // The empty state shows only while no message is selected; otherwise it would lie over
+        // the message.
+        var emptyStyle = new Style(typeof(TextBlock));
+        var noMessage = new DataTrigger { Binding = new Binding(nameof(ListBox.SelectedItem)) { Source = MessageGrid }, Value = null };
+        noMessage.Setters.Add(new Setter(VisibilityProperty, Visibility.Visible));
+        emptyStyle.Setters.Add(new Setter(VisibilityProperty, Visibility.Collapsed));
+        emptyStyle.Triggers.Add(noMessage);
+        ReadingEmptyState.Style = emptyStyle;
         var emptyState = (Grid)ReadingEmptyState.Parent;
         emptyState.Children.Remove(ReadingEmptyState);
         var emptyContent = new StackPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
