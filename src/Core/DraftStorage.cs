@@ -90,7 +90,8 @@ public sealed class DraftStore
 		System.IO.File.Move(temporaryPath, path, overwrite: true);
 	}
 
-	/// <summary>The saved drafts, newest first; files that cannot be read are counted apart.</summary>
+	/// <summary>The saved drafts, newest first; files that cannot be read are counted apart. A draft
+	/// that was discarded or queued in the Outbox is no longer one.</summary>
 	public IReadOnlyList<SavedDraft> List(out int unreadable)
 	{
 		var drafts = new List<SavedDraft>();
@@ -98,7 +99,7 @@ public sealed class DraftStore
 		if (!System.IO.Directory.Exists(DirectoryPath)) return drafts;
 		foreach (var file in System.IO.Directory.EnumerateFiles(DirectoryPath, "*.json"))
 		{
-			try { if (JsonSerializer.Deserialize<SavedDraft>(System.IO.File.ReadAllText(file)) is { } draft) drafts.Add(draft); else unreadable++; }
+			try { if (JsonSerializer.Deserialize<SavedDraft>(System.IO.File.ReadAllText(file)) is { } draft) { if (draft.State is not ("Discarded" or "Queued")) drafts.Add(draft); } else unreadable++; }
 			catch (Exception ex) when (ex is System.IO.IOException or JsonException or UnauthorizedAccessException) { unreadable++; }
 		}
 		return drafts.OrderByDescending(d => d.Updated).ToArray();
