@@ -703,7 +703,7 @@ public partial class ComposeWindow : System.Windows.Window
 		}
 		var other = new MenuItem { Header = "Choose a date and time…" };
 		other.Click += async (_, _) =>
-			{ if (MainWindow.ChooseSnoozeTime(this, "Send later",
+			{ if (MainWindow.ChooseSnoozeTime(DialogOwner, "Send later",
 				"Send this message on:", "Schedule") is { } sendAt) await SendAsync(sendAt); };
 		menu.Items.Add(other);
 		menu.Items.Add(new Separator());

@@ -767,15 +767,15 @@ public partial class MainWindow : Window
         Grid.SetColumn(ReadingPane, 3);
         MailLayout.Children.Add(ReadingPane);
 
-        PstHost = new ContentControl();
+        PstHost = new ContentControl { Visibility = Visibility.Collapsed };
         Grid.SetColumn(PstHost, 2);
         Grid.SetColumnSpan(PstHost, 2);
         MailLayout.Children.Add(PstHost);
-        OutboxHost = new ContentControl();
+        OutboxHost = new ContentControl { Visibility = Visibility.Collapsed };
         Grid.SetColumn(OutboxHost, 2);
         Grid.SetColumnSpan(OutboxHost, 2);
         MailLayout.Children.Add(OutboxHost);
-        InlineComposeHost = new ContentControl();
+        InlineComposeHost = new ContentControl { Visibility = Visibility.Collapsed };
         Grid.SetColumn(InlineComposeHost, 3);
         MailLayout.Children.Add(InlineComposeHost);
 
