@@ -86,11 +86,40 @@ public sealed class ComposeSearchLocalDataTests : IDisposable
         var (index, path) = await SavedInboxMessageAsync(storage, "Weekly deals");
         index.SetRead("INBOX", "7", 1, true, false);
         var review = new CleanupReviewStore(storage);
+        var work = new CleanupReviewWork(review, index, storage);
 
         review.RecordView(path, 2, movedToNext: true);
-        Assert.Equal(["Weekly deals"], (await review.SuggestAsync(index, CancellationToken.None)).Select(s => s.Mail.Subject));
-        review.Protect(path);
-        Assert.Empty(await review.SuggestAsync(index, CancellationToken.None));
+        var item = Assert.Single(work.TopCandidates());
+        Assert.Equal("Weekly deals", item.Message.Subject);
+        work.Keep(item.Message, "v1", muteSender: false);
+        Assert.Empty(work.TopCandidates());
+    }
+
+    /// <summary>A mail backend that only notes the server calls the rules make.</summary>
+    public class RecordingBackend : System.Reflection.DispatchProxy
+    {
+        public readonly List<string> Calls = [];
+        protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args)
+        {
+            Calls.Add($"{method!.Name} {((MailRow)args![1]!).Subject} {args[2]}");
+            return Task.FromResult<string?>(null);
+        }
+    }
+
+    [Fact]
+    public async Task RulesRunOnExistingInboxMailOnlyWhenAskedAndOnlyOnce()
+    {
+        var storage = new MessageStorage(root);
+        var (index, _) = await SavedInboxMessageAsync(storage, "Big sale");
+        new MailRulesStore(storage).Save([new MailRule(Guid.NewGuid(), "Shop", "Sender domain", "shop.example", "Move to folder", "Promotions", index.LastMessageId())]);
+        var backend = System.Reflection.DispatchProxy.Create<IMailBackend, RecordingBackend>();
+        var account = new AccountSettings { EmailAddress = "me@example.test" };
+
+        Assert.Equal((0, 0), await MailRulesRunner.Run(account, storage, index, backend, false, null, CancellationToken.None));
+        Assert.Equal((1, 0), await MailRulesRunner.Run(account, storage, index, backend, true, null, CancellationToken.None));
+        Assert.Equal((0, 0), await MailRulesRunner.Run(account, storage, index, backend, true, null, CancellationToken.None));
+        Assert.Equal(["TransferAsync Big sale Promotions"], ((RecordingBackend)(object)backend).Calls);
+        Assert.Empty(index.GetMessages("INBOX", "7", "", 0));
     }
 
     [Fact]
