@@ -52,6 +52,8 @@ public partial class MainWindow
         compose.PopOutRequested += () => PopOutComposeTab(compose, account, storage);
         chip.MouseLeftButtonUp += (_, _) => SelectDocumentTab(tab);
         close.Click += async (_, e) => { e.Handled = true; await compose.CloseHostedAsync(); };
+        // Closing the main window keeps the message in Drafts, as the inline one is kept.
+        Closed += (_, _) => compose.SaveHostedOnExit();
         _tabs.Add(tab);
         _tabRow!.Children.Add(chip);
         _documentHost!.Children.Add(content);
