@@ -225,4 +225,25 @@ public sealed class ComposeSearchLocalDataTests : IDisposable
         Assert.Equal(changed, new RegistrationStore(root).Load());
         Assert.Throws<ArgumentException>(() => store.Save("Ann", "Ann <ann@example.test>", DateTimeOffset.Now));
     }
+
+    [Fact]
+    public void LowDiskWarningKeepsATenthOfTheDriveFreeBetweenTwoAndTwentyGigabytes()
+    {
+        const long GB = 1L << 30;
+        Assert.Equal([2 * GB, 10 * GB, 20 * GB], new[] { 8 * GB, 100 * GB, 1000 * GB }.Select(DiskSpaceGuard.MinimumFree));
+    }
+
+    [Fact]
+    public void BugReportNamesTheProtocolsButNoServerOrUser()
+    {
+        var account = new AccountSettings { EmailAddress = "ann@corp.example", UserName = "ann.secret", ImapHost = "imap.corp.example" };
+        var details = BugReport.TechnicalDetails([account, account], "Inbox");
+        var body = BugReport.Body("  Search hangs  ", "", details);
+
+        Assert.Contains("Accounts: 2 × " + account.ProtocolDisplayName, details);
+        Assert.DoesNotContain("corp.example", details);
+        Assert.DoesNotContain("ann.secret", details);
+        Assert.StartsWith("What went wrong:" + Environment.NewLine + "Search hangs" + Environment.NewLine + Environment.NewLine + "Technical details:", body);
+        Assert.EndsWith(": " + new string('x', 60) + "…", BugReport.Subject(new string('x', 70)));
+    }
 }
