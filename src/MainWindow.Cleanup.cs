@@ -89,10 +89,4 @@ public partial class MainWindow
 
     // A click on a row or a key that moves through the list is the user choosing a message.
     private void NoteCleanupSelection(bool intended) => SetCleanupUserSelection(intended);
-
-    /// <summary>When a payment reminder is due, as its alert says it: "due today", "due yesterday" or the date.</summary>
-    private static string PaymentDueLabel(DateTime at) =>
-        at.Date == DateTime.Today ? "due today"
-        : at.Date == DateTime.Today.AddDays(-1) ? "due yesterday"
-        : "due " + at.ToString("ddd d MMM");
 }

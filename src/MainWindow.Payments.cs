@@ -132,37 +132,14 @@ public partial class MainWindow
         _paymentCheckedAt = DateTime.Now;
         try
         {
-            var store = Payments;
-            var now = DateTime.Now;
-            var due = await Task.Run(() =>
-            {
-                var items = store.List();
-                var reminders = new List<(Payment Payment, DateTime At)>();
-                foreach (var p in items)
-                {
-                    if (p.Missing || p.Paid) continue;
-                    foreach (var r in PaymentReminders.For(p, store.Policy(p)))
-                    {
-                        var at = r.ToLocalTime().DateTime;
-                        // Only reminders already due within the last two days are raised, so an
-                        // old overdue one does not repeat once two days have passed.
-                        if (at <= now && now - at <= TimeSpan.FromDays(2))
-                        {
-                            reminders.Add((p, at));
-                            // Recorded on its bill, so the next check (a minute later) does not raise it again.
-                            store.MarkReminded(store.Get(p.Id) ?? p, at.Date.AddDays(store.Policy(p)), now);
-                        }
-                    }
-                }
-                return (IReadOnlyList<(Payment Payment, DateTime At)>)reminders;
-            });
+            // The scope marks each raised reminder on its bill, so it is raised once a day.
+            var scope = new PaymentReminderScope { store = Payments, now = DateTime.Now };
+            var due = await Task.Run(scope.MarkDueReminders);
             if (due.Count == 0 || _closing) return;
             // At most three arrivals are shown; the batch still reports the full count.
-            var arrivals = due.Take(3).Select(r => new NewMailArrival(
-                r.Payment.ServiceName.Length == 0 ? r.Payment.Title : r.Payment.ServiceName + " — " + r.Payment.Title,
-                r.Payment.Detail, r.Payment.AccountLabel, PaymentDueLabel(r.At))).ToArray();
+            var arrivals = due.Take(3).Select(scope.ToArrival).ToArray();
             AnnounceNewMail(new NewMailBatch(due.Count, arrivals, due.Count == 1
-                ? "Payment " + PaymentDueLabel(due[0].At) + ": " + due[0].Payment.Title
+                ? "Payment " + scope.DueText(due[0].Item2) + ": " + due[0].Item1.Title
                 : $"{due.Count} payments due"), ShowPaymentsFromAlert);
             if (PaymentsModule.Store is not null) PaymentsModule.Reload();
         }

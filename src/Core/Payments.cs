@@ -31,15 +31,6 @@ public sealed record Payment(
     [JsonIgnore] public DateTime LastDue => PaymentSchedule.Last(this);
     [JsonIgnore] public string RepeatText => Repeat == "Once" ? "Once" : $"{Repeat}{(Ends is { } e ? $" until {e:d MMM yyyy}" : "")}";
     public string AmountText(decimal? amount = null) => PaymentSchedule.Money(amount ?? Amount, Currency);
-    /// A deleted payment: deletion archives it.
-    [JsonIgnore] public bool Missing => Archived;
-    /// Nothing is left to settle: every occurrence up to the last is paid.
-    [JsonIgnore] public bool Paid => PaymentSchedule.Due(this, DateTime.Today) is null;
-    /// The category the payment is filed under, named in its reminders.
-    [JsonIgnore] public string ServiceName => Category;
-    /// The reminder's line on the amount and how often it repeats.
-    [JsonIgnore] public string Detail => AmountText() + " · " + RepeatText;
-    [JsonIgnore] public string AccountLabel => "Payments";
 }
 
 /// Which occurrences a repeating payment has, and where each one stands.

@@ -17,26 +17,26 @@ public class PaymentTests
         var today = DateTime.Today;
         var p = store.Save(Monthly(today.AddDays(2)));
         Assert.Equal(today.AddDays(2), PaymentSchedule.Next(p, today));
-        Assert.Contains(new DateTimeOffset(today.AddDays(-1)), PaymentReminders.For(p, store.Policy(p)));
+        Assert.Equal(today.AddDays(2), PaymentSchedule.RemindersDue([p], today).Single().Due);
         var reminded = store.MarkReminded(p, today.AddDays(2), today);
-        Assert.DoesNotContain(new DateTimeOffset(today.AddDays(-1)), PaymentReminders.For(reminded, store.Policy(reminded)));
+        Assert.Empty(PaymentSchedule.RemindersDue([reminded], today));
 
         var paid = store.MarkPaid(reminded, today.AddDays(2), today, 880m, "by card");
 
         Assert.Equal(today.AddDays(2).AddMonths(1), PaymentSchedule.Next(paid, today));
         Assert.Equal(880m, store.Get(p.Id)!.Records.Single().AmountPaid);
-        Assert.False(paid.Paid);
+        Assert.Empty(PaymentSchedule.RemindersDue([paid], today));
     }
 
     [Fact]
-    public void OnceSettledIsPaidAndAReminderLeadBelowZeroGivesNone()
+    public void OnceSettledIsNoLongerDueAndAReminderLeadBelowZeroGivesNone()
     {
         var store = Store();
         var once = store.Save(Monthly(DateTime.Today.AddDays(-3)) with { Repeat = "Once" });
         Assert.Equal(PaymentSchedule.Due(once, DateTime.Today), DateTime.Today.AddDays(-3));
-        Assert.True(store.MarkPaid(once, DateTime.Today.AddDays(-3), DateTime.Today).Paid);
-        Assert.Empty(PaymentReminders.For(Monthly(DateTime.Today, -1), -1));
+        Assert.Null(PaymentSchedule.Due(store.MarkPaid(once, DateTime.Today.AddDays(-3), DateTime.Today), DateTime.Today));
+        Assert.Empty(PaymentSchedule.RemindersDue([Monthly(DateTime.Today, -1)], DateTime.Today));
         store.Delete(once.Id);
-        Assert.True(store.Get(once.Id)!.Missing);
+        Assert.True(store.Get(once.Id)!.Archived);
     }
 }
