@@ -146,8 +146,8 @@ public partial class GroupwareView : UserControl
     Reload(); Status.Text=$"{result.Items:N0} {(contacts?"contacts":"calendar items and tasks")} synchronized from Microsoft 365"+(contacts?" (read-only in this version; change contacts in Outlook on the web).":". Appointments can be created and changed here; To Do tasks are read-only.")+(result.Warnings.Count>0?" "+string.Join(" ",result.Warnings):""); return true;
    }
    // EWS accounts use the EWS service only for the calendar; contacts and tasks on an EWS account
-   // still go through the DAV service.
-   var count=await Task.Run(()=>current.IsEws && !contacts && !tasks ? new EwsCalendarService().SyncAsync(current,local,progress,ct) : service.SyncAsync(current,local,contacts,progress,ct),ct);
+   // still go through the DAV service, and with no calendar address only its task lists (as DavTaskSource syncs them).
+   var count=await Task.Run(()=>current.IsEws && !contacts && !tasks ? new EwsCalendarService().SyncAsync(current,local,progress,ct) : service.SyncAsync(current,local,contacts,progress,ct,tasksOnly:tasks && current.IsEws && string.IsNullOrWhiteSpace(current.CalendarUrl)),ct);
    Status.Text=$"{count:N0} {(contacts?"contacts":tasks?"tasks":"calendar items")} synced from the server."+(service.PendingAccepted(local,contacts)>0?" Items you just saved are shown until the server confirms them.":"");
    Reload();
    return true;
