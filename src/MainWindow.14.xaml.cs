@@ -728,11 +728,13 @@ public partial class MainWindow : Window
         DockPanel.SetDock(SenderWarning, Dock.Top);
         readingDock.Children.Add(SenderWarning);
 
+        // The bars stay hidden until a message that needs them is shown.
         PicturesBar = Caption(NewButton(ShowPictures_Click), "Pictures in this message are blocked. Show pictures.");
+        PicturesBar.Visibility = Visibility.Collapsed;
         DockPanel.SetDock(PicturesBar, Dock.Top);
         readingDock.Children.Add(PicturesBar);
 
-        ReceiptBar = new Border();
+        ReceiptBar = new Border { Visibility = Visibility.Collapsed };
         var receiptPanel = new DockPanel();
         ReceiptActions = new StackPanel { Orientation = Orientation.Horizontal };
         ReceiptSendButton = Caption(NewButton(ReceiptSend_Click), "Send Receipt");
@@ -748,6 +750,7 @@ public partial class MainWindow : Window
         readingDock.Children.Add(ReceiptBar);
 
         JoinMeetingButton = NewButton(JoinMeeting_Click);
+        JoinMeetingButton.Visibility = Visibility.Collapsed;
         JoinMeetingLabel = new TextBlock();
         JoinMeetingButton.Content = JoinMeetingLabel;
         DockPanel.SetDock(JoinMeetingButton, Dock.Top);
@@ -769,15 +772,15 @@ public partial class MainWindow : Window
         Grid.SetColumn(ReadingPane, 3);
         MailLayout.Children.Add(ReadingPane);
 
-        PstHost = new ContentControl();
+        PstHost = new ContentControl { Visibility = Visibility.Collapsed };
         Grid.SetColumn(PstHost, 2);
         Grid.SetColumnSpan(PstHost, 2);
         MailLayout.Children.Add(PstHost);
-        OutboxHost = new ContentControl();
+        OutboxHost = new ContentControl { Visibility = Visibility.Collapsed };
         Grid.SetColumn(OutboxHost, 2);
         Grid.SetColumnSpan(OutboxHost, 2);
         MailLayout.Children.Add(OutboxHost);
-        InlineComposeHost = new ContentControl();
+        InlineComposeHost = new ContentControl { Visibility = Visibility.Collapsed };
         Grid.SetColumn(InlineComposeHost, 3);
         MailLayout.Children.Add(InlineComposeHost);
 
