@@ -1,17 +1,20 @@
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using DesktopMail.Core;
 
 namespace DesktopMail;
 
 /// <summary>
-/// A date box with an optional time box beside it. Value is null while no date is chosen; a time
+/// A date box with an optional time box beside it; the time box offers the quarter-hours of
+/// ReminderTimes and takes any other time typed in. Value is null while no date is chosen; a time
 /// that cannot be read throws ArgumentException when Value is read.
 /// </summary>
 public sealed class DateTimePicker : UserControl
 {
     private readonly DatePicker date = new() { MinWidth = 130, VerticalContentAlignment = VerticalAlignment.Center };
-    private readonly TextBox time = new() { Width = 70, Margin = new Thickness(6, 0, 0, 0), VerticalContentAlignment = VerticalAlignment.Center };
+    private readonly ComboBox time = new() { Width = 80, Margin = new Thickness(6, 0, 0, 0), VerticalContentAlignment = VerticalAlignment.Center, IsEditable = true, ItemsSource = ReminderTimes.Choices };
 
     /// <summary>Raised when the date or the time changes.</summary>
     public event Action? Changed;
@@ -23,7 +26,7 @@ public sealed class DateTimePicker : UserControl
         panel.Children.Add(time);
         Content = panel;
         date.SelectedDateChanged += (_, _) => Changed?.Invoke();
-        time.TextChanged += (_, _) => Changed?.Invoke();
+        time.AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler((_, _) => Changed?.Invoke()));
     }
 
     /// <summary>False shows the date only.</summary>
@@ -48,7 +51,7 @@ public sealed class DateTimePicker : UserControl
         set
         {
             date.SelectedDate = value?.Date;
-            time.Text = value is { } v ? v.ToString("t") : "";
+            time.Text = value is { } v ? v.ToString("HH:mm", CultureInfo.InvariantCulture) : "";
         }
     }
 }
