@@ -438,7 +438,15 @@ public partial class GroupwareView : UserControl
                     if (native)
                     {
                         if (nativeItem is not null)
-                            await Task.Run(() => new EwsCalendarService().SaveAsync(account, storage, nativeItem, editor.Edit, ct), ct);
+                        {
+                            // A changed recurrence is sent first, as the ribbon's Recurrence command
+                            // sends it; the item it returns carries the change key the save needs.
+                            if (editor.RecurrenceChanged)
+                                nativeItem = await Task.Run(() => new EwsCalendarService().SetRecurrenceAsync(account, storage, nativeItem, editor.Recurrence, editor.Edit.Start, editor.Edit.End, editor.Edit.AllDay, ct, EwsHandler), ct);
+                            try { await Task.Run(() => new EwsCalendarService().SaveAsync(account, storage, nativeItem, editor.Edit, ct), ct); }
+                            // With only the recurrence changed, the other fields have nothing left to send.
+                            catch (InvalidOperationException ex) when (editor.RecurrenceChanged && ex.Message == "No changes to save.") { }
+                        }
                         else
                             await Task.Run(() => new EwsCalendarService().CreateAsync(account, storage, editor.Edit, ct, editor.Recurrence), ct);
                     }
