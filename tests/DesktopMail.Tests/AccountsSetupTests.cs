@@ -3,7 +3,6 @@ using System.Net.Sockets;
 using System.Text.Json;
 using System.Xml.Linq;
 using DesktopMail.Core;
-using HarmonyLib;
 using MailKit;
 using Xunit;
 
@@ -14,44 +13,28 @@ public class AccountsSetupTests
 {
     static AccountSettings Imap(string user) => new() { ImapHost = "mail.example", SmtpHost = "mail.example", UserName = user, EmailAddress = user + "@example.com" };
 
-    // DPAPI exists only on Windows: here a secret is kept as its plain bytes.
-    static bool PlainSecret(byte[] __0, ref byte[] __result) { __result = (byte[])__0.Clone(); return false; }
-
-    static Harmony PlainSecrets()
-    {
-        var harmony = new Harmony("DesktopMail.Tests.AccountsSetup");
-        var plain = new HarmonyMethod(typeof(AccountsSetupTests).GetMethod(nameof(PlainSecret), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static));
-        harmony.Patch(typeof(SecretProtection).GetMethod(nameof(SecretProtection.Protect)), prefix: plain);
-        harmony.Patch(typeof(SecretProtection).GetMethod(nameof(SecretProtection.Unprotect)), prefix: plain);
-        return harmony;
-    }
-
     [Fact]
     public void FirstAccountIsSavedWithItsPasswordAndIsTheOneThatOpens()
     {
-        var harmony = PlainSecrets();
-        try
-        {
-            var store = new SettingsStore(Directory.CreateTempSubdirectory().FullName);
-            var first = Imap("first");
-            first.DataDirectory = Directory.CreateTempSubdirectory().FullName;
-            Assert.Throws<ArgumentException>(() => store.Save(first, ""));
-            Assert.Throws<ArgumentException>(() => store.Save(new AccountSettings { UserName = "x", ImapHost = "mail.example", EmailAddress = "x@example.com" }, "secret"));
-            Assert.Null(store.DefaultAccount());
+        using var plain = PlainSecrets.Apply();
+        var store = new SettingsStore(Directory.CreateTempSubdirectory().FullName);
+        var first = Imap("first");
+        first.DataDirectory = Directory.CreateTempSubdirectory().FullName;
+        Assert.Throws<ArgumentException>(() => store.Save(first, ""));
+        Assert.Throws<ArgumentException>(() => store.Save(new AccountSettings { UserName = "x", ImapHost = "mail.example", EmailAddress = "x@example.com" }, "secret"));
+        Assert.Null(store.DefaultAccount());
 
-            store.Save(first, "secret");
-            var opened = store.DefaultAccount()!;
-            Assert.Equal(first.StorageIdentity, opened.StorageIdentity);
-            Assert.Equal("secret", store.GetPassword(opened));
-            Assert.Contains("Last successful mail sync: Not yet completed", AccountLocalInfo.Describe(new MessageStorage(opened)));
-        }
-        finally { harmony.UnpatchAll(harmony.Id); }
+        store.Save(first, "secret");
+        var opened = store.DefaultAccount()!;
+        Assert.Equal(first.StorageIdentity, opened.StorageIdentity);
+        Assert.Equal("secret", store.GetPassword(opened));
+        Assert.Contains("Last successful mail sync: Not yet completed", AccountLocalInfo.Describe(new MessageStorage(opened)));
     }
 
     [Fact]
     public void GoogleSignInTakesOnlyADesktopAppRegistration()
     {
-        var harmony = PlainSecrets();
+        using var plain = PlainSecrets.Apply();
         var dir = Directory.CreateTempSubdirectory().FullName;
         SettingsStore.TestDirectory = dir;
         try
@@ -63,7 +46,7 @@ public class AccountsSetupTests
             GoogleMailAuth.ImportRegistration(File("desktop.json", """{"installed":{"client_id":"1.apps.googleusercontent.com","client_secret":"s"}}"""));
             Assert.True(GoogleMailAuth.Available);
         }
-        finally { SettingsStore.TestDirectory = null; harmony.UnpatchAll(harmony.Id); }
+        finally { SettingsStore.TestDirectory = null; }
     }
 
     [Fact]
@@ -103,16 +86,15 @@ public class AccountsSetupTests
     [Fact]
     public async Task LoginCheckPassesImapThenNamesTheFailedSmtpAndTellsAWrongPasswordApart()
     {
-        if (!int.TryParse(Environment.GetEnvironmentVariable("DESKTOPMAIL_IMAP_PORT"), out var port))
-            Assert.Fail("DESKTOPMAIL_IMAP_PORT is not set: .ci/run starts the loopback Dovecot server (.ci/dovecot-test) and sets it.");
+        var port = Dovecot.Port();
         // A loopback port with nothing listening stands for an unreachable SMTP server.
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         int closed = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        var account = new AccountSettings { ImapHost = "localhost", ImapPort = port, UserName = "dmtest", SmtpHost = "localhost", SmtpPort = closed, SmtpSecurity = "SslOnConnect" };
+        var account = new AccountSettings { ImapHost = Dovecot.Host, ImapPort = port, UserName = Dovecot.User, SmtpHost = "localhost", SmtpPort = closed, SmtpSecurity = "SslOnConnect" };
 
-        var smtp = await Assert.ThrowsAsync<IOException>(() => AccountLoginVerification.VerifyAsync(account, "dmtest-pass", CancellationToken.None));
+        var smtp = await Assert.ThrowsAsync<IOException>(() => AccountLoginVerification.VerifyAsync(account, Dovecot.Password, CancellationToken.None));
         Assert.StartsWith("IMAP login verified, but outgoing SMTP verification failed", smtp.Message);
         Assert.False(AccountLoginVerification.IsCredentialFailure(smtp));
 

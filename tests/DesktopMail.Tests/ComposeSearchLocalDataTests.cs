@@ -122,32 +122,23 @@ public sealed class ComposeSearchLocalDataTests : IDisposable
         Assert.Empty(index.GetMessages("INBOX", "7", "", 0));
     }
 
-    static bool PlainSecret(byte[] data, ref byte[] __result) { __result = data; return false; }
-
     /// <summary>Against the loopback Dovecot server that .ci/run starts (see ImapSyncTests).</summary>
     [Fact]
     public async Task FolderIsCreatedMovedAndDeletedOnTheImapServer()
     {
-        if (!int.TryParse(Environment.GetEnvironmentVariable("DESKTOPMAIL_IMAP_PORT"), out var port))
-            Assert.Fail("DESKTOPMAIL_IMAP_PORT is not set: .ci/run starts the loopback Dovecot server (.ci/dovecot-test) and sets it.");
-        var harmony = new HarmonyLib.Harmony("DesktopMail.Tests.Folders");
-        harmony.Patch(typeof(SecretProtection).GetMethod(nameof(SecretProtection.Unprotect)), prefix: new HarmonyLib.HarmonyMethod(
-            typeof(ComposeSearchLocalDataTests).GetMethod(nameof(PlainSecret), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)));
-        try
-        {
-            var account = new AccountSettings { ImapHost = "localhost", ImapPort = port, UserName = "dmtest", EmailAddress = "dmtest@localhost",
-                DataDirectory = root, EncryptedPassword = Convert.ToBase64String("dmtest-pass"u8) };
-            var service = new KerioMailService();
-            var name = "Projects" + Guid.NewGuid().ToString("N")[..6];
-            var project = await service.CreateFolderAsync(account, null, name, CancellationToken.None);
-            var old = await service.CreateFolderAsync(account, null, name + "Old", CancellationToken.None);
+        var port = Dovecot.Port();
+        using var plain = PlainSecrets.Apply();
+        var account = new AccountSettings { ImapHost = Dovecot.Host, ImapPort = port, UserName = Dovecot.User, EmailAddress = Dovecot.User + "@localhost",
+            DataDirectory = root, EncryptedPassword = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(Dovecot.Password)) };
+        var service = new KerioMailService();
+        var name = "Projects" + Guid.NewGuid().ToString("N")[..6];
+        var project = await service.CreateFolderAsync(account, null, name, CancellationToken.None);
+        var old = await service.CreateFolderAsync(account, null, name + "Old", CancellationToken.None);
 
-            Assert.Equal([project], await service.ChangeFolderAsync(account, project, old, "Move", CancellationToken.None));
-            var deleted = await service.ChangeFolderAsync(account, old, null, "Delete", CancellationToken.None);
-            Assert.Equal(old, deleted[0]);
-            Assert.EndsWith(name, Assert.Single(deleted.Skip(1)));
-        }
-        finally { harmony.UnpatchAll(harmony.Id); }
+        Assert.Equal([project], await service.ChangeFolderAsync(account, project, old, "Move", CancellationToken.None));
+        var deleted = await service.ChangeFolderAsync(account, old, null, "Delete", CancellationToken.None);
+        Assert.Equal(old, deleted[0]);
+        Assert.EndsWith(name, Assert.Single(deleted.Skip(1)));
     }
 
     [Fact]

@@ -3,7 +3,6 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using DesktopMail.Core;
-using HarmonyLib;
 using MailKit;
 using MailKit.Net.Imap;
 using MailKit.Security;
@@ -18,26 +17,18 @@ namespace DesktopMail.Tests;
 /// </summary>
 public class ImapSyncTests
 {
-    const string Host = "localhost", User = "dmtest", Password = "dmtest-pass";
-
-    // Saved passwords are DPAPI-protected, and DPAPI exists only on Windows: here the saved
-    // password is taken as its plain bytes.
-    static bool PlainSecret(byte[] data, ref byte[] __result) { __result = data; return false; }
+    const string Host = Dovecot.Host, User = Dovecot.User, Password = Dovecot.Password;
 
     [Fact]
     public async Task InboxLandsInTheIndexAndOnDiskAndReadStateReachesTheServer()
     {
-        var harmony = new Harmony("DesktopMail.Tests.ImapSync");
-        harmony.Patch(typeof(SecretProtection).GetMethod(nameof(SecretProtection.Unprotect)),
-            prefix: new HarmonyMethod(typeof(ImapSyncTests).GetMethod(nameof(PlainSecret), BindingFlags.NonPublic | BindingFlags.Static)));
-        try { await SyncAndMarkRead(); }
-        finally { harmony.UnpatchAll(harmony.Id); }
+        using var plain = PlainSecrets.Apply();
+        await SyncAndMarkRead();
     }
 
     static async Task SyncAndMarkRead()
     {
-        if (!int.TryParse(Environment.GetEnvironmentVariable("DESKTOPMAIL_IMAP_PORT"), out var port))
-            Assert.Fail("DESKTOPMAIL_IMAP_PORT is not set: .ci/run starts the loopback Dovecot server (.ci/dovecot-test) and sets it.");
+        var port = Dovecot.Port();
         using var server = new ImapClient();
         try { await server.ConnectAsync(Host, port, SecureSocketOptions.SslOnConnect); }
         catch (SocketException ex) { Assert.Fail($"No Dovecot test server on {Host}:{port} ({ex.Message}); .ci/run starts it with .ci/dovecot-test."); }

@@ -1,7 +1,6 @@
 using System.Reflection;
 using System.Text;
 using DesktopMail.Core;
-using HarmonyLib;
 using MailKit;
 using MailKit.Net.Imap;
 using MailKit.Security;
@@ -16,25 +15,18 @@ namespace DesktopMail.Tests;
 /// </summary>
 public sealed class SynchronisationTests : IDisposable
 {
-    const string Host = "localhost", User = "dmtest", Password = "dmtest-pass";
-    readonly Harmony _harmony = new("DesktopMail.Tests.Synchronisation");
+    const string Host = Dovecot.Host, User = Dovecot.User, Password = Dovecot.Password;
+    readonly IDisposable _plain = PlainSecrets.Apply();
     readonly ImapClient _server = new();
 
-    // DPAPI exists only on Windows: here the saved password is taken as its plain bytes.
-    static bool PlainSecret(byte[] data, ref byte[] __result) { __result = data; return false; }
-
-    public SynchronisationTests() => _harmony.Patch(typeof(SecretProtection).GetMethod(nameof(SecretProtection.Unprotect)),
-        prefix: new HarmonyMethod(typeof(SynchronisationTests).GetMethod(nameof(PlainSecret), BindingFlags.NonPublic | BindingFlags.Static)));
-
-    public void Dispose() { _server.Dispose(); _harmony.UnpatchAll(_harmony.Id); }
+    public void Dispose() { _server.Dispose(); _plain.Dispose(); }
 
     static MimeMessage Mail(string subject) => new([new MailboxAddress("Bob", "bob@localhost")], [new MailboxAddress("", User + "@localhost")], subject, new TextPart("plain") { Text = subject });
 
     /// <summary>Signs in and returns the named folder, created if need be, opened and emptied.</summary>
     async Task<(int Port, IMailFolder Folder)> EmptyFolder(string name)
     {
-        if (!int.TryParse(Environment.GetEnvironmentVariable("DESKTOPMAIL_IMAP_PORT"), out var port))
-            Assert.Fail("DESKTOPMAIL_IMAP_PORT is not set: .ci/run starts the loopback Dovecot server (.ci/dovecot-test) and sets it.");
+        var port = Dovecot.Port();
         if (!_server.IsConnected)
         {
             await _server.ConnectAsync(Host, port, SecureSocketOptions.SslOnConnect);
