@@ -99,10 +99,7 @@ internal static class ReadingHeader
         return -1;
     }
 
-    internal static string SizeText(long bytes)
-        => bytes < 1024 ? $"{bytes:N0} bytes"
-         : bytes < 1024 * 1024 ? $"{Math.Max(1, bytes / 1024):N0} KB"
-         : $"{bytes / 1024.0 / 1024.0:0.#} MB";
+    internal static string SizeText(long bytes) => DesktopMail.Core.MailRow.SizeText(bytes);
 
     // File-type badge for attachment chips.
     internal static string AttachmentKind(string fileName)
