@@ -16,7 +16,7 @@ public class AccountsSetupTests
     [Fact]
     public void FirstAccountIsSavedWithItsPasswordAndIsTheOneThatOpens()
     {
-        using var plain = PlainSecrets.Apply();
+        PlainSecrets.Apply();
         var store = new SettingsStore(Directory.CreateTempSubdirectory().FullName);
         var first = Imap("first");
         first.DataDirectory = Directory.CreateTempSubdirectory().FullName;
@@ -34,7 +34,7 @@ public class AccountsSetupTests
     [Fact]
     public void GoogleSignInTakesOnlyADesktopAppRegistration()
     {
-        using var plain = PlainSecrets.Apply();
+        PlainSecrets.Apply();
         var dir = Directory.CreateTempSubdirectory().FullName;
         SettingsStore.TestDirectory = dir;
         try

@@ -127,7 +127,7 @@ public sealed class ComposeSearchLocalDataTests : IDisposable
     public async Task FolderIsCreatedMovedAndDeletedOnTheImapServer()
     {
         var port = Dovecot.Port();
-        using var plain = PlainSecrets.Apply();
+        PlainSecrets.Apply();
         var account = new AccountSettings { ImapHost = Dovecot.Host, ImapPort = port, UserName = Dovecot.User, EmailAddress = Dovecot.User + "@localhost",
             DataDirectory = root, EncryptedPassword = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(Dovecot.Password)) };
         var service = new KerioMailService();

@@ -22,7 +22,7 @@ public class ImapSyncTests
     [Fact]
     public async Task InboxLandsInTheIndexAndOnDiskAndReadStateReachesTheServer()
     {
-        using var plain = PlainSecrets.Apply();
+        PlainSecrets.Apply();
         await SyncAndMarkRead();
     }
 

@@ -16,10 +16,11 @@ namespace DesktopMail.Tests;
 public sealed class SynchronisationTests : IDisposable
 {
     const string Host = Dovecot.Host, User = Dovecot.User, Password = Dovecot.Password;
-    readonly IDisposable _plain = PlainSecrets.Apply();
     readonly ImapClient _server = new();
 
-    public void Dispose() { _server.Dispose(); _plain.Dispose(); }
+    public SynchronisationTests() => PlainSecrets.Apply();
+
+    public void Dispose() => _server.Dispose();
 
     static MimeMessage Mail(string subject) => new([new MailboxAddress("Bob", "bob@localhost")], [new MailboxAddress("", User + "@localhost")], subject, new TextPart("plain") { Text = subject });
 

@@ -5,26 +5,24 @@ using Xunit;
 namespace DesktopMail.Tests;
 
 /// <summary>
-/// Saved passwords are DPAPI-protected, and DPAPI exists only on Windows: while the returned patch
-/// is held, SecretProtection keeps a secret as its plain bytes.
+/// Saved passwords are DPAPI-protected, and DPAPI exists only on Windows: once applied, for the rest
+/// of the test run, SecretProtection keeps a secret as its plain bytes. It is patched once, because
+/// tests run in parallel and patching the same methods from several tests at once loses patches.
 /// </summary>
 static class PlainSecrets
 {
     static bool PassThrough(byte[] __0, ref byte[] __result) { __result = (byte[])__0.Clone(); return false; }
 
-    public static IDisposable Apply()
+    static readonly Lazy<Harmony> Patched = new(() =>
     {
-        var harmony = new Harmony("DesktopMail.Tests.PlainSecrets." + Guid.NewGuid().ToString("N"));
+        var harmony = new Harmony("DesktopMail.Tests.PlainSecrets");
         var plain = new HarmonyMethod(typeof(PlainSecrets).GetMethod(nameof(PassThrough), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static));
         harmony.Patch(typeof(SecretProtection).GetMethod(nameof(SecretProtection.Protect)), prefix: plain);
         harmony.Patch(typeof(SecretProtection).GetMethod(nameof(SecretProtection.Unprotect)), prefix: plain);
-        return new Unpatch(harmony);
-    }
+        return harmony;
+    });
 
-    sealed class Unpatch(Harmony harmony) : IDisposable
-    {
-        public void Dispose() => harmony.UnpatchAll(harmony.Id);
-    }
+    public static void Apply() => _ = Patched.Value;
 }
 
 /// <summary>The loopback Dovecot server that .ci/run starts (.ci/dovecot-test).</summary>
