@@ -22,7 +22,7 @@ public static class CalendarTimeZones
         if (TimeZoneInfo.TryFindSystemTimeZoneById(tzid, out var exact)) return exact;
         // A name like "(UTC+01:00) Amsterdam, Berlin" is reduced to "Amsterdam, Berlin" and
         // compared with display names stripped the same way; GMT is rewritten to UTC first.
-        var target = Regex.Replace(tzid, @"^\(UTC[^)]*\)\s*", "").Replace("GMT", "UTC").Trim();
+        var target = Regex.Replace(tzid.Replace("GMT", "UTC"), @"^\(UTC[^)]*\)\s*", "").Trim();
         foreach (var zone in TimeZoneInfo.GetSystemTimeZones())
         {
             var display = Regex.Replace(zone.DisplayName, @"^\(UTC[^)]*\)\s*", "").Trim();
