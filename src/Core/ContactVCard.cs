@@ -193,15 +193,18 @@ public static class ContactVCard
                 : "TYPE=" + string.Join(",", types.Select(t => t.ToLowerInvariant()));
         // One value per line, blanks dropped; the last line is the locality and
         // the rest are street lines. A trailing country line is pulled back out.
-        string AddressValue(string text, string country)
+        string AddressValue(string text, string country, string slot)
         {
+            // The address's own country is accepted too, since it may differ from the card's.
+            string own = s.TryGetValue(slot, out var q) ? Country(q.Value).Trim() : "";
             var lines = text.Replace("\r\n", "\n").Split('\n')
                 .Select(l => l.Trim()).Where(l => l.Length > 0).ToList();
             if (lines.Count == 0) return "";
             string last = "";
             // The country is split off only when it matches, ignoring case, and is not the sole
             // line. A lone "USA" stays as street.
-            if (country.Length > 0 && lines.Count > 1 && lines[^1].Equals(country, StringComparison.OrdinalIgnoreCase))
+            if (lines.Count > 1 && ((country.Length > 0 && lines[^1].Equals(country, StringComparison.OrdinalIgnoreCase))
+                || (own.Length > 0 && lines[^1].Equals(own, StringComparison.OrdinalIgnoreCase))))
                 { last = lines[^1]; lines.RemoveAt(lines.Count - 1); }
             // A single line becomes the street with no locality.
             string street = string.Join("\n", lines.Count > 1 ? lines[..^1] : lines);
@@ -222,6 +225,10 @@ public static class ContactVCard
         string orgNew = card.Company.Trim().Length == 0 && card.Department.Trim().Length == 0 ? ""
             : E(card.Company) + (card.Department.Trim().Length > 0 ? ";" + E(card.Department) : "");
         string mailing = card.MailingAddress;
+        // A bare IM handle keeps the scheme of the existing IM property, or xmpp by default.
+        string imScheme = s.TryGetValue("IM", out var imp)
+            && Regex.Match(Text(imp.Value), "^(xmpp|sip|im|aim|skype|msnim|ymsgr):", RegexOptions.IgnoreCase) is { Success: true } imm
+            ? imm.Value : "xmpp:";
 
         // slot, property name, type parameters, painted value
         (string Slot, string Name, string Params, string Value)[] all =
@@ -236,17 +243,17 @@ public static class ContactVCard
             ("EMAIL3", "EMAIL", v4 ? "" : "TYPE=INTERNET", E(card.Email3)),
             ("URL", "URL", "", E(card.WebPage)),
             ("IM", "IMPP", "", card.ImAddress.Trim().Length == 0 ? ""
-                : card.ImAddress.Contains(':') ? card.ImAddress.Trim() : "xmpp:" + card.ImAddress.Trim()),
+                : card.ImAddress.Contains(':') ? card.ImAddress.Trim() : imScheme + card.ImAddress.Trim()),
             // Outlook's labels: Business, Home, Business Fax, Mobile.
             ("WORKPHONE", "TEL", TypeParams(new[] { "WORK", "VOICE" }), E(card.BusinessPhone)),
             ("HOMEPHONE", "TEL", TypeParams(new[] { "HOME", "VOICE" }), E(card.HomePhone)),
             ("FAX", "TEL", TypeParams(new[] { "WORK", "FAX" }), E(card.BusinessFax)),
             ("MOBILE", "TEL", TypeParams(new[] { "CELL", "VOICE" }), E(card.MobilePhone)),
             ("WORKADR", "ADR", mailing == "Business" ? TypeParams(new[] { "WORK", "PREF" })
-                : TypeParams(new[] { "WORK" }), AddressValue(card.BusinessAddress, card.Country)),
+                : TypeParams(new[] { "WORK" }), AddressValue(card.BusinessAddress, card.Country, "WORKADR")),
             ("HOMEADR", "ADR", mailing == "Home" ? TypeParams(new[] { "HOME", "PREF" }) : TypeParams(new[] { "HOME" }),
-                AddressValue(card.HomeAddress, card.Country)),
-            ("OTHERADR", "ADR", mailing == "Other" ? TypeParams(new[] { "PREF" }) : "", AddressValue(card.OtherAddress, card.Country)),
+                AddressValue(card.HomeAddress, card.Country, "HOMEADR")),
+            ("OTHERADR", "ADR", mailing == "Other" ? TypeParams(new[] { "PREF" }) : "", AddressValue(card.OtherAddress, card.Country, "OTHERADR")),
             // CATEGORIES is a comma-separated value list; each value is escaped
             // on its own so a comma inside one value survives as `\,`.
             ("CATEGORIES", "CATEGORIES", "", string.Join(",", card.Categories.Split(',',
