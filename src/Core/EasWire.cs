@@ -151,7 +151,7 @@ public static class EasWire
         if (!hasContent) return;
         if (data != null)
         {
-            output.WriteByte(0xC3); WriteNumber(data.Length, output); output.Write(data); return;
+            output.WriteByte(0xC3); WriteNumber(data.Length, output); output.Write(data); output.WriteByte(0x01); return;
         }
         foreach (var child in node.Nodes())
         {
