@@ -39,7 +39,7 @@ public static class EwsMeetingEditing
             // the recurrence untouched.
             var days = (edit.Start.Date - before.Start.Date).Days;
             foreach (var date in range.Elements().Where(e => e.Name.LocalName is "StartDate" or "EndDate"))
-                date.Value = DateTime.Parse(date.Value, CultureInfo.InvariantCulture).AddDays(days).ToString("yyyy-MM-dd");
+                date.Value = DateTime.ParseExact(date.Value[..10], "yyyy-MM-dd", CultureInfo.InvariantCulture).AddDays(days).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + date.Value[10..];
             if (pattern.Element(EwsSession.T + "DaysOfWeek") is { } weekdays) {
                 var names = weekdays.Value.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 // Grouped values such as weekday or weekend groups are not DayOfWeek names and
