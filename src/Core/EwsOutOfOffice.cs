@@ -53,7 +53,7 @@ public static class EwsOutOfOffice
 
     /// <summary>A local time as the server expects it on the wire. EWS parses time zoneless times
     /// against its own process time zone (always UTC), so the time is sent in UTC.</summary>
-    private static string Utc(DateTime local) => DateTime.SpecifyKind(local, DateTimeKind.Local).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
+    private static string Utc(DateTime local) => DateTime.SpecifyKind(local, DateTimeKind.Local).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
 
     /// <summary>The automatic reply settings the reply body answers to a GetUserOofSettings request,
     /// or null for the answer to a SetUserOofSettings request.</summary>
