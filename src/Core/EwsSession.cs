@@ -91,8 +91,8 @@ public sealed class EwsSession : IDisposable
                 .Element(M + operation.Name.LocalName + "Response") ?? throw new InvalidDataException("Unexpected EWS response operation.");
             return new XElement("Replies", resp.Element(M + "ResponseMessages")?.Elements()
                 ?? throw new InvalidDataException("Missing EWS operation confirmation."));
-        }).ContinueWith(t => t.Result.Elements().ToArray(), ct,
-            TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.Default);
+        }).ContinueWith(t => t.GetAwaiter().GetResult().Elements().ToArray(), ct,
+            TaskContinuationOptions.None, TaskScheduler.Default);
 
     // Envelopes with item Bodies are megabytes: read one without building a
     // second copy of the response as an XElement tree.
