@@ -142,7 +142,8 @@ public sealed class GraphMailBackend : IMailBackend, IPermanentEmptyBackend
                 FolderAttributes.Inbox)) return;
             var next = "me/mailFolders/" + GraphSession.Id(inboxFolder.Id) +
                 "/messages?$top=50&$orderby=receivedDateTime%20desc&$filter=" +
-                Uri.EscapeDataString("receivedDateTime ge " + since.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ"))
+                Uri.EscapeDataString("receivedDateTime ge " + since.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ",
+                    System.Globalization.CultureInfo.InvariantCulture))
                 + "&$select=" + Fields;
             var seen = new HashSet<string>();
             while (next.Length > 0)
