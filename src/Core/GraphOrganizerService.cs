@@ -184,9 +184,9 @@ public sealed class GraphOrganizerService
     {
         var b = Begin("VEVENT", Text(e, "iCalUId", Text(e, "id")), stamp);
         bool allDay = e.TryGetProperty("isAllDay", out var a) && a.ValueKind == JsonValueKind.True;
-        // All-day dates are taken from the UTC-converted value returned by Time.
-        if (Time(e, "start") is { } start) b.Add(allDay ? "DTSTART;VALUE=DATE:" + start.ToString("yyyyMMdd", CultureInfo.InvariantCulture) : "DTSTART:" + Utc(start));
-        if (Time(e, "end") is { } end) b.Add(allDay ? "DTEND;VALUE=DATE:" + end.ToString("yyyyMMdd", CultureInfo.InvariantCulture) : "DTEND:" + Utc(end));
+        // All-day dates are taken from the wall-clock date as written, without conversion to UTC.
+        if ((allDay ? WallDate(e, "start") : Time(e, "start")) is { } start) b.Add(allDay ? "DTSTART;VALUE=DATE:" + start.ToString("yyyyMMdd", CultureInfo.InvariantCulture) : "DTSTART:" + Utc(start));
+        if ((allDay ? WallDate(e, "end") : Time(e, "end")) is { } end) b.Add(allDay ? "DTEND;VALUE=DATE:" + end.ToString("yyyyMMdd", CultureInfo.InvariantCulture) : "DTEND:" + Utc(end));
         Prop(b, "SUMMARY", Text(e, "subject"));
         if (e.TryGetProperty("location", out var loc) && loc.ValueKind == JsonValueKind.Object) Prop(b, "LOCATION", Text(loc, "displayName"));
         Prop(b, "DESCRIPTION", Text(e, "bodyPreview"));
@@ -315,6 +315,12 @@ public sealed class GraphOrganizerService
         if (!DateTime.TryParse(raw, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime local)) return null;
         try { return DateTime.SpecifyKind(TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(local, DateTimeKind.Unspecified), TimeZoneInfo.FindSystemTimeZoneById(zone)), DateTimeKind.Utc); }
         catch (Exception ex) when (ex is TimeZoneNotFoundException or InvalidTimeZoneException or ArgumentException) { return DateTime.SpecifyKind(local, DateTimeKind.Utc); }
+    }
+    private static DateTime? WallDate(JsonElement e, string name)
+    {
+        if (e.ValueKind != JsonValueKind.Object || !e.TryGetProperty(name, out var v)) return null;
+        string raw = v.ValueKind == JsonValueKind.Object ? Text(v, "dateTime") : v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
+        return raw.Length > 0 && DateTimeOffset.TryParse(raw, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var d) ? d.DateTime : null;
     }
     private static string Utc(DateTime value) => value.ToUniversalTime().ToString("yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture);
     /// <summary>
