@@ -181,15 +181,15 @@ public static class GroupwareEditor
             // Timed values are always written in UTC with a Z suffix, so any TZID on the old line
             // is dropped by Format.
             replacements[task ? "DUE" : "DTSTART"] = edit.AllDay
-                ? edit.Start.ToString("yyyyMMdd") : edit.Start.ToUniversalTime().ToString("yyyyMMdd'T'HHmmss'Z'");
+                ? edit.Start.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture) : edit.Start.ToUniversalTime().ToString("yyyyMMdd'T'HHmmss'Z'", System.Globalization.CultureInfo.InvariantCulture);
             if (!task) replacements["DTEND"] = edit.AllDay
-                ? edit.End.ToString("yyyyMMdd") : edit.End.ToUniversalTime().ToString("yyyyMMdd'T'HHmmss'Z'");
+                ? edit.End.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture) : edit.End.ToUniversalTime().ToString("yyyyMMdd'T'HHmmss'Z'", System.Globalization.CultureInfo.InvariantCulture);
             if (task)
             {
                 replacements["STATUS"] = edit.Completed ? "COMPLETED" : "NEEDS-ACTION";
                 // The old COMPLETED line is always removed below. A fresh one is written only when
                 // the task is done.
-                if (edit.Completed) replacements["COMPLETED"] = DateTime.UtcNow.ToString("yyyyMMdd'T'HHmmss'Z'");
+                if (edit.Completed) replacements["COMPLETED"] = DateTime.UtcNow.ToString("yyyyMMdd'T'HHmmss'Z'", System.Globalization.CultureInfo.InvariantCulture);
                 replacements["PERCENT-COMPLETE"] = edit.Completed ? "100" : "0";
                 replacements["PRIORITY"] = Math.Clamp(edit.Priority, 0, 9).ToString(System.Globalization.CultureInfo.InvariantCulture);
             }
@@ -198,7 +198,7 @@ public static class GroupwareEditor
                 replacements["X-MICROSOFT-CDO-BUSYSTATUS"] = ShowAsStatus.ToIcs(edit.ShowAs);
                 replacements["TRANSP"] = edit.ShowAs == "Free" ? "TRANSPARENT" : "OPAQUE";
             }
-            replacements["DTSTAMP"] = DateTime.UtcNow.ToString("yyyyMMdd'T'HHmmss'Z'");
+            replacements["DTSTAMP"] = DateTime.UtcNow.ToString("yyyyMMdd'T'HHmmss'Z'", System.Globalization.CultureInfo.InvariantCulture);
             replacements["LAST-MODIFIED"] = replacements["DTSTAMP"];
             // If SEQUENCE is missing or not a number, it reads as 0 and is written as 1.
             int.TryParse(Lines(original).Where(l => Key(l) == "SEQUENCE").Select(Value).FirstOrDefault(), out var sequence);
