@@ -286,7 +286,7 @@ public sealed partial class MailIndex
         command.Parameters.AddWithValue("$validity", uidValidity ?? "");
         // The day before since is passed as a bare yyyy-MM-dd. Because that string sorts before
         // any time on its date, rows from that whole earlier day also pass the text comparison.
-        command.Parameters.AddWithValue("$since", since?.ToUniversalTime().AddDays(-1).ToString("yyyy-MM-dd") ?? "");
+        command.Parameters.AddWithValue("$since", since?.ToUniversalTime().AddDays(-1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "");
         command.Parameters.AddWithValue("$now", DateTimeOffset.UtcNow.UtcDateTime.ToString("o"));
         command.Parameters.AddWithValue("$limit", limit);
         using var reader = command.ExecuteReader();
