@@ -179,5 +179,15 @@ public static class MeetingMail
     /// uppercased. For example, "DTSTART;TZID=X:..." gives "DTSTART".
     /// </summary>
     internal static string Property(string line) => line.Split(':', 2)[0].Split(';', 2)[0].ToUpperInvariant();
-    internal static string Value(string line) => line[(line.IndexOf(':') + 1)..];
+    internal static string Value(string line)
+    {
+        // The value begins after the first colon that is not inside a quoted parameter value.
+        bool quoted = false;
+        for (int i = 0; i < line.Length; i++)
+        {
+            if (line[i] == '"') quoted = !quoted;
+            else if (line[i] == ':' && !quoted) return line[(i + 1)..];
+        }
+        return line;
+    }
 }
