@@ -215,7 +215,8 @@ public sealed class ReadReceiptStore(MessageStorage storage)
             string.Join(", ", recipients.Select(r => r.Trim().ToLowerInvariant())
                 .Where(r => r.Contains('@')).Distinct()), sent.ToUniversalTime(), null);
         lock (Gate)
-            Write(SentPath, Load().Where(i => i.Id != id).Append(item).ToArray());
+            Write(SentPath, (ReadForUpdate<List<ReadReceiptItem>>(SentPath) ?? [])
+                .Where(i => i.Id != id).Append(item).ToArray());
         return item;
     }
 
@@ -279,7 +280,8 @@ public sealed class ReadReceiptStore(MessageStorage storage)
             .ToArray();
         var updated = item with { Reads = all };
         lock (Gate)
-            Write(SentPath, Load().Select(i => i.Id == item.Id ? updated : i).ToArray());
+            Write(SentPath, (ReadForUpdate<List<ReadReceiptItem>>(SentPath) ?? [])
+                .Select(i => i.Id == item.Id ? updated : i).ToArray());
         return updated;
     }
 
@@ -337,7 +339,7 @@ public sealed class ReadReceiptStore(MessageStorage storage)
         if (id.Length == 0) return;
         lock (Gate)
         {
-            var set = Read<HashSet<string>>(AnsweredPath) ?? [];
+            var set = ReadForUpdate<HashSet<string>>(AnsweredPath) ?? [];
             if (set.Add(id)) Write(AnsweredPath, set);
         }
     }
@@ -348,6 +350,16 @@ public sealed class ReadReceiptStore(MessageStorage storage)
         try { return File.Exists(path) ? JsonSerializer.Deserialize<T>(File.ReadAllText(path)) : null; }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
         { return null; }
+    }
+
+    private static T? ReadForUpdate<T>(string path) where T : class
+    {
+        // A missing or corrupt file starts empty; a file that cannot be read now stops the
+        // update instead of being replaced.
+        if (!File.Exists(path)) return null;
+        var text = File.ReadAllText(path);
+        try { return JsonSerializer.Deserialize<T>(text); }
+        catch (JsonException) { return null; }
     }
 
     private void Write<T>(string path, T value)
