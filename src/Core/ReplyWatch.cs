@@ -41,16 +41,24 @@ public sealed class ReplyWatch
     {
         try
         {
-            return File.Exists(FilePath)
-                ? JsonSerializer.Deserialize<List<ReplyWatchItem>>(File.ReadAllText(FilePath)) ?? new()
-                : new();
+            return Read();
         }
         catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException)
         {
-            // Any IO, access or JSON failure reads as no reminders, so a following save replaces a
-            // damaged file with only the new items.
+            // Any IO, access or JSON failure reads as no reminders here. The methods that save
+            // read through Read, so a file that cannot be read now stops them instead of being
+            // replaced; a damaged one is still replaced with only the new items.
             return Array.Empty<ReplyWatchItem>();
         }
+    }
+
+    /// <summary>Reads the file, letting IO and access failures through; damaged JSON reads as empty.</summary>
+    List<ReplyWatchItem> Read()
+    {
+        if (!File.Exists(FilePath)) return new();
+        var text = File.ReadAllText(FilePath);
+        try { return JsonSerializer.Deserialize<List<ReplyWatchItem>>(text) ?? new(); }
+        catch (JsonException) { return new(); }
     }
 
     /// <summary>Every change rewrites the whole file, through a temp file and a move.</summary>
@@ -68,7 +76,7 @@ public sealed class ReplyWatch
     void Change(Guid id, Func<ReplyWatchItem, ReplyWatchItem> change)
     {
         // An unknown id saves the list unchanged; with no file, an empty file is created.
-        Save(Load().Select(i => i.Id == id ? change(i) : i).ToArray());
+        Save(Read().Select(i => i.Id == id ? change(i) : i).ToArray());
     }
 
     /// <summary>A message was just sent. The reminder comes due <paramref name="days"/>
@@ -84,7 +92,7 @@ public sealed class ReplyWatch
             string.Join(", ", recipients.Select(r => r.Trim().ToLowerInvariant()).Where(r => r.Contains('@')).Distinct()),
             sent.ToUniversalTime(),
             sent.ToUniversalTime().AddDays(days));
-        Save(Load().Where(i => i.Id != id).Append(item).ToArray());
+        Save(Read().Where(i => i.Id != id).Append(item).ToArray());
         return item;
     }
 
@@ -109,7 +117,7 @@ public sealed class ReplyWatch
     {
         // Ids that match no item are ignored; the file is always rewritten.
         var set = ids.ToHashSet();
-        Save(Load().Select(i => set.Contains(i.Id) ? i with { Notified = true } : i).ToArray());
+        Save(Read().Select(i => set.Contains(i.Id) ? i with { Notified = true } : i).ToArray());
     }
 
     /// <summary>Open, unanswered reminders whose time has come, earliest first.</summary>
