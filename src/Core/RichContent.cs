@@ -50,8 +50,10 @@ public static class RichContent
         // OnLoad reads the stream fully during EndInit, so the file can close when the method
         // returns.
         image.CacheOption = BitmapCacheOption.OnLoad;
-        // Decoding at 1,200 pixels wide caps memory for large photos.
-        image.DecodePixelWidth = 1_200;
+        // Decoding images wider than 1,200 pixels at 1,200 pixels wide caps memory for large photos.
+        var pixelWidth = BitmapDecoder.Create(file, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None).Frames[0].PixelWidth;
+        file.Position = 0;
+        if (pixelWidth > 1_200) image.DecodePixelWidth = 1_200;
         image.StreamSource = file;
         image.EndInit();
         image.Freeze();
