@@ -147,6 +147,8 @@ internal sealed class SyncVerification(Func<AccountSettings, EwsSession>? ewsFac
         await Add("me/mailFolders?$top=100", "", 0);
         foreach (var folder in folders)
         {
+            // Graph listings carry no folder attributes, so the policy is checked by path alone.
+            if (!FolderSyncPolicy.IsEnabled(a, folder.Path, 0, '/')) continue;
             try
             {
                 var values = new List<VerificationRemote>();
