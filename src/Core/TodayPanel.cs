@@ -24,10 +24,10 @@ public sealed record TodayTask(
     public bool Overdue => Due.Date < DateTime.Today;
 
     /// <summary>
-    /// The short due-date label shown in the task list: "Due today"
-    /// or the original due date for overdue work.
+    /// The short due-date label shown in the task list: "Due today",
+    /// the due date for later work, or the original due date for overdue work.
     /// </summary>
-    public string DueText => Overdue ? $"Overdue · due {Due:ddd d MMM}" : "Due today";
+    public string DueText => Overdue ? $"Overdue · due {Due:ddd d MMM}" : Due.Date == DateTime.Today ? "Due today" : $"Due {Due:ddd d MMM}";
 }
 
 /// <summary>
