@@ -448,23 +448,23 @@ public partial class GroupwareView
                 {
                     FlushCluster();
                 }
+                // A chip under 30 minutes is drawn at least 30 minutes tall,
+                // and keeps its column until it has been visually passed.
+                var visibleEnd = segment.End - segment.Start < TimeSpan.FromMinutes(30)
+                    ? segment.Start.AddMinutes(30)
+                    : segment.End;
                 // A column is reused once its last chip ended at or before this start, so
                 // back-to-back events share a column; touching ends do not count as an overlap.
                 int column = ends.FindIndex(end => end <= segment.Start);
                 if (column < 0)
                 {
                     column = ends.Count;  // Opening a new column
-                    ends.Add(segment.End);
+                    ends.Add(visibleEnd);
                 }
                 else
                 {
-                    ends[column] = segment.End;
+                    ends[column] = visibleEnd;
                 }
-                // A chip under 30 minutes is drawn at least 30 minutes tall,
-                // and keeps its column until it has been visually passed.
-                var visibleEnd = segment.End - segment.Start < TimeSpan.FromMinutes(30)
-                    ? segment.Start.AddMinutes(30)
-                    : segment.End;
                 // runEnd tracks the visible end, not the real end. A 10-minute event at 9:00
                 // therefore still clusters with one starting at 9:20, because its chip is drawn
                 // down to 9:30.
