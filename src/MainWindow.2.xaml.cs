@@ -103,6 +103,7 @@ public partial class MainWindow : Window
         ClearNavigationFilters();
         HideLocalPst();
         _navigatingAccount = true;
+        bool ownsNavigation = true;
         _messageLoadRevision++;
         _previewVersion++;
         _listPreviewCts?.Cancel();
@@ -135,6 +136,7 @@ public partial class MainWindow : Window
             // Cleared before SetAccount, not only in finally, so anything SetAccount starts sees
             // the switch as done.
             _navigatingAccount = false;
+            ownsNavigation = false;
             SetAccount(account, index, deferNetwork: true);
             // Wait for the destination account's own folder load before looking up the requested folder.
             await _folderRefreshTask;
@@ -162,9 +164,9 @@ public partial class MainWindow : Window
         }
         finally
         {
-            // Only the newest request may clear the busy flag, otherwise an older finishing
-            // request would unblock a newer one still running.
-            if (revision == _accountNavigationRevision) _navigatingAccount = false;
+            // A request clears the busy flag while it still holds it or when it is the newest;
+            // an older request that already released it must not unblock a newer one still running.
+            if (ownsNavigation || revision == _accountNavigationRevision) _navigatingAccount = false;
         }
     }
 
