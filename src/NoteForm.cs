@@ -149,14 +149,18 @@ internal sealed class NoteForm : Window
             // The caret goes to the end so that typing continues the existing note.
             text.CaretIndex = text.Text.Length;
         };
-        Closing += (_, _) =>
+        Closing += (_, e) =>
         {
             // Setting done stops a second save here. Setting DialogResult or calling Close raises
             // Closing again after SaveAndClose or Delete has already handled the note. Without the
             // flag, closing from the system or the taskbar would lose unsaved text.
             if (!done && Changed)
             {
-                TrySave();
+                // A note with text that could not be saved stays open, so the typed text is kept.
+                if (!TrySave() && OrganizerItem.SplitNote(text.Text).Item1.Length > 0)
+                {
+                    e.Cancel = true;
+                }
             }
         };
     }
