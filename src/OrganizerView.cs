@@ -1389,7 +1389,7 @@ public sealed class OrganizerView : UserControl
             editor.Persist = SaveOnServerAsync;
             editor.Remove = DeleteOnServerAsync;
             // Only the task editor is told which account it saves to.
-            editor.ShowWhere(server!.Label);
+            if (server is not null) editor.ShowWhere(server.Label);
         }
         return editor;
     }
