@@ -334,13 +334,17 @@ internal sealed class OutboxView : Grid
             {
                 // An IOException is read as the file being held by the sender mid-send.
                 // InvalidOperationException messages are shown to the user as they stand.
+                status.Text = "";
                 try { await run(); }
                 catch (IOException) { status.Text = "The Outbox is sending right now. Try again in a moment."; }
                 catch (InvalidOperationException e) { status.Text = e.Message; }
+                string note = status.Text;
                 // After any action, whether it succeeded or failed, the list is re-read and the
                 // selection is redrawn, so the buttons match the item's new state.
                 await RefreshAsync();
                 await ShowSelectedAsync();
+                // The redraw rewrites the status line, so the action's own message is put back.
+                if (note.Length > 0) status.Text = note;
             };
             barButtons.Children.Add(button);
         }
