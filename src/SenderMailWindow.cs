@@ -246,6 +246,7 @@ public sealed partial class SenderMailWindow : Window
         // the await is pending. The finally block re-enables it even if the move throws.
         delete.IsEnabled = false;
         IsEnabled = false;
+        bool done = false;
         try
         {
             (int moved, int remainingErrors) = await host.DeleteCleanupRowsAsync(
@@ -269,11 +270,12 @@ public sealed partial class SenderMailWindow : Window
             status.Text = $"{moved:N0} message(s) moved to Deleted Items"
                 + (remainingErrors > 0 ? $"; {remainingErrors:N0} could not be moved (not downloaded yet, or kept for review)" : "")
                 + $". {items.Count:N0} kept. The server is updated in the background.";
+            done = true;
         }
         finally
         {
             IsEnabled = true;
-            Update();
+            if (!done) Update();
         }
     }
 }
