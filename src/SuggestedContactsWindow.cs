@@ -154,6 +154,7 @@ internal sealed class SuggestedContactsWindow : Window
     private void AddPeople(SuggestedContact[] picked)
     {
         int added = 0;
+        string failure = "";
         foreach (var person in picked)
         {
             try
@@ -166,15 +167,17 @@ internal sealed class SuggestedContactsWindow : Window
             }
             catch (Exception ex) when (ex is IOException or ArgumentException or InvalidDataException or UnauthorizedAccessException)
             {
-                status.Text = "Could not add " + person.Address + ": " + ex.Message;
+                failure = "Could not add " + person.Address + ": " + ex.Message;
             }
         }
-        // Show() overwrites the status line, so a per-person failure message written in the loop
-        // survives only when nothing was added; otherwise the count is put in front of the list
+        // Show() overwrites the status line, so a per-person failure message from the loop is kept
+        // and put back in front afterwards; the count is put in front of the list
         // summary.
         Show();
         if (added > 0)
             status.Text = $"{added:N0} added to Contacts (on this computer). " + status.Text;
+        if (failure.Length > 0)
+            status.Text = failure + " " + status.Text;
     }
 
     private void Remove(SuggestedContact[] picked)
