@@ -67,6 +67,7 @@ internal sealed class UnifiedInboxView : Grid
     private string composeSource;
     private int perAccount = 100;
     private int revision;
+    private int reloadRevision;
 
     internal double ReadingWidth => readingColumn?.ActualWidth ?? 0;
 
@@ -91,7 +92,7 @@ internal sealed class UnifiedInboxView : Grid
         composeHost.Content = null;
         composeHost.Visibility = Visibility.Collapsed;
         // Closing the draft shows the current selection again. This also bumps the revision, so
-        // any pending load is dropped.
+        // any pending preview load is dropped.
         _ = ShowSelectedAsync();
     }
 
@@ -497,9 +498,9 @@ internal sealed class UnifiedInboxView : Grid
     internal async Task ReloadAsync(bool keepSelection = false)
     {
         // Each reload takes a new revision number. Once the background read finishes, the result
-        // is only applied if no later reload or selection change has moved the number on.
+        // is only applied if no later reload has moved the number on.
         // Otherwise a slow query could overwrite a newer list.
-        var current = Interlocked.Increment(ref revision);
+        var current = Interlocked.Increment(ref reloadRevision);
         // The selection is captured by file path before the rows are replaced. The list objects
         // are rebuilt on every fill, so only the path survives the reload.
         var keep = keepSelection ? Selected?.Mail.FilePath : null;
@@ -521,7 +522,7 @@ internal sealed class UnifiedInboxView : Grid
         }
         // A stale result is dropped quietly. The newer call owns the list and the count text,
         // including its own "Loading…" text.
-        if (current != revision)
+        if (current != reloadRevision)
         {
             return;
         }
@@ -584,8 +585,8 @@ internal sealed class UnifiedInboxView : Grid
     /// Shows the message the way the single-account reader does: safe HTML or the plain text.
     private async Task ShowSelectedAsync()
     {
-        // This shares the revision counter with ReloadAsync. Choosing a message therefore also
-        // cancels any reload still running, and a reload cancels a preview still being loaded.
+        // Reloads keep their own counter, so choosing a message does not cancel a running reload.
+        // A reload that changes the selection still drops a preview still being loaded.
         var current = Interlocked.Increment(ref revision);
         attachments.Children.Clear();
         if (Selected is not { } item)
