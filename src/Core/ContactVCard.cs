@@ -316,7 +316,7 @@ public static class ContactVCard
             // Only an existing REV line is replaced, and it is replaced whole. A 4.0 card without
             // REV gets none.
             int rev = output.FindIndex(l => Regex.IsMatch(l, @"^(\w+\.)?REV[:;]", RegexOptions.IgnoreCase));
-            string stamp = "REV:" + DateTime.UtcNow.ToString("yyyyMMdd'T'HHmmss'Z'");
+            string stamp = "REV:" + DateTime.UtcNow.ToString("yyyyMMdd'T'HHmmss'Z'", System.Globalization.CultureInfo.InvariantCulture);
             if (rev >= 0) output[rev] = stamp;
         }
         // Fold per octet, never per character: splitting inside a surrogate

@@ -153,7 +153,7 @@ public sealed class DavTaskSource : IServerTaskSource
             // The stamp is built by hand in the basic UTC form (yyyyMMddTHHmmssZ) because the
             // rewrite after serialization only matches that form.
             alarm.AddProperty("X-TRIOSYNC-REMINDER",
-                rem.ToUniversalTime().ToString("yyyyMMdd'T'HHmmss'Z'"));
+                rem.ToUniversalTime().ToString("yyyyMMdd'T'HHmmss'Z'", System.Globalization.CultureInfo.InvariantCulture));
             todo.Alarms.Add(alarm);
         }
         todo.RecurrenceRules.Clear();

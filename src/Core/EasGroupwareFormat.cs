@@ -15,7 +15,7 @@ public static class EasGroupwareFormat
         item.Element("Page17Tag10")?.Element("Page17Tag11")?.Value ?? "";
     private static string Utc(string value) =>
         DateTimeOffset.Parse(value, CultureInfo.InvariantCulture,
-            DateTimeStyles.AssumeUniversal).UtcDateTime.ToString("yyyyMMdd'T'HHmmss'Z'");
+            DateTimeStyles.AssumeUniversal).UtcDateTime.ToString("yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture);
 
     public static string Contact(XElement item)
     {
@@ -68,7 +68,7 @@ public static class EasGroupwareFormat
                     .Select(t => Esc(Value(item, 1, t)))));
         }
         if (DateTimeOffset.TryParse(Value(item, 1, 8), out var birthday))
-            lines.Add("BDAY:" + birthday.ToString("yyyy-MM-dd"));
+            lines.Add("BDAY:" + birthday.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
         lines.Add("END:VCARD");
         return MeetingMail.Fold(lines);
     }
@@ -249,7 +249,7 @@ public static class EasGroupwareFormat
         // Week 5 means the last such weekday; if that runs past the month end, step back one week.
         if (day > DateTime.DaysInMonth(1970, transition.Month)) day -= 7;
         string start = new DateTime(1970, transition.Month, day).Add(transition.TimeOfDay.TimeOfDay)
-            .ToString("yyyyMMdd'T'HHmmss");
+            .ToString("yyyyMMdd'T'HHmmss", CultureInfo.InvariantCulture);
         a.lines.AddRange(new[]
         {
             "BEGIN:" + kind, "DTSTART:" + start, "TZOFFSETFROM:" + Offset(from),
@@ -267,8 +267,8 @@ public static class EasGroupwareFormat
         var date = TimeZoneInfo.ConvertTime(DateTimeOffset.Parse(value,
             CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal), a.zone.Info);
         if (!all)
-            return key + ";TZID=" + a.zone.Id + ":" + date.ToString("yyyyMMdd'T'HHmmss");
-        return key + ";VALUE=DATE:" + date.ToString("yyyyMMdd");
+            return key + ";TZID=" + a.zone.Id + ":" + date.ToString("yyyyMMdd'T'HHmmss", CultureInfo.InvariantCulture);
+        return key + ";VALUE=DATE:" + date.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
     }
 
     private static void Event(XElement data, string recurrenceId, ref EventData a)

@@ -148,7 +148,7 @@ public static class MeetingMail
         // Only the identifying and timing properties are copied, so the reply matches the invited
         // instance, including a RECURRENCE-ID.
         reply.AddRange(event_props.Where(l => Property(l) is "UID" or "SEQUENCE" or "DURATION" or "DTSTART" or "SUMMARY" or "DTEND" or "RECURRENCE-ID"));
-        reply.Add("DTSTAMP:" + DateTime.UtcNow.ToString("yyyyMMdd'T'HHmmss'Z'"));
+        reply.Add("DTSTAMP:" + DateTime.UtcNow.ToString("yyyyMMdd'T'HHmmss'Z'", System.Globalization.CultureInfo.InvariantCulture));
         reply.Add(organizer);
         reply.Add("ATTENDEE;PARTSTAT=" + participation + ";RSVP=FALSE:mailto:" + self);
         reply.Add("END:VEVENT");
