@@ -17,10 +17,10 @@ public static class GroupwareEditor
     /// </summary>
     static string Key(string line) => line.Split(':',2)[0].Split(';',2)[0].Split('.')[^1].ToUpperInvariant();
     /// <summary>
-    /// Everything after the first colon, so colons inside the value are kept. A line with no colon
-    /// yields "".
+    /// Everything after the first colon outside a quoted parameter, so colons inside the value are
+    /// kept. A line with no colon yields "".
     /// </summary>
-    static string Value(string line) => line.Contains(':') ? line[(line.IndexOf(':')+1)..] : "";
+    static string Value(string line) => line.Contains(':') ? MeetingMail.Value(line) : "";
     /// <summary>
     /// Backslash is escaped first; otherwise the backslashes added for ';', ',' and newlines would
     /// be doubled. All newline forms become a literal "\n".
@@ -121,7 +121,7 @@ public static class GroupwareEditor
                 System.Globalization.DateTimeStyles.None, out var value)) throw new InvalidOperationException("Unsupported calendar date: " + text);
         // A UTC value is shown in local time.
         if (utc) return DateTime.SpecifyKind(value, DateTimeKind.Utc).ToLocalTime();
-        var tz = Regex.Match(line.Split(':',2)[0], "TZID=\"?([^;\"]+)", RegexOptions.IgnoreCase);
+        var tz = Regex.Match(line[..^(text.Length + 1)], "TZID=\"?([^;\"]+)", RegexOptions.IgnoreCase);
         if (tz.Success)
         {
             var source = CalendarTimeZones.Find(tz.Groups[1].Value, null) ?? throw new InvalidOperationException("Unknown calendar time zone: " + tz.Groups[1].Value);
@@ -268,7 +268,7 @@ public static class GroupwareParser
             // Raw vCard lines are collected so the full card can also be parsed into a structured
             // ContactCard.
             if (kind == "VCARD" || lineRaw.TrimEnd('\r').Equals("BEGIN:VCARD", StringComparison.OrdinalIgnoreCase)) card.Add(lineRaw.TrimEnd('\r'));
-            var colon = lineRaw.IndexOf(':');
+            var colon = lineRaw.Length - MeetingMail.Value(lineRaw).Length - 1;
             if (colon < 0) continue;
             var l = lineRaw.Substring(0, colon).Trim(); var value = lineRaw.Substring(colon + 1).TrimEnd('\r');
             var name = l.Split(';')[0].ToUpperInvariant(); if (name.Contains('.')) name = name[(name.IndexOf('.') + 1)..];
