@@ -22,6 +22,9 @@ public class ExchangeActiveSyncTests
         // The first request only asks for a key: no options, no changes.
         Assert.Equal(["SyncKey", "CollectionId"], EasDiscovery.Decode(EasDiscovery.InboxSyncRequest("5", "0", 25, 0, 1), false, true)
             .Descendants("Collection").Single().Elements().Select(e => e.Name.LocalName));
+        // SendMail carries the message as opaque data in its last element; the request still closes.
+        var send = EasWire.Decode(EasWire.Encode(E(21, 5, E(21, 17, "id"), E(21, 8), EasWire.Binary(21, 16, [1, 2, 3]))));
+        Assert.Equal([1, 2, 3], send.Elements().Last().Annotation<byte[]>());
     }
 
     [Fact]

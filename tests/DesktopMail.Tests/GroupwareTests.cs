@@ -96,6 +96,11 @@ public sealed class GroupwareTests(CalDavServer server) : IClassFixture<CalDavSe
         var text = File.ReadAllText(row.File);
         Assert.Contains("UID:dentist-1@example.org", text);
         Assert.Equal("Bring the card", GroupwareEditor.Read(text, false).Notes);
+
+        // Desktop clients write the zone with its offset in front, quoted: "(GMT+01:00) …".
+        var berlin = TimeZoneInfo.FindSystemTimeZoneById("Europe/Berlin");
+        var zoned = ics.Replace("DTSTART:20270310T090000Z", $"DTSTART;TZID=\"{berlin.DisplayName.Replace("UTC", "GMT")}\":20270310T090000");
+        Assert.Equal(TimeZoneInfo.ConvertTime(new DateTime(2027, 3, 10, 9, 0, 0), berlin, TimeZoneInfo.Local), GroupwareEditor.Read(zoned, false).Start);
     }
 
     [Fact]

@@ -141,6 +141,9 @@ public sealed class MailActionsTests : IDisposable
         Assert.Contains("ATTENDEE;PARTSTAT=ACCEPTED;RSVP=FALSE:mailto:me@example.com", calendar);
         Assert.DoesNotContain("VALARM", calendar);
         Assert.Equal("REPLY", MeetingMail.Attachment(calendar).ContentType.Parameters["method"]);
+        // A delegate's quoted SENT-BY address holds a colon of its own.
+        var delegated = Invitation.Replace("ORGANIZER;CN=Boss:", "ORGANIZER;CN=Boss;SENT-BY=\"mailto:pa@example.com\":");
+        Assert.Equal("boss@example.com", MeetingMail.Respond(delegated, "me@example.com", "ACCEPTED").Item1);
     }
 
     [Fact]

@@ -78,6 +78,9 @@ public class ReadingMailTests : IDisposable
         var sent = DateTimeOffset.UtcNow.AddDays(-3);
         var item = watch.Add(Guid.NewGuid(), "<offer-1@example.org>", "Offer", ["Bob@Example.com"], sent, 2);
         Assert.Equal([item.Id], watch.Due(DateTimeOffset.UtcNow).Select(i => i.Id));
+        // While another program holds the file, a new reminder fails instead of replacing the saved ones.
+        using (File.Open(Path.Combine(storage.Root, "ReplyWatch", "reminders.json"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.Throws<IOException>(() => watch.Add(Guid.NewGuid(), "<b@example.org>", "B", ["bob@example.com"], sent, 2));
 
         var reply = Mail("bob@example.com", "me@example.org", "Our answer", new TextPart("plain") { Text = "Yes." });
         reply.InReplyTo = "offer-1@example.org";
