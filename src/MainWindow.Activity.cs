@@ -5,8 +5,8 @@ using DesktopMail.Core;
 namespace DesktopMail;
 
 // A second form of the snapshot load that SyncActivityView.RefreshOverview and Refresh_Click do
-// (MainWindow.6.cs), cut out of a window with per-account radio buttons (activityAccounts,
-// mailCounts, ShowActivity) that stands nowhere else. It stays out of the build
+// (MainWindow.SyncActivityView.cs), cut out of a window with per-account radio buttons
+// (activityAccounts, mailCounts, ShowActivity) that stands nowhere else. It stays out of the build
 // (DesktopMail.csproj).
 
 public partial class MainWindow

@@ -32,6 +32,6 @@ public sealed record CloudSetupCheck(CloudSetupCheckStatus Status, string Detail
 /// <summary>Where the Gmail and Proton Mail directions point the reader.</summary>
 public static class CloudSetupGuidance
 {
-    /// <summary>The program's web site, which MainWindow.3.xaml.cs opens as well.</summary>
+    /// <summary>The program's web site, which MainWindow.UpdatesAndOutOfOffice.cs opens as well.</summary>
     public const string DocumentationUrl = "https://quatevik.com/";
 }

@@ -12,8 +12,8 @@ namespace DesktopMail;
 
 // The advanced sync activity window as a second copy: it pauses and resumes OneDrive through App,
 // AppShell and cloud coordinators that exist nowhere in this program. The build uses the copy in
-// MainWindow.5.cs, which drives MainWindow.SyncActivityView (MainWindow.6.cs); this one stays out
-// of the build (DesktopMail.csproj).
+// MainWindow.AdvancedSyncActivity.cs, which drives MainWindow.SyncActivityView
+// (MainWindow.SyncActivityView.cs); this one stays out of the build (DesktopMail.csproj).
 public partial class MainWindow
 {
     internal Window CreateAdvancedSyncActivityWindow(IEnumerable<AccountSettings> configuredAccounts, string? selectedIdentity)

@@ -1,6 +1,6 @@
 namespace DesktopMail;
 
-// A repeat of MainWindow.SyncFeedbackScope (MainWindow.11.xaml.cs), which the build uses; this
+// A repeat of MainWindow.SyncFeedbackScope (MainWindow.SyncFeedback.cs), which the build uses; this
 // copy stays out of the build (DesktopMail.csproj).
 public partial class MainWindow
 {
