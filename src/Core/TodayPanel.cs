@@ -45,7 +45,7 @@ public sealed record TodayMeeting(AccountSettings Account, string Title,
 
 /// <summary>
 /// Tracks which inbox messages have been manually confirmed as not
-/// needing a reply after all (FR-147), so the Reply-needed signal can
+/// needing a reply after all, so the Reply-needed signal can
 /// stop showing them. One file path per line, in MessageStorage.Root.
 /// </summary>
 public sealed class ReplyDismissals(MessageStorage storage)
