@@ -20,9 +20,9 @@ public sealed partial class MailIndex
         /// <summary>
         /// The backing fields are declared in the other part of this partial record.
         /// </summary>
-        public string Folder { get => ihr; init => ihr = value; }
-        public string Validity { get => ihs; init => ihs = value; }
-        public uint Uid { get => iht; init => iht = value; }
+        public string Folder { get => _folder; init => _folder = value; }
+        public string Validity { get => _validity; init => _validity = value; }
+        public uint Uid { get => _uid; init => _uid = value; }
 
         /// <summary>
         /// Lets callers unpack a disposition in folder, validity, UID order, the same order the

@@ -17,9 +17,9 @@ public sealed partial class MailIndex
 
     private sealed partial record LocalDisposition
     {
-        private string ihr = Folder;
-        private string ihs = Validity;
-        private uint iht = Uid;
+        private string _folder = Folder;
+        private string _validity = Validity;
+        private uint _uid = Uid;
     }
 
     /// <summary>The Focused Inbox choices made per sender: other 1 sends the sender's mail to
