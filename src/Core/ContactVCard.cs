@@ -23,7 +23,7 @@ public static class ContactVCard
     private static List<Prop> Parse(string raw)
     {
         var props = new List<Prop>();
-        int artists = 0;
+        int depth = 0;
         foreach (string line in GroupwareEditor.Lines(raw))
         {
             if (line.Length == 0) continue;
@@ -45,11 +45,11 @@ public static class ContactVCard
             // Depth rises before the BEGIN is recorded and falls after the END. The outer BEGIN
             // and END therefore carry their key, while nested BEGIN and END lines get an empty
             // key.
-            if (key == "BEGIN") artists++;
+            if (key == "BEGIN") depth++;
             // Only the top-level component paints; nested components are
             // preserved without mapping.
-            props.Add(new Prop(line, group, artists == 1 ? key : "", prms, line[(colon + 1)..]));
-            if (key == "END") artists--;
+            props.Add(new Prop(line, group, depth == 1 ? key : "", prms, line[(colon + 1)..]));
+            if (key == "END") depth--;
         }
         return props;
     }
