@@ -390,9 +390,9 @@ public sealed partial class MailIndex
         var initial = offset==0
             ? QueryMessages(folder,uidValidity,search,0,50,filter,searchField,sortBy,ascending,allFolders,unreadSessionPaths,2,focus)
             : Array.Empty<MailRow>();
-        var finest=QueryMessages(folder,uidValidity,search,offset,limit,filter,searchField,sortBy,ascending,allFolders,unreadSessionPaths,1,focus);
+        var rest=QueryMessages(folder,uidValidity,search,offset,limit,filter,searchField,sortBy,ascending,allFolders,unreadSessionPaths,1,focus);
         // The result holds at least the limit, or all initial rows if there are more of them.
-        return initial.Count==0 ? finest
-            : initial.Concat(finest).Take(Math.Max(limit,initial.Count)).ToArray();
+        return initial.Count==0 ? rest
+            : initial.Concat(rest).Take(Math.Max(limit,initial.Count)).ToArray();
     }
 }
