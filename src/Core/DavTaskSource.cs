@@ -109,14 +109,14 @@ public sealed class DavTaskSource : IServerTaskSource
         var priority = todo.Priority switch { >= 1 and <= 4 => "High", >= 6 => "Low", _ => "Normal" };
         // COMPLETED status or a completion stamp wins over everything else; without a status, any
         // percentage above zero still reads as In Progress.
-        var status2 = complete ? "Completed" : (status == "IN-PROCESS" ? "In Progress"
+        var taskStatus = complete ? "Completed" : (status == "IN-PROCESS" ? "In Progress"
             : status == "CANCELLED" ? "Deferred" : todo.PercentComplete > 0 ? "In Progress" : "Not Started");
         var modified = When(todo.LastModified) is { } revision
             ? new DateTimeOffset(revision) : (DateTimeOffset?)null;
         return new OrganizerItem(IdFor(todo.Uid ?? "", file), "Task",
             string.IsNullOrWhiteSpace(todo.Summary) ? "(No subject)" : todo.Summary.Trim(),
             todo.Description ?? "", due, reminder, priority, complete, repeat, 0, false,
-            modified, start, status2, complete ? 100 : Math.Clamp(todo.PercentComplete, 0, 100))
+            modified, start, taskStatus, complete ? 100 : Math.Clamp(todo.PercentComplete, 0, 100))
         { ServerFile = file };
     }
 

@@ -470,9 +470,9 @@ public sealed class EwsCalendarService
                         // failure propagates.
                         token = null; retried = true; baseline = true; baselineIds.Clear(); continue;
                     }
-                    var response2 = response.Descendants(M + "SyncFolderItemsResponseMessage").Single();
+                    var responseMessage = response.Descendants(M + "SyncFolderItemsResponseMessage").Single();
                     var changedItems = existing.Items.ToList();
-                    foreach (var change in response2.Element(M + "Changes")?.Elements() ?? Enumerable.Empty<XElement>())
+                    foreach (var change in responseMessage.Element(M + "Changes")?.Elements() ?? Enumerable.Empty<XElement>())
                     {
                         if (change.Name == T + "Delete")
                         {
@@ -505,8 +505,8 @@ public sealed class EwsCalendarService
                         }
                         catch (EwsException ex) when (ex.Code == "ErrorItemNotFound") { changedItems.RemoveAll(i => i.Id == id); baselineIds.Remove(id); }
                     }
-                    token = response2.Element(M + "SyncState")?.Value ?? throw new InvalidDataException("Calendar sync token missing.");
-                    var includes = response2.Element(M + "IncludesLastItemInRange")?.Value == "true";
+                    token = responseMessage.Element(M + "SyncState")?.Value ?? throw new InvalidDataException("Calendar sync token missing.");
+                    var includes = responseMessage.Element(M + "IncludesLastItemInRange")?.Value == "true";
                     // Only once a baseline has seen the whole folder are local items of this
                     // folder that the server did not list removed.
                     if (baseline && includes)
@@ -517,7 +517,7 @@ public sealed class EwsCalendarService
                     // never drops items from the stored state.
                     if (!imported && (!baseline || includes)) Commit(storage, existing);
                     progress?.Report($"Calendar: {name} — {changedItems.Count} items synchronized");
-                    if (response2.Element(M + "IncludesLastItemInRange")?.Value == "true") break;
+                    if (responseMessage.Element(M + "IncludesLastItemInRange")?.Value == "true") break;
                 }
             }
             // Items and tokens of folders that no longer exist on the server are discarded.

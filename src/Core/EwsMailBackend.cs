@@ -745,18 +745,18 @@ public sealed partial class EwsMailBackend : IMailBackend, IPermanentEmptyBacken
         var existing = index.EwsItem(folder.Id, id);
         // An unchanged change key keeps the existing uid. A new key gets a uid derived from the
         // folder, item and key.
-        var uid2 = existing is not null && existing.Value.Key == key ? existing.Value.Uid : index.PopIdentity("EWS-HEADER:" + JsonSerializer.Serialize(new[] { folder.Id, id, key })).Uid;
+        var headerUid = existing is not null && existing.Value.Key == key ? existing.Value.Uid : index.PopIdentity("EWS-HEADER:" + JsonSerializer.Serialize(new[] { folder.Id, id, key })).Uid;
         var received = (string?)item.Element(EwsSession.T + "DateTimeReceived") ?? "";
         // A parseable date is stored as UTC ISO 8601 ("o"). An unparseable one is stored as
         // received.
         if (DateTimeOffset.TryParse(received, out var receivedAt)) received = receivedAt.ToUniversalTime().ToString("o");
-        index.StoreHeader(storage, folder.Name, uid2, (string?)item.Element(EwsSession.T + "Subject") ?? "",
+        index.StoreHeader(storage, folder.Name, headerUid, (string?)item.Element(EwsSession.T + "Subject") ?? "",
             Recipients("From"), Recipients("ToRecipients"), received, (bool?)item.Element(EwsSession.T + "IsRead") ?? false,
             (bool?)item.Element(EwsSession.T + "HasAttachments") ?? false);
-        index.MapEwsItem(folder.Id, folder.Name, id, key, uid2);
+        index.MapEwsItem(folder.Id, folder.Name, id, key, headerUid);
         // Records the read state under this run, so snapshot reconciliation sees the item as
         // present.
-        index.RecordServerState(folder.Name, "1", uid2, (bool?)item.Element(EwsSession.T + "IsRead") ?? false, run);
+        index.RecordServerState(folder.Name, "1", headerUid, (bool?)item.Element(EwsSession.T + "IsRead") ?? false, run);
 
         string Recipients(string element)
             => string.Join(", ", item.Element(EwsSession.T + element)?.Descendants(EwsSession.T + "Mailbox")

@@ -159,9 +159,9 @@ public sealed class EwsSession : IDisposable
         // characters fail to load.
         using var reader = XmlReader.Create(body, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 100L * 1024 * 1024 });
         var envelope = XElement.Load(reader);
-        if (envelope.Name != S + "Envelope" || envelope.Element(S + "Body") is not { } body2) throw new InvalidDataException("Invalid EWS SOAP envelope.");
-        if (body2.Element(S + "Fault") is not null) throw new IOException("EWS SOAP fault. The operation was not confirmed.");
-        var root = body2.Element(M + operation.Name.LocalName + "Response") ?? throw new InvalidDataException("Unexpected EWS response operation.");
+        if (envelope.Name != S + "Envelope" || envelope.Element(S + "Body") is not { } soapBody) throw new InvalidDataException("Invalid EWS SOAP envelope.");
+        if (soapBody.Element(S + "Fault") is not null) throw new IOException("EWS SOAP fault. The operation was not confirmed.");
+        var root = soapBody.Element(M + operation.Name.LocalName + "Response") ?? throw new InvalidDataException("Unexpected EWS response operation.");
         var responses = root.Element(M + "ResponseMessages")?.Elements().ToArray();
         // An empty ResponseMessages is treated as unconfirmed, not as success.
         if (responses is null || responses.Length == 0) throw new InvalidDataException("Missing EWS operation confirmation.");
@@ -191,9 +191,9 @@ public sealed class EwsSession : IDisposable
         using var body = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
         using var reader = XmlReader.Create(body, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 100L * 1024 * 1024 });
         var envelope = XElement.Load(reader);
-        if (envelope.Name != S + "Envelope" || envelope.Element(S + "Body") is not { } body2) throw new InvalidDataException("Invalid EWS SOAP envelope.");
-        if (body2.Element(S + "Fault") is not null) throw new IOException("EWS SOAP fault. The operation was not confirmed.");
-        return body2;
+        if (envelope.Name != S + "Envelope" || envelope.Element(S + "Body") is not { } soapBody) throw new InvalidDataException("Invalid EWS SOAP envelope.");
+        if (soapBody.Element(S + "Fault") is not null) throw new IOException("EWS SOAP fault. The operation was not confirmed.");
+        return soapBody;
     }
 
     public static XElement FolderId(string id) => new(T + "FolderId", new XAttribute("Id", id));

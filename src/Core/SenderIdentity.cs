@@ -29,8 +29,8 @@ public static class SenderIdentity
                 && !addresses.Contains(claimed.Address))
                 warnings.Add("Display name claims " + claimed.Address + "; From address is " + sender.Address + ".");
         // A Sender unlike every From address is flagged but noted as possibly delegated sending.
-        if (incoming && mail.Sender is { } sender0 && !addresses.Contains(sender0.Address))
-            warnings.Add("Sender header is " + sender0.Address + "; it differs from From. This can be legitimate delegated sending.");
+        if (incoming && mail.Sender is { } senderMailbox && !addresses.Contains(senderMailbox.Address))
+            warnings.Add("Sender header is " + senderMailbox.Address + "; it differs from From. This can be legitimate delegated sending.");
         // With no parsable From mailbox, the raw header text is shown instead.
         var raw = from.Length == 0 ? MessagePeople.RawFrom(mail) : "";
         return ("From: " + (from.Length == 0 ? raw.Length > 0 ? raw : "Not provided" : string.Join("; ", from.Select(m =>
