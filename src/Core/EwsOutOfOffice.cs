@@ -102,7 +102,7 @@ public static class EwsOutOfOffice
         var body = await active.CallBodyAsync(GetRequest(account.EmailAddress), ct).ConfigureAwait(false);
         // For GetUserOofSettings, Parse returns settings or throws, so the value is never null
         // here.
-        return (OutOfOfficeSettings)Parse(body, "GetUserOofSettings")!;
+        return Parse(body, "GetUserOofSettings")!;
     }
 
     /// <summary>Saves the automatic reply settings.</summary>
