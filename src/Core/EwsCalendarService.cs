@@ -324,8 +324,7 @@ public sealed class EwsCalendarService
         var state = HasSnapshot(s) ? JsonSerializer.Deserialize<EwsCalendarState>(File.ReadAllText(file)) ?? new EwsCalendarState(new Dictionary<string, string>(), new List<EwsCalendarItem>(), null) : new EwsCalendarState(new Dictionary<string, string>(), new List<EwsCalendarItem>(), null);
         // MigratedUids is filled from the item files when an older state file lacks it, so it is
         // never null after Load.
-        var migrated = state with { MigratedUids = state.MigratedUids ?? state.Items.SelectMany(i => Uids(i.File)).ToHashSet(StringComparer.Ordinal) };
-        return migrated;
+        return state with { MigratedUids = state.MigratedUids ?? state.Items.SelectMany(i => Uids(i.File)).ToHashSet(StringComparer.Ordinal) };
     }
 
     public static EwsCalendarItem? Item(MessageStorage s, string file) => Load(s).Items.SingleOrDefault(i => i.File == file);
