@@ -52,7 +52,7 @@ public static class PaymentSchedule
     {
         // The five-year cap applies even when Ends is later or absent, so an endless repeat still
         // yields a finite list.
-        var limit = p.FirstDue.Date.AddYears(5);
+        var limit = p.FirstDue.Date.AddYears(PaymentRepeat.MaxYears);
         return p.Repeat == "Once" ? p.FirstDue.Date
             : p.Ends is { } ends && ends.Date < limit ? ends.Date : limit;
     }
