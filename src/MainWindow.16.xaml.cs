@@ -16,23 +16,23 @@ public partial class MainWindow
     private sealed partial class DraftListScope
     {
         public Selector list = null!;
-        public MainWindow drp = null!;
+        public MainWindow owner = null!;
 
         internal async void OpenSelectedDraft()
         {
-            if (list.SelectedItem is not DraftListItem item || drp._account == null || drp._storage == null) return;
-            var account = drp._account;
-            var storage = drp._storage;
+            if (list.SelectedItem is not DraftListItem item || owner._account == null || owner._storage == null) return;
+            var account = owner._account;
+            var storage = owner._storage;
             try
             {
                 var draft = item.Local;
                 if (draft == null && item.Server is { } row)
                 {
-                    await drp.EnsureMessageBodyAsync(row, default);
+                    await owner.EnsureMessageBodyAsync(row, default);
                     // The body download is awaited, so the user may have switched accounts
                     // meanwhile; leave quietly rather than save this draft under the new account's
                     // storage.
-                    if (drp._account?.StorageIdentity != account.StorageIdentity) return;
+                    if (owner._account?.StorageIdentity != account.StorageIdentity) return;
                     // A header-only row or a missing file means no full MIME body exists locally,
                     // so there is nothing to build an editable copy from.
                     if (row.IsHeaderOnly || !File.Exists(row.FilePath))
@@ -46,11 +46,11 @@ public partial class MainWindow
                     new DraftStore(storage).Save(draft);
                     // Remembering the new local id lets the draft list select the local copy,
                     // which from now on stands in for the server row.
-                    drp._selectedLocalDraftId = draft.Id;
+                    owner._selectedLocalDraftId = draft.Id;
                 }
                 if (draft == null) return;
-                var compose = new ComposeWindow(account, storage, null, draft, null, drp._settings.VisibleAccounts());
-                drp.OpenComposeTab(compose, account, storage);
+                var compose = new ComposeWindow(account, storage, null, draft, null, owner._settings.VisibleAccounts());
+                owner.OpenComposeTab(compose, account, storage);
                 // Only rows that came from the server get this notice, including ones whose local
                 // copy already existed.
                 if (item.Server != null)
@@ -58,7 +58,7 @@ public partial class MainWindow
             }
             catch (Exception ex)
             {
-                MessageBox.Show(drp, ex.Message, "Cannot open draft");
+                MessageBox.Show(owner, ex.Message, "Cannot open draft");
             }
         }
     }

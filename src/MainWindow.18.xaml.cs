@@ -188,7 +188,7 @@ public partial class MainWindow
                     var refreshedGoogle = account.IsMicrosoft365 &&
                         await Task.Run(() => store.List().Any(i => i.State == "Queued"));
                     // The account's queued messages go out through the mail backend.
-                    var scope = new OutboxSendScope { ecq = new() { eco = this }, store = store, account = account, storage = storage };
+                    var scope = new OutboxSendScope { outbox = new() { owner = this }, store = store, account = account, storage = storage };
                     var sendingIds = await Task.Run(() => scope.ActiveIds());
                     await Task.Run(() => scope.ProcessAsync());
                     // Items that were queued or sending are reconciled against the stored outbox

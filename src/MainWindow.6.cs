@@ -18,7 +18,7 @@ namespace DesktopMail
         private sealed partial class OutboxSendScope
         {
             public OutboxStore store = null!;
-            public OutboxScope ecq = null!;
+            public OutboxScope outbox = null!;
             public AccountSettings account = null!;
             public MessageStorage storage = null!;
 
@@ -29,20 +29,20 @@ namespace DesktopMail
                 return store.List().Where(i => i.State is "Queued" or "Sending").Select(i => i.Id).ToHashSet();
             }
 
-            internal Task ProcessAsync() => store.ProcessAsync(SendAsync, ecq.eco._outboxStop.Token);
+            internal Task ProcessAsync() => store.ProcessAsync(SendAsync, outbox.owner._outboxStop.Token);
 
             internal async Task<SendResult> SendAsync(MimeMessage mail, CancellationToken ct)
             {
                 // The counter stays raised for the whole send and is lowered in finally, so a
                 // failed or cancelled send never leaves it raised.
-                Interlocked.Increment(ref ecq.eco._folderSendOperations);
+                Interlocked.Increment(ref outbox.owner._folderSendOperations);
                 try
                 {
-                    return await ecq.eco._mailService.SendAsync(account, mail, storage, ct).ConfigureAwait(false);
+                    return await outbox.owner._mailService.SendAsync(account, mail, storage, ct).ConfigureAwait(false);
                 }
                 finally
                 {
-                    Interlocked.Decrement(ref ecq.eco._folderSendOperations);
+                    Interlocked.Decrement(ref outbox.owner._folderSendOperations);
                 }
             }
 
@@ -52,7 +52,7 @@ namespace DesktopMail
         /// <summary>The window whose outbox the send scopes work for.</summary>
         private sealed class OutboxScope
         {
-            public MainWindow eco = null!;
+            public MainWindow owner = null!;
         }
 
         private sealed class PaymentReminderScope

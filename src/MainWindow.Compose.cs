@@ -205,7 +205,7 @@ public partial class MainWindow
             </DataTemplate>
             """);
         list.SelectedItem = items.FirstOrDefault(i => i.Local?.Id == _selectedLocalDraftId);
-        var scope = new DraftListScope { list = list, drp = this };
+        var scope = new DraftListScope { list = list, owner = this };
         list.MouseDoubleClick += (_, _) => scope.OpenSelectedDraft();
         list.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; scope.OpenSelectedDraft(); } };
         var panel = new DockPanel { Background = System.Windows.Media.Brushes.White, Margin = new Thickness(12, 5, 0, 0) };
