@@ -283,15 +283,15 @@ internal sealed class NoteForm : Window
     {
         // The server path needs both a server file and a Remove callback. A note that has a server
         // file but no callback falls through to the local archive.
-        var svc = original.ServerFile is not null && Remove != null;
-        if (MessageBox.Show(this, svc
+        var onServer = original.ServerFile is not null && Remove != null;
+        if (MessageBox.Show(this, onServer
                 ? "Delete this note from the server? It goes to Deleted Items there."
                 : "Delete this note? A recovery copy is kept on this computer.",
             "Delete note", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
         {
             return;
         }
-        if (svc)
+        if (onServer)
         {
             // Saved and done are set right after Remove is invoked, and the dialog closes with
             // true.

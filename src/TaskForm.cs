@@ -281,7 +281,7 @@ internal sealed class TaskForm : Window
         bool completed = statusText == "Completed" || percentValue == 100;
         // With Reminder ticked but no date chosen, the save fails rather than silently dropping
         // the reminder.
-        DateTime? rem = (reminderOn.IsChecked == true)
+        DateTime? reminderAt = (reminderOn.IsChecked == true)
             ? (reminder.Value ?? throw new ArgumentException("Choose the reminder date and time, or clear Reminder."))
             : null;
         return original with
@@ -290,7 +290,7 @@ internal sealed class TaskForm : Window
             Body = body.Text,
             Start = start.Value?.Date,
             Due = due.Value?.Date,
-            Reminder = completed ? null : rem,
+            Reminder = completed ? null : reminderAt,
             Priority = priority.SelectedItem as string ?? "Normal",
             RepeatDays = repeatDays,
             Completed = completed,

@@ -52,24 +52,24 @@ internal sealed record TodayData(
     {
         // The reference day is the requested day's date, or the local date of now; today is true
         // only when the two match, and it switches every list to the non-today rules below.
-        var duDate = day?.Date ?? now.LocalDateTime.Date;
-        var today = duDate == now.LocalDateTime.Date;
+        var date = day?.Date ?? now.LocalDateTime.Date;
+        var today = date == now.LocalDateTime.Date;
         // AsOrdered keeps the blocks in source order, so accounts stay in a stable order among
         // items that tie on the sort keys below. The degree is clamped to 2..4, so 16 cores still
         // give 4.
         var blocks = sources
             .AsParallel().AsOrdered().WithDegreeOfParallelism(System.Math.Clamp(System.Environment.ProcessorCount, 2, 4))
-            .Select(source => BuildAccount(source, now, duDate, today))
+            .Select(source => BuildAccount(source, now, date, today))
             .ToArray();
         // These are deferred queries over blocks and are only enumerated when sorted below.
         var meetings = blocks.SelectMany(p => p.Meetings);
         var tasks = blocks.SelectMany(p => p.Tasks);
         var flagged = blocks.SelectMany(p => p.Flagged);
         var noReply = blocks.SelectMany(p => p.NoReply);
-        var notes = payments ?? [];
+        var allPayments = payments ?? [];
         // 今日なら期限 +7 日以内（期限超過を含む）、それ以外の日はその日が期限のもの。
-        var payDue = notes.Select(p => PaymentsView.Row(p, duDate))
-            .Where(r => r.Due is { } d && (today ? d <= duDate.AddDays(7) : d.Date == duDate)).OrderBy(r => r.Due).ToArray();
+        var payDue = allPayments.Select(p => PaymentsView.Row(p, date))
+            .Where(r => r.Due is { } d && (today ? d <= date.AddDays(7) : d.Date == date)).OrderBy(r => r.Due).ToArray();
         // All-day meetings come first because false sorts before true. Flags with no follow-up go
         // last, and ties show newer mail first.
         return new TodayData(
@@ -82,7 +82,7 @@ internal sealed record TodayData(
             noReply.OrderBy(n => n.Item.SentUtc).ToArray(),
             // 今日のメモ — ノートの編集日時の新しい順
             blocks.SelectMany(p => p.Notes).OrderByDescending(n => n.Item.UpdatedAt ?? System.DateTimeOffset.MinValue).ToArray())
-            { Day = duDate };
+            { Day = date };
     }
 
     private static (IReadOnlyList<DM.TodayMeeting> Meetings, IReadOnlyList<DM.TodayTask> Tasks,

@@ -469,7 +469,7 @@ sealed class TodayView : ScrollViewer
         string? hint = null, int? count = null)
     {
         var panel = new StackPanel();
-        var heel = new DockPanel { Margin = new Thickness(0, 0, 0, hint is null ? 6 : 2) };
+        var headingRow = new DockPanel { Margin = new Thickness(0, 0, 0, hint is null ? 6 : 2) };
         if (linkText is not null && link is not null)
         {
             var more = SmallButton(linkText, "Open " + linkText);
@@ -478,7 +478,7 @@ sealed class TodayView : ScrollViewer
             ((TextBlock)more.Content).Inlines.Add(new Run("  \uE76C") { FontFamily = Icons, FontSize = 10, BaselineAlignment = BaselineAlignment.Center });
             more.Click += (_, _) => link();
             DockPanel.SetDock(more, Dock.Right);
-            heel.Children.Add(more);
+            headingRow.Children.Add(more);
         }
         // Empty cards hold one muted TextBlock, while real rows are Borders from Item; only real
         // rows get a count and dividers.
@@ -494,8 +494,8 @@ sealed class TodayView : ScrollViewer
         title.Inlines.Add(new Run(heading));
         if (numbered)
             title.Inlines.Add(new Run("  " + (count ?? lines.Length)) { FontWeight = FontWeights.Normal, Foreground = Accent });
-        heel.Children.Add(title);
-        panel.Children.Add(heel);
+        headingRow.Children.Add(title);
+        panel.Children.Add(headingRow);
         if (hint is not null)
             panel.Children.Add(new TextBlock
             {
