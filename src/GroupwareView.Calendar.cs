@@ -128,14 +128,14 @@ public partial class GroupwareView
                     $"Remove the recurrence from \"{entry.Row.Title}\"? All other occurrences and their changes will be removed and a single appointment will remain."))
                 return;
             var newRule = dialog.RemoveRequested ? null : dialog.Rule;
-            var current2 = account; var local = storage;
+            var currentAccount = account; var local = storage;
             var notice = newRule == null
                 ? $"\"{entry.Row.Title}\" is no longer recurring."
                 : $"\"{entry.Row.Title}\": {newRule.Describe(dialog.Start, dialog.End, allDay)}";
             if (native != null)
             {
                 await RunCalendarActionAsync("Saving the recurrence…", notice,
-                    ct => new EwsCalendarService().SetRecurrenceAsync(current2, local, native, newRule, dialog.Start, dialog.End, allDay, ct, EwsHandler), false);
+                    ct => new EwsCalendarService().SetRecurrenceAsync(currentAccount, local, native, newRule, dialog.Start, dialog.End, allDay, ct, EwsHandler), false);
             }
             else
             {
@@ -147,7 +147,7 @@ public partial class GroupwareView
                     ? CalendarRecurrenceText.SetRule(fileText, null, null, null, false)
                     : CalendarRecurrenceText.SetRule(fileText, newRule.ToRRule(allDay), dialog.Start, dialog.End, allDay);
                 await RunCalendarActionAsync("Saving the recurrence…", notice,
-                    ct => service.SaveAsync(current2, local, false, resource, null, payload, ct), true);
+                    ct => service.SaveAsync(currentAccount, local, false, resource, null, payload, ct), true);
             }
         }
         catch (Exception exception) { Inform("Cannot change recurrence", exception.Message); }

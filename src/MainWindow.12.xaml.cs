@@ -71,13 +71,13 @@ public partial class MainWindow : Window
 
         var grid = new DataGrid { ItemsSource = rows, AutoGenerateColumns = false, IsReadOnly = true, CanUserAddRows = false, EnableRowVirtualization = true, HeadersVisibility = DataGridHeadersVisibility.Column };
         root.Children.Add(grid);
-        foreach (var (header2, binding, width) in new[] { ("Folder", "Folder", 180), ("Server", "Server", 70), ("Local", "Local", 70), ("Result", "Detail", 560) })
+        foreach (var (columnHeader, binding, width) in new[] { ("Folder", "Folder", 180), ("Server", "Server", 70), ("Local", "Local", 70), ("Result", "Detail", 560) })
         {
             var cell = new Style(typeof(TextBlock));
             cell.Setters.Add(new Setter(TextBlock.TextWrappingProperty, TextWrapping.Wrap));
             cell.Setters.Add(new Setter(ToolTipProperty, new Binding(binding)));
             cell.Setters.Add(new Setter(MarginProperty, new Thickness(4)));
-            grid.Columns.Add(new DataGridTextColumn { Header = header2, Binding = new Binding(binding), Width = width, ElementStyle = cell });
+            grid.Columns.Add(new DataGridTextColumn { Header = columnHeader, Binding = new Binding(binding), Width = width, ElementStyle = cell });
         }
 
         var priorState = WindowState;

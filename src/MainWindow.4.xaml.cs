@@ -71,12 +71,12 @@ public partial class MainWindow : Window
         body.RowDefinitions.Add(new RowDefinition());
         root.Children.Add(body);
         var list = new DataGrid { AutoGenerateColumns = false, IsReadOnly = true, SelectionMode = DataGridSelectionMode.Single };
-        foreach (var (header2, binding, width) in new[]
+        foreach (var (columnHeader, binding, width) in new[]
         {
             ("From", "Mail.From", 190d), ("Subject", "Mail.Subject", 260d),
             ("Folder", "Mail.Folder", 120d), ("Why suggested", "Reason", 390d)
         })
-            list.Columns.Add(new DataGridTextColumn { Header = header2, Binding = new Binding(binding), Width = width });
+            list.Columns.Add(new DataGridTextColumn { Header = columnHeader, Binding = new Binding(binding), Width = width });
         body.Children.Add(list);
         var preview = new HtmlPreview { Margin = new Thickness(0, 10, 0, 0) };
         Grid.SetRow(preview, 1);

@@ -82,14 +82,14 @@ internal sealed class OutboxView : Grid
         ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(5) });
         ColumnDefinitions.Add(new ColumnDefinition { MinWidth = 300 });
 
-        var list_ = new DockPanel { Margin = new Thickness(12, 5, 0, 0) };
+        var listPane = new DockPanel { Margin = new Thickness(12, 5, 0, 0) };
         var heading = new StackPanel();
         DockPanel.SetDock(heading, Dock.Top);
-        list_.Children.Add(heading);
+        listPane.Children.Add(heading);
         heading.Children.Add(new TextBlock { Text = "Outbox", FontSize = 16, FontWeight = FontWeights.SemiBold, Foreground = Ink, ToolTip = account.EmailAddress });
         heading.Children.Add(count);
         DockPanel.SetDock(status, Dock.Bottom);
-        list_.Children.Add(status);
+        listPane.Children.Add(status);
         Style? itemStyle = host.TryFindResource("MailItem") as Style;
         if (itemStyle != null) list.ItemContainerStyle = itemStyle;
         ScrollViewer.SetHorizontalScrollBarVisibility(list, ScrollBarVisibility.Disabled);
@@ -107,8 +107,8 @@ internal sealed class OutboxView : Grid
               </Grid>
             </DataTemplate>
             """);
-        list_.Children.Add(list);
-        Children.Add(list_);
+        listPane.Children.Add(list);
+        Children.Add(listPane);
 
         var splitter = new GridSplitter { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch, Background = Brushes.Transparent };
         SetColumn(splitter, 1);

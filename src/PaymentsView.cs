@@ -270,11 +270,11 @@ public sealed class PaymentsView : UserControl
             Column("Repeats", "RepeatText", 1.3);
             Column("Status", "Status", 1.4);
         }
-        var view2 = new ListCollectionView(rows);
+        var rowView = new ListCollectionView(rows);
         // The All view stays a flat list sorted by title. Every other view is grouped by the Group
         // property, with headers from the GroupStyle template.
-        if (view != "All") view2.GroupDescriptions.Add(new PropertyGroupDescription("Group"));
-        grid.ItemsSource = view2;
+        if (view != "All") rowView.GroupDescriptions.Add(new PropertyGroupDescription("Group"));
+        grid.ItemsSource = rowView;
         listTitle.Text = view == "Upcoming" ? "Payments" : view;
         listCount.Text = view == "Paid history" ? $"{rows.Count:N0} payment(s) made" : $"{rows.Count:N0} payment(s)";
         // If the remembered payment is filtered out of this view, FirstOrDefault yields null and

@@ -633,23 +633,23 @@ public partial class SettingsWindow : Window
                 return true;
             }
             bool native = SelectedProtocol == "EAS";
-            DiscoveredEasAccount account2 = await EasAccountDiscovery.DiscoverAsync(server, login, password, reporter, cts.Token, native);
+            DiscoveredEasAccount easAccount = await EasAccountDiscovery.DiscoverAsync(server, login, password, reporter, cts.Token, native);
             if (cts.IsCancellationRequested) return false;
-            EmailBox.Text = account2.Email;
-            DisplayNameBox.Text = account2.DisplayName;
-            RetrievedServer.Text = account2.Host; RetrievedName.Text = account2.DisplayName;
-            RetrievedEmail.Text = account2.Email; RetrievedAccount.Visibility = Visibility.Visible; UserBox.Text = login; PasswordBox.Password = password;
-            EasUrlBox.Text = account2.EasUrl;
-            ImapHostBox.Text = SmtpHostBox.Text = account2.Host;
+            EmailBox.Text = easAccount.Email;
+            DisplayNameBox.Text = easAccount.DisplayName;
+            RetrievedServer.Text = easAccount.Host; RetrievedName.Text = easAccount.DisplayName;
+            RetrievedEmail.Text = easAccount.Email; RetrievedAccount.Visibility = Visibility.Visible; UserBox.Text = login; PasswordBox.Password = password;
+            EasUrlBox.Text = easAccount.EasUrl;
+            ImapHostBox.Text = SmtpHostBox.Text = easAccount.Host;
             // The two combos list their items in opposite order, so the indexes differ: incoming
             // StartTls is index 1, outgoing StartTls is index 0.
-            IncomingSecurityBox.SelectedIndex = account2.ImapSecurity == "StartTls" ? 1 : 0;
-            ImapPortBox.Text = account2.ImapPort.ToString(CultureInfo.InvariantCulture);
-            SmtpPortBox.Text = account2.SmtpPort.ToString(CultureInfo.InvariantCulture);
-            SmtpSecurityBox.SelectedIndex = account2.SmtpSecurity == "StartTls" ? 0 : 1;
+            IncomingSecurityBox.SelectedIndex = easAccount.ImapSecurity == "StartTls" ? 1 : 0;
+            ImapPortBox.Text = easAccount.ImapPort.ToString(CultureInfo.InvariantCulture);
+            SmtpPortBox.Text = easAccount.SmtpPort.ToString(CultureInfo.InvariantCulture);
+            SmtpSecurityBox.SelectedIndex = easAccount.SmtpSecurity == "StartTls" ? 0 : 1;
             _discoveredInput = (server, login, password); _discoveredProtocol = SelectedProtocol;
-            DiscoveryStatus.Text = $"Found {account2.DisplayName} <{account2.Email}>. EAS address received from server; IMAP {account2.ImapPort} and SMTP {account2.SmtpPort} encrypted logins verified. Ready to save.";
-            if (native) DiscoveryStatus.Text = $"Found {account2.DisplayName} <{account2.Email}>. EAS address received from server. Ready to save; IMAP and SMTP are not used.";
+            DiscoveryStatus.Text = $"Found {easAccount.DisplayName} <{easAccount.Email}>. EAS address received from server; IMAP {easAccount.ImapPort} and SMTP {easAccount.SmtpPort} encrypted logins verified. Ready to save.";
+            if (native) DiscoveryStatus.Text = $"Found {easAccount.DisplayName} <{easAccount.Email}>. EAS address received from server. Ready to save; IMAP and SMTP are not used.";
             return true;
         }
         catch (OperationCanceledException) { DiscoveryStatus.Text = "Discovery stopped or timed out. Check the server and try again."; return false; }

@@ -59,9 +59,9 @@ internal sealed class SuggestedContactsWindow : Window
             RowHeight = 28,
             Name = "SuggestedList",
         };
-        foreach (var (header_, path, width) in new[] { ("Name", "Display", 220.0), ("Email", "Address", 260.0), ("Times written", "Count", 100.0), ("Last written", "LastText", 120.0) })
+        foreach (var (columnHeader, path, width) in new[] { ("Name", "Display", 220.0), ("Email", "Address", 260.0), ("Times written", "Count", 100.0), ("Last written", "LastText", 120.0) })
         {
-            grid.Columns.Add(new DataGridTextColumn { Header = header_, Binding = new System.Windows.Data.Binding(path), Width = width });
+            grid.Columns.Add(new DataGridTextColumn { Header = columnHeader, Binding = new System.Windows.Data.Binding(path), Width = width });
         }
 
         var split = new DockPanel { Margin = new Thickness(0, 10, 0, 0) };
