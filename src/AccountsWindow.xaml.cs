@@ -46,7 +46,7 @@ public partial class AccountsWindow : Window
   };
   // The shared-mailbox dialog is posted rather than shown inline so the Loaded handler can start
   // loading the selected account first.
-  ReloadAccounts(current?.StorageIdentity);  Loaded += async (_,_)=>{ if(AddSharedOnLoad){AddSharedOnLoad=false; Dispatcher.BeginInvoke((Action)AddShared);} await LoadSelectedAsync();};}
+  ReloadAccounts(current?.StorageIdentity);  Loaded += async (_,_)=>{ if(AddSharedOnLoad){AddSharedOnLoad=false; Dispatcher.BeginInvoke(AddShared);} await LoadSelectedAsync();};}
  /// <summary>
  /// Reselect the account with the given storage identity, falling back to the first account when it
  /// is gone or identity is null; with no accounts the manage buttons and tabs are disabled.

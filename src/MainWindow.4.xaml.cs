@@ -424,7 +424,7 @@ public partial class MainWindow : Window
     }
 
     internal static object OtherTabLabel(int unread) =>
-        unread <= 0 ? (object)"Other" : new TextBlock
+        unread <= 0 ? "Other" : new TextBlock
         {
             Inlines = { new Run("Other  "), new Run(unread.ToString("N0")) { FontWeight = FontWeights.Bold } }
         };

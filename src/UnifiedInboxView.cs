@@ -446,7 +446,7 @@ internal sealed class UnifiedInboxView : Grid
         {
             var menu = new ContextMenu
             {
-                PlacementTarget = atMouse ? (UIElement)card : chevron,
+                PlacementTarget = atMouse ? card : chevron,
                 Placement = atMouse ? PlacementMode.MousePoint : PlacementMode.Bottom
             };
             var openItem = new MenuItem { Header = "Open" };
