@@ -165,12 +165,10 @@ public partial class SettingsWindow : Window
             // Setting this field before any await is what makes the re-entry guards in the click
             // handlers and LoginSettingsChanged see a check in progress.
             _loginVerification = stop;
-            Hyperlink link = VerifyLoginLink;
-            Button save = SaveAccountButton;
             // Inputs that feed the candidate are disabled for the duration, so the fingerprint
             // stored on success matches what the user saw being checked.
             DiscoverAccountButton.IsEnabled = ProtocolBox.IsEnabled
-                = save.IsEnabled = link.IsEnabled = false;
+                = SaveAccountButton.IsEnabled = VerifyLoginLink.IsEnabled = false;
             AccountInfoFields.IsEnabled = AccountDetailsPanel.IsEnabled = EasPanel.IsEnabled = false;
             ShowVerificationStatus(forSave ? "Checking sign-in before saving…" : "Verifying secure login…", false);
             Exception failure = null;
@@ -186,9 +184,7 @@ public partial class SettingsWindow : Window
             finally
             {
                 _loginVerification = null;
-                Hyperlink idle = VerifyLoginLink;
-                Button save2 = SaveAccountButton;
-                DiscoverAccountButton.IsEnabled = save2.IsEnabled = idle.IsEnabled = true;
+                DiscoverAccountButton.IsEnabled = SaveAccountButton.IsEnabled = VerifyLoginLink.IsEnabled = true;
                 // The protocol box stays locked when editing, because an existing account cannot
                 // change type.
                 ProtocolBox.IsEnabled = _originalSettings == null;
