@@ -34,7 +34,7 @@ public partial class MainWindow
         ModuleTabs.SelectionChanged += (_, e) =>
         {
             // SelectionChanged bubbles up from inner selectors; the Source check ignores those.
-            if (!ReferenceEquals(e.Source, ModuleTabs) || ModuleTabs.SelectedIndex != 5) return;
+            if (!ReferenceEquals(e.Source, ModuleTabs) || ModuleTabs.SelectedIndex != PaymentsTab) return;
             // Lazy use: the screen needs the store on first entry.
             if (PaymentsModule.Store is null) PaymentsModule.Configure(Payments);
             else PaymentsModule.Reload();
@@ -49,7 +49,7 @@ public partial class MainWindow
         // Today is showing returns to the mail list.
         ModuleTabs.SelectionChanged += (_, e) =>
         {
-            if (!ReferenceEquals(e.Source, ModuleTabs) || ModuleTabs.SelectedIndex != 6) return;
+            if (!ReferenceEquals(e.Source, ModuleTabs) || ModuleTabs.SelectedIndex != TodayTab) return;
             // Deferred so the tab selection finishes before the view switches.
             Dispatcher.BeginInvoke(ShowToday);
         };
@@ -118,7 +118,7 @@ public partial class MainWindow
 
     internal void ShowPaymentsModule()
     {
-        ModuleTabs.SelectedIndex = 5;
+        ModuleTabs.SelectedIndex = PaymentsTab;
     }
 
     /// <summary>Payment reminders from the local payments file, independent
