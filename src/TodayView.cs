@@ -131,7 +131,7 @@ sealed class TodayView : ScrollViewer
     static Button SmallButton(string text, string? tip = null, string? icon = null,
         Brush? ink = null, bool filled = false)
     {
-        var label = new TextBlock { FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
+        var label = new TextBlock { FontSize = ButtonSize, VerticalAlignment = VerticalAlignment.Center };
         if (icon is not null)
             label.Inlines.Add(new Run(icon) { FontFamily = Icons, FontSize = 12, BaselineAlignment = BaselineAlignment.Center });
         if (text.Length > 0)
@@ -141,7 +141,7 @@ sealed class TodayView : ScrollViewer
         var b = new Button
         {
             Content = label,
-            FontSize = 12,
+            FontSize = ButtonSize,
             Padding = new Thickness(text.Length == 0 ? 6 : 8, 0, text.Length == 0 ? 6 : 9, 0),
             Height = 28, MinHeight = 26,
             // The ribbon's button gap: each button sits two device pixels from its neighbour.
