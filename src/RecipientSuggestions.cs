@@ -112,7 +112,7 @@ public sealed class RecipientSuggestions : IDisposable
         int caret = target.CaretIndex;
         string query = RecipientCompletion.Query(text, caret);
         // Queries shorter than three characters are never sent to the directory.
-        if (query.Length < 3) return;
+        if (query.Length < EwsDirectory.MinimumQuery) return;
         // Cancels the previous directory request so only the newest one can finish.
         lookup?.Cancel();
         // The eight-second timeout surfaces as OperationCanceledException and is swallowed below
