@@ -165,12 +165,10 @@ public partial class SettingsWindow : Window
             // Setting this field before any await is what makes the re-entry guards in the click
             // handlers and LoginSettingsChanged see a check in progress.
             _loginVerification = stop;
-            Hyperlink link = VerifyLoginLink;
-            Button save = SaveAccountButton;
             // Inputs that feed the candidate are disabled for the duration, so the fingerprint
             // stored on success matches what the user saw being checked.
             DiscoverAccountButton.IsEnabled = ProtocolBox.IsEnabled
-                = save.IsEnabled = link.IsEnabled = false;
+                = SaveAccountButton.IsEnabled = VerifyLoginLink.IsEnabled = false;
             AccountInfoFields.IsEnabled = AccountDetailsPanel.IsEnabled = EasPanel.IsEnabled = false;
             ShowVerificationStatus(forSave ? "Checking sign-in before saving…" : "Verifying secure login…", false);
             Exception failure = null;
@@ -186,9 +184,7 @@ public partial class SettingsWindow : Window
             finally
             {
                 _loginVerification = null;
-                Hyperlink idle = VerifyLoginLink;
-                Button save2 = SaveAccountButton;
-                DiscoverAccountButton.IsEnabled = save2.IsEnabled = idle.IsEnabled = true;
+                DiscoverAccountButton.IsEnabled = SaveAccountButton.IsEnabled = VerifyLoginLink.IsEnabled = true;
                 // The protocol box stays locked when editing, because an existing account cannot
                 // change type.
                 ProtocolBox.IsEnabled = _originalSettings == null;
@@ -633,23 +629,23 @@ public partial class SettingsWindow : Window
                 return true;
             }
             bool native = SelectedProtocol == "EAS";
-            DiscoveredEasAccount account2 = await EasAccountDiscovery.DiscoverAsync(server, login, password, reporter, cts.Token, native);
+            DiscoveredEasAccount easAccount = await EasAccountDiscovery.DiscoverAsync(server, login, password, reporter, cts.Token, native);
             if (cts.IsCancellationRequested) return false;
-            EmailBox.Text = account2.Email;
-            DisplayNameBox.Text = account2.DisplayName;
-            RetrievedServer.Text = account2.Host; RetrievedName.Text = account2.DisplayName;
-            RetrievedEmail.Text = account2.Email; RetrievedAccount.Visibility = Visibility.Visible; UserBox.Text = login; PasswordBox.Password = password;
-            EasUrlBox.Text = account2.EasUrl;
-            ImapHostBox.Text = SmtpHostBox.Text = account2.Host;
+            EmailBox.Text = easAccount.Email;
+            DisplayNameBox.Text = easAccount.DisplayName;
+            RetrievedServer.Text = easAccount.Host; RetrievedName.Text = easAccount.DisplayName;
+            RetrievedEmail.Text = easAccount.Email; RetrievedAccount.Visibility = Visibility.Visible; UserBox.Text = login; PasswordBox.Password = password;
+            EasUrlBox.Text = easAccount.EasUrl;
+            ImapHostBox.Text = SmtpHostBox.Text = easAccount.Host;
             // The two combos list their items in opposite order, so the indexes differ: incoming
             // StartTls is index 1, outgoing StartTls is index 0.
-            IncomingSecurityBox.SelectedIndex = account2.ImapSecurity == "StartTls" ? 1 : 0;
-            ImapPortBox.Text = account2.ImapPort.ToString(CultureInfo.InvariantCulture);
-            SmtpPortBox.Text = account2.SmtpPort.ToString(CultureInfo.InvariantCulture);
-            SmtpSecurityBox.SelectedIndex = account2.SmtpSecurity == "StartTls" ? 0 : 1;
+            IncomingSecurityBox.SelectedIndex = easAccount.ImapSecurity == "StartTls" ? 1 : 0;
+            ImapPortBox.Text = easAccount.ImapPort.ToString(CultureInfo.InvariantCulture);
+            SmtpPortBox.Text = easAccount.SmtpPort.ToString(CultureInfo.InvariantCulture);
+            SmtpSecurityBox.SelectedIndex = easAccount.SmtpSecurity == "StartTls" ? 0 : 1;
             _discoveredInput = (server, login, password); _discoveredProtocol = SelectedProtocol;
-            DiscoveryStatus.Text = $"Found {account2.DisplayName} <{account2.Email}>. EAS address received from server; IMAP {account2.ImapPort} and SMTP {account2.SmtpPort} encrypted logins verified. Ready to save.";
-            if (native) DiscoveryStatus.Text = $"Found {account2.DisplayName} <{account2.Email}>. EAS address received from server. Ready to save; IMAP and SMTP are not used.";
+            DiscoveryStatus.Text = $"Found {easAccount.DisplayName} <{easAccount.Email}>. EAS address received from server; IMAP {easAccount.ImapPort} and SMTP {easAccount.SmtpPort} encrypted logins verified. Ready to save.";
+            if (native) DiscoveryStatus.Text = $"Found {easAccount.DisplayName} <{easAccount.Email}>. EAS address received from server. Ready to save; IMAP and SMTP are not used.";
             return true;
         }
         catch (OperationCanceledException) { DiscoveryStatus.Text = "Discovery stopped or timed out. Check the server and try again."; return false; }

@@ -131,7 +131,7 @@ sealed class TodayView : ScrollViewer
     static Button SmallButton(string text, string? tip = null, string? icon = null,
         Brush? ink = null, bool filled = false)
     {
-        var label = new TextBlock { FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
+        var label = new TextBlock { FontSize = ButtonSize, VerticalAlignment = VerticalAlignment.Center };
         if (icon is not null)
             label.Inlines.Add(new Run(icon) { FontFamily = Icons, FontSize = 12, BaselineAlignment = BaselineAlignment.Center });
         if (text.Length > 0)
@@ -141,7 +141,7 @@ sealed class TodayView : ScrollViewer
         var b = new Button
         {
             Content = label,
-            FontSize = 12,
+            FontSize = ButtonSize,
             Padding = new Thickness(text.Length == 0 ? 6 : 8, 0, text.Length == 0 ? 6 : 9, 0),
             Height = 28, MinHeight = 26,
             // The ribbon's button gap: each button sits two device pixels from its neighbour.
@@ -469,7 +469,7 @@ sealed class TodayView : ScrollViewer
         string? hint = null, int? count = null)
     {
         var panel = new StackPanel();
-        var heel = new DockPanel { Margin = new Thickness(0, 0, 0, hint is null ? 6 : 2) };
+        var headingRow = new DockPanel { Margin = new Thickness(0, 0, 0, hint is null ? 6 : 2) };
         if (linkText is not null && link is not null)
         {
             var more = SmallButton(linkText, "Open " + linkText);
@@ -478,7 +478,7 @@ sealed class TodayView : ScrollViewer
             ((TextBlock)more.Content).Inlines.Add(new Run("  \uE76C") { FontFamily = Icons, FontSize = 10, BaselineAlignment = BaselineAlignment.Center });
             more.Click += (_, _) => link();
             DockPanel.SetDock(more, Dock.Right);
-            heel.Children.Add(more);
+            headingRow.Children.Add(more);
         }
         // Empty cards hold one muted TextBlock, while real rows are Borders from Item; only real
         // rows get a count and dividers.
@@ -494,8 +494,8 @@ sealed class TodayView : ScrollViewer
         title.Inlines.Add(new Run(heading));
         if (numbered)
             title.Inlines.Add(new Run("  " + (count ?? lines.Length)) { FontWeight = FontWeights.Normal, Foreground = Accent });
-        heel.Children.Add(title);
-        panel.Children.Add(heel);
+        headingRow.Children.Add(title);
+        panel.Children.Add(headingRow);
         if (hint is not null)
             panel.Children.Add(new TextBlock
             {
