@@ -3,8 +3,8 @@ using Xunit;
 
 namespace DesktopMail.Tests;
 
-/// <summary>Slips of the main window's jobs, through the Core classes that those jobs read.</summary>
-public class MainWindowSlipsTests
+/// <summary>The message list's address groups, through the Core class that the main window reads.</summary>
+public class AddressGroupTests
 {
     [Fact]
     public void AddressGroupsJoinEachAddressAsTheGroupHeadingSplitsThem()
