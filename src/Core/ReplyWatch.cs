@@ -43,11 +43,12 @@ public sealed class ReplyWatch
         {
             return Read();
         }
-        catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            // Any IO, access or JSON failure reads as no reminders here. The methods that save
-            // read through Read, so a file that cannot be read now stops them instead of being
-            // replaced; a damaged one is still replaced with only the new items.
+            // Any IO or access failure reads as no reminders here; Read already takes damaged JSON
+            // as empty. The methods that save read through Read, so a file that cannot be read now
+            // stops them instead of being replaced; a damaged one is still replaced with only the
+            // new items.
             return Array.Empty<ReplyWatchItem>();
         }
     }
