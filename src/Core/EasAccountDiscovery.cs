@@ -206,10 +206,13 @@ public static class EasAccountDiscovery
                         " login was rejected. This hybrid client requires access to both services.");
                 }
                 catch (SocketException) { /* try the next security option/port */ }
+                catch (SslHandshakeException) { /* TLS failed on this port: try the next */ }
+                catch (NotSupportedException) { /* no STARTTLS (or no login) offered here: try the next */ }
                 catch (OperationCanceledException) when (!ct.IsCancellationRequested) { /* try next */ }
             }
         }
-        // Reached only when every port failed by socket error or attempt timeout.
+        // Reached only when every port failed by socket error, TLS failure, a missing extension or
+        // attempt timeout.
         throw new InvalidOperationException("Account found, but secure " + (imap ? "IMAP" : "SMTP") +
             " could not be reached on standard ports. Configure its settings under Advanced account details.");
     }

@@ -85,7 +85,7 @@ public static class EwsFolders
 {
     public static async Task<EwsFolder[]> DiscoverAsync(EwsSession session, CancellationToken ct)
     {
-        var response = await session.CallAsync(new XElement(EwsSession.T + "GetFolder",
+        var response = await session.CallAsync(new XElement(EwsSession.M + "GetFolder",
             new XElement(EwsSession.M + "FolderShape", new XElement(EwsSession.T + "BaseShape", "IdOnly"),
                 new XElement(EwsSession.T + "AdditionalProperties", new[] { "folder:DisplayName", "folder:TotalCount", "folder:UnreadCount" }.Select(p => new XElement(EwsSession.T + "FieldURI", new XAttribute("FieldURI", p))))),
             new XElement(EwsSession.M + "FolderIds", new XElement(EwsSession.T + "DistinguishedFolderId", new XAttribute("Id", "msgfolderroot")))), ct).ConfigureAwait(false);
@@ -96,9 +96,9 @@ public static class EwsFolders
         // "msgfolderroot" entry and throws if it is absent.
         var special = response.Descendants(EwsSession.T + "DistinguishedFolderId").Where(e => e.HasElements).ToDictionary(e => e.Attribute("Id")!.Value, e => (string?)e.Element(EwsSession.T + "FolderId")?.Attribute("Id") ?? "");
         // Keeps only plain Folder elements whose class is missing or IPF.Note, so calendar,
-        // contact and task folders drop out. The kind is the distinguished name whose id matches,
-        // or "" when none does.
-        return folders.Where(p => p.Value.Name == EwsSession.T + "Folder" && (string?)p.Value.Element(EwsSession.T + "FolderClass") is null or "IPF.Note")
+        // contact and task folders drop out; the root itself is no mail folder. The kind is the
+        // distinguished name whose id matches, or "" when none does.
+        return folders.Where(p => p.Value.Name == EwsSession.T + "Folder" && (string?)p.Value.Element(EwsSession.T + "FolderClass") is null or "IPF.Note" && p.Key != special.GetValueOrDefault("msgfolderroot"))
             .Select(p => new EwsFolder(p.Key, Path(p.Key, new HashSet<string>()), special.FirstOrDefault(s => s.Value == p.Key).Key ?? "",
                 (int?)p.Value.Element(EwsSession.T + "TotalCount") ?? 0, (int?)p.Value.Element(EwsSession.T + "UnreadCount") ?? 0))
             .Where(f => !FolderSyncPolicy.IsRssFolder(f.Name, '/') && !FolderSyncPolicy.IsInternalMailFolder(f.Name, '/')).ToArray();

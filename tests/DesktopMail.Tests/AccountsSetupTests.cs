@@ -127,6 +127,36 @@ public sealed class AccountsSetupTests : IDisposable
         Assert.Throws<ArgumentException>(() => EasAccountDiscovery.Server("http://mail.example.com"));
     }
 
+    /// <summary>An EWS server for folder discovery: like Exchange's schema it takes GetFolder only in the messages
+    /// namespace, and it answers with the message root, the Inbox and a subfolder of it.</summary>
+    sealed class EwsFolderServer : HttpMessageHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var operation = XElement.Parse(await request.Content!.ReadAsStringAsync(ct)).Element(EwsSession.S + "Body")!.Elements().Single();
+            if (operation.Name != EwsSession.M + "GetFolder") return new HttpResponseMessage(HttpStatusCode.InternalServerError);
+            return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent($"""
+                <s:Envelope xmlns:s="{EwsSession.S}" xmlns:m="{EwsSession.M}" xmlns:t="{EwsSession.T}"><s:Body><m:GetFolderResponse><m:ResponseMessages>
+                  <m:GetFolderResponseMessage ResponseClass="Success"><m:ResponseCode>NoError</m:ResponseCode><m:Folders>
+                    <t:Folder><t:FolderId Id="root"/><t:ParentFolderId Id="top"/><t:DisplayName>Top of Information Store</t:DisplayName></t:Folder>
+                    <t:Folder><t:FolderId Id="in"/><t:ParentFolderId Id="root"/><t:FolderClass>IPF.Note</t:FolderClass><t:DisplayName>Inbox</t:DisplayName><t:TotalCount>3</t:TotalCount></t:Folder>
+                    <t:Folder><t:FolderId Id="sub"/><t:ParentFolderId Id="in"/><t:FolderClass>IPF.Note</t:FolderClass><t:DisplayName>Receipts</t:DisplayName></t:Folder>
+                  </m:Folders>
+                  <t:DistinguishedFolderId Id="msgfolderroot"><t:FolderId Id="root"/></t:DistinguishedFolderId>
+                  <t:DistinguishedFolderId Id="inbox"><t:FolderId Id="in"/></t:DistinguishedFolderId></m:GetFolderResponseMessage>
+                </m:ResponseMessages></m:GetFolderResponse></s:Body></s:Envelope>
+                """) };
+        }
+    }
+
+    [Fact]
+    public async Task ExchangeFolderDiscoveryListsTheMailFoldersUnderTheRoot()
+    {
+        using var session = new EwsSession(new AccountSettings { IncomingProtocol = "EWS", EwsUrl = "https://mail.example.com/EWS/Exchange.asmx" }, new EwsFolderServer());
+        var folders = await EwsFolders.DiscoverAsync(session, CancellationToken.None);
+        Assert.Equal([("INBOX", "inbox", 3), ("INBOX/Receipts", "", 0)], folders.Select(f => (f.Name, f.Kind, f.Total)));
+    }
+
     [Fact]
     public void ASharedMailboxIsKeptApartFromItsOwnerAndAddressedByItsOwnAddress()
     {
