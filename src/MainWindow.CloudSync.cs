@@ -81,7 +81,7 @@ public partial class MainWindow
         panel.Children.Add(pauseMoves);
         var applyMoves = new Button { Name = "ApplyFolderUpdates", Content = "Sync queued folder updates", Margin = new Thickness(3), Padding = new Thickness(10, 5, 10, 5), HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
         panel.Children.Add(applyMoves);
-        pauseMoves.Click += async (_, _) => { if (selecting) return; await AppShell.BeginLocalOperationAsync("updating queued folder sync setting"); try { MessageFetchSettings.Save(new MessageFetchSettings(FolderMoveSettings.Load().Paused)); refreshControls(); } finally { AppShell.EndLocalOperation(); updateQueueSummary(); } };
+        pauseMoves.Click += async (_, _) => { if (selecting) return; await AppShell.BeginLocalOperationAsync("updating queued folder sync setting"); try { FolderMoveSettings.Save(new FolderMoveSettings(pauseMoves.IsChecked == true)); refreshControls(); } finally { AppShell.EndLocalOperation(); updateQueueSummary(); } };
         applyMoves.Click += (_, _) => ApplyOlderDownloadsForSelectedAccount();
         // Takes every child from the controls WrapPanel to the end of the panel, including the
         // panel itself, so the show-controls checkbox collapses the whole trailing block together.
@@ -130,8 +130,7 @@ public partial class MainWindow
             {
                 verify.Visibility = Visibility.Collapsed;
             }
-            else
-                pause.Content = state == SyncRuntimeState.Paused ? "Resume sync" : "Pause";
+            pause.Content = state == SyncRuntimeState.Paused ? "Resume sync" : "Pause";
             // Completion is requested only once. The pending flag stops every 500 ms tick from
             // repeating the request while sync runs.
             if (DownloadPriorityActive() &&
@@ -141,7 +140,7 @@ public partial class MainWindow
             // After a pause has been requested in this window, running stays false even if the
             // sync state still reports Syncing or Stopping. stopRequested is never reset here.
             var running = (app?.ManualSynchronizationInProgress == true || IsBackgroundSynchronizationInProgress() || state == SyncRuntimeState.Syncing || state == SyncRuntimeState.Stopping || resuming) && !stopRequested;
-            pause.IsEnabled = !verifying && !resuming && FolderMoveSettings.Load().Paused ? false : !verifying && !resuming;
+            pause.IsEnabled = !verifying && !resuming;
             verify.IsEnabled = !running && !verifying && !busy;
             refresh.IsEnabled = running || (state == SyncRuntimeState.Paused && !verifying && !resuming) ||
                 (state == SyncRuntimeState.SpeedMeasurementPending && !verifying && !busy && !(app?.ManualSynchronizationInProgress ?? false));
@@ -170,9 +169,14 @@ public partial class MainWindow
                 pause.IsEnabled = true;
                 return;
             }
-            // Awaiting the finished task again gives its result, or rethrows its exception here.
-            var report = await verification;
-            try { MessageBox.Show(report.Text, report.Passed ? "Verify synchronization: success" : "Verify synchronization: action required", MessageBoxButton.OK, report.Passed ? MessageBoxImage.Information : MessageBoxImage.Warning); }
+            // Awaiting the finished task again gives its result, or rethrows its exception, which
+            // the catch shows.
+            try
+            {
+                var report = await verification;
+                MessageBox.Show(report.Text, report.Passed ? "Verify synchronization: success" : "Verify synchronization: action required", MessageBoxButton.OK, report.Passed ? MessageBoxImage.Information : MessageBoxImage.Warning);
+            }
+            catch (Exception ex) { MessageBox.Show("Synchronization could not be verified:\r\n\r\n" + ex.Message, "Verify synchronization", MessageBoxButton.OK, MessageBoxImage.Warning); }
             finally { verify.IsEnabled = true; pause.IsEnabled = true; }
         };
         pause.Click += async (_, _) =>
@@ -233,6 +237,7 @@ public partial class MainWindow
                 if (!result.Success)
                     MessageBox.Show("Mail sync stopped, but OneDrive folder status may need recovery:\r\n\r\n" + result.Error, "OneDrive pause status", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
+            catch (Exception ex) { MessageBox.Show("Pause cannot finish right now. Please try again after the current automated local operation finishes:\r\n\r\n" + ex.Message, sourceTitle(), MessageBoxButton.OK, MessageBoxImage.Warning); }
             finally { AppShell.EndLocalOperation(); }
         };
 
@@ -316,9 +321,9 @@ public partial class MainWindow
         // One bubbling Click handler on the grid serves the expand buttons in every row, so row
         // buttons need no handlers of their own.
         grid.AddHandler(System.Windows.Controls.Primitives.ButtonBase.ClickEvent,
-            new RoutedEventHandler((sender, _) =>
+            new RoutedEventHandler((_, e) =>
             {
-                if (sender is Button button) { toggleExpanded(button.Tag?.ToString() ?? ""); }
+                if (e.OriginalSource is Button { DataContext: AccountSyncActivity row }) { toggleExpanded(row.Identity); }
             }));
         // Ticks once a second. The grid refresh decides from the next-due times whether new data
         // is loaded, so this interval is not the reload rate.
@@ -326,10 +331,10 @@ public partial class MainWindow
         overviewTimer.Tick += (_, _) => refreshGrid();
         overviewTimer.Start();
         window.Closed += (_, _) => overviewTimer.Stop();
-        showAll.Click += async (_, _) => { if (selecting) return; await AppShell.BeginLocalOperationAsync("updating sync activity view"); try { MessageFetchSettings.Save(new MessageFetchSettings(false)); refreshControls(); } finally { AppShell.EndLocalOperation(); } refreshSoon(); };
-        // The local operation is awaited off the UI thread, so the save and refresh are sent back
-        // to the dispatcher. EndLocalOperation sits in finally inside that callback.
-        picker.SelectionChanged += (_, _) => { if (selecting) return; _ = AppShell.BeginLocalOperationAsync("updating sync activity view").ContinueWith(_ => Dispatcher.InvokeAsync(() => { try { MessageFetchSettings.Save(new MessageFetchSettings(false)); refreshControls(); } finally { AppShell.EndLocalOperation(); } refreshSoon(); })); };
+        showAll.Click += async (_, _) => { if (selecting) return; await AppShell.BeginLocalOperationAsync("updating sync activity view"); try { refreshControls(); } finally { AppShell.EndLocalOperation(); } refreshSoon(); };
+        // The local operation is awaited off the UI thread, so the refresh is sent back to the
+        // dispatcher. EndLocalOperation sits in finally inside that callback.
+        picker.SelectionChanged += (_, _) => { if (selecting) return; _ = AppShell.BeginLocalOperationAsync("updating sync activity view").ContinueWith(_ => Dispatcher.InvokeAsync(() => { try { refreshControls(); } finally { AppShell.EndLocalOperation(); } refreshSoon(); })); };
         // Set after the handlers are attached while selecting is false, so this selection runs
         // SelectionChanged once and triggers the first refresh. The identity passed in is
         // preferred; otherwise the first account is chosen, or none when the list is empty.

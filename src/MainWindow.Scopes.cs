@@ -348,10 +348,10 @@ public partial class MainWindow
                 return;
             armed = false;
             var rows = selectedRows;
-            // The rows are checked before capture is released, so a refused drag leaves nothing in
-            // flight.
-            if (!owner.CanChangeMail(rows)) return;
+            // Capture is released before the rows are checked, so a refused drag leaves nothing in
+            // flight and the list no longer holds the mouse.
             Mouse.Capture(null);
+            if (!owner.CanChangeMail(rows)) return;
             var data = new DataObject();
             data.SetData(MailDragFormat, new MailDrag(owner._account.StorageIdentity, rows));
             owner._mailDragActive = true;

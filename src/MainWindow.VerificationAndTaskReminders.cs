@@ -189,12 +189,12 @@ public partial class MainWindow : Window
         {
             if (answered || _closing) return;
             // The first close is cancelled and answered is set before snoozing, so the Close call
-            // below re-enters the handler and returns at once. Calling Close from inside Closing
-            // can throw; the snooze is already recorded either way, so the exception is ignored.
+            // posted below, which runs once this close has ended, re-enters the handler and
+            // returns at once. Close itself can't be called while the window is closing.
             e.Cancel = true;
             answered = true;
             view.SnoozeReminder(item, TimeSpan.FromMinutes(15));
-            try { window.Close(); } catch { }
+            Dispatcher.BeginInvoke(window.Close);
         };
         // Clearing the field lets CheckTaskReminders show the next reminder.
         window.Closed += (_, _) => _taskReminderWindow = null;

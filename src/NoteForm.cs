@@ -185,8 +185,8 @@ internal sealed class NoteForm : Window
         if (Persist != null)
         {
             // Persist replaces the local store entirely when it is set. The note is reported as
-            // saved once the callback has been invoked.
-            Persist(original with { Title = title, Body = body });
+            // saved only when the callback has answered true; its callers answer at once.
+            if (Persist(original with { Title = title, Body = body }) is not { IsCompletedSuccessfully: true, Result: true }) return false;
             Saved = true;
             return true;
         }
@@ -297,9 +297,9 @@ internal sealed class NoteForm : Window
         }
         if (onServer)
         {
-            // Saved and done are set right after Remove is invoked, and the dialog closes with
-            // true.
-            Remove!(original);
+            // Saved and done are set once Remove has answered true, and the dialog closes with
+            // true; otherwise it stays open.
+            if (Remove!(original) is not { IsCompletedSuccessfully: true, Result: true }) return;
             Saved = true;
             done = true;
             DialogResult = true;
