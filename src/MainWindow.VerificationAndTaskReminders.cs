@@ -185,16 +185,11 @@ public partial class MainWindow : Window
         // Closing without choosing snoozes rather than acknowledging, so a task is
         // never silently lost. _closing covers app shutdown (Alt+F4 off the owning
         // window closes this popup too and would otherwise snooze on the way out).
-        window.Closing += (_, e) =>
+        window.Closing += (_, _) =>
         {
             if (answered || _closing) return;
-            // The first close is cancelled and answered is set before snoozing, so the Close call
-            // posted below, which runs once this close has ended, re-enters the handler and
-            // returns at once. Close itself can't be called while the window is closing.
-            e.Cancel = true;
-            answered = true;
+            // The snooze is recorded and the close goes ahead.
             view.SnoozeReminder(item, TimeSpan.FromMinutes(15));
-            Dispatcher.BeginInvoke(window.Close);
         };
         // Clearing the field lets CheckTaskReminders show the next reminder.
         window.Closed += (_, _) => _taskReminderWindow = null;
